@@ -1,0 +1,10 @@
+namespace Zenvitor.PosGourmet.Core.Domain;
+
+/// <summary>
+/// Source of participation data.
+/// </summary>
+public enum ParticipationProviderType
+{
+    Manual,
+    GenericRest
+}
