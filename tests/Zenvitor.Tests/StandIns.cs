@@ -1,0 +1,68 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Zenvitor.Tests;
+
+/// <summary>Finds the repository and starts the stand-in servers of stubs/ for a test.</summary>
+internal static class StandIns
+{
+    public static string Root { get; } = FindRoot();
+
+    private static string FindRoot()
+    {
+        var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (directory != null && !File.Exists(Path.Combine(directory.FullName, "Zenvitor.sln")))
+            directory = directory.Parent;
+        return directory?.FullName ?? throw new InvalidOperationException("Zenvitor.sln not found.");
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// Runs stubs/NAME/bin/PROJECT.dll (built with the solution) with the given arguments, the first
+    /// being its port, and waits until the port accepts connections.
+    /// </summary>
+    public static Server Start(string name, string project, int port, params string[] arguments)
+    {
+        var dll = Path.Combine(Root, "stubs", name, "bin", project + ".dll");
+        var quoted = new[] { dll, port.ToString() }.Concat(arguments).Select(value => "\"" + value + "\"");
+        var start = new ProcessStartInfo("dotnet", string.Join(" ", quoted)) { UseShellExecute = false };
+        var process = Process.Start(start)!;
+        for (var attempt = 0; attempt < 100; attempt++)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                client.Connect(IPAddress.Loopback, port);
+                return new Server(process, port);
+            }
+            catch (SocketException)
+            {
+                if (process.HasExited) break;
+                Thread.Sleep(100);
+            }
+        }
+        process.Kill();
+        throw new InvalidOperationException($"The stand-in {name} did not start on port {port}.");
+    }
+
+    public sealed class Server(Process process, int port) : IDisposable
+    {
+        public int Port { get; } = port;
+        public string Url => $"http://127.0.0.1:{Port}/";
+
+        public void Dispose()
+        {
+            if (!process.HasExited) process.Kill();
+            process.Dispose();
+        }
+    }
+}
