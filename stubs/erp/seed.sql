@@ -1,0 +1,69 @@
+-- Stand-in ERP data: one small pharmacy company (see schema.sql). Organised by area like the
+-- schema: append new areas at the end.
+
+-- Users, profiles and their permissions -------------------------------------------------------
+
+INSERT INTO SUB_UNIDADE (ID, NOME) VALUES (1, 'Farmácia Central'), (2, 'Posto do Talatona');
+
+INSERT INTO UTILIZADOR_PERFIL (ID, NOME) VALUES
+    (1, 'Administração'), (2, 'Gerência'), (3, 'Caixa'), (4, 'Chefe de caixa');
+
+INSERT INTO UTILIZADOR (ID, LOGIN_NOME, LOGIN_SENHA, NOME, NIVEL_ID, PERFIL, SUBUNIDADE_ID, CAIXA_TIPO_ID, LOGIN_TIPO, UtilizaPOS) VALUES
+    (1, 'admin', 'admin2024', 'Administrador do Sistema', 4, 1, 1, 0, 0, 1),
+    (2, 'marta', 'gerente1', 'Marta Lopes', 3, 2, 1, 1, 0, 1),
+    (3, 'ana', '1234', 'Ana Domingos', 1, 3, 1, 1, 0, 1),
+    (4, 'paulo', 'chefe22', 'Paulo Sebastião', 2, 4, 1, 1, 0, 1),
+    (5, 'joao', '4321', 'João Manuel', 1, 3, 2, 2, 0, 1),
+    (6, 'luisa', 'chefe33', 'Luísa Neto', 2, 4, 2, 2, 0, 1),
+    (7, 'rui', 'antigo', 'Rui Calado', 3, 2, 1, 1, 0, 0),
+    (8, 'sync', 'servico', 'Serviço de sincronização', 4, 1, 1, 0, 1, 0);
+
+INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite) VALUES
+    (1, 'DocTipo;FR;Criar', 1), (1, 'DocTipo;FT;Criar', 1), (1, 'DocTipo;FR;quantidade', 1),
+    (1, 'DocTipo;FR;preco', 1), (1, 'DocTipo;FR;desconto', 1), (1, 'DocTipo;FR;iva', 1),
+    (1, 'DocTipo;FR;RemoverLinhas', 1), (1, 'DocTipo;FR;SemStock', 1),
+    (1, 'Artigos;view', 1), (1, 'Artigos;edit', 1),
+    (1, 'Turnos;Abrir', 1), (1, 'Turnos;Fechar', 1), (1, 'Turnos;Movimentos', 1),
+    (2, 'DocTipo;FR;Criar', 1), (2, 'DocTipo;FT;Criar', NULL), (2, 'DocTipo;FR;quantidade', 1),
+    (2, 'DocTipo;FR;PrecoUnitario', 1), (2, 'DocTipo;FR;desconto', 1), (2, 'DocTipo;FR;taxa', 1),
+    (2, 'DocTipo;FR;remover', 1), (2, 'DocTipo;FR;SemStock', 1),
+    (2, 'Artigos;view', 1), (2, 'Turnos;Abrir', 1), (2, 'Turnos;Fechar', 1), (2, 'Turnos;Movimentos', 1),
+    (2, 'RelatorioVendasDiarias', 1),
+    (3, 'DocTipo;FR;Criar', 1), (3, 'DocTipo;FR;quantidade', 0), (3, 'DocTipo;FR;RestringirEntidadeManual', 1),
+    (3, 'Turnos;Abrir', 1),
+    (4, 'DocTipo;FR;Criar', 1), (4, 'DocTipo;FR;Quantidade ; extra', 1), (4, 'DocTipo;FR;RemoverLinhas', 1),
+    (4, 'DocTipo;FR;SemStock', 1), (4, 'DocTipo;FR;RestringirSemStock', 1),
+    (4, 'Turnos;Abrir', 1), (4, 'Turnos;Fechar', 1);
+
+-- Sales documents -----------------------------------------------------------------------------
+
+INSERT INTO FACTURAS_TIPO (ID, TIPO, DESCRICAO, TIPO_SAFT, VENDA, FINANCEIRO, LIQUIDACAO, CONTA_CORRENTE) VALUES
+    (-102, 'FR', 'Factura/Recibo', 'FR', 1, 1, 1, 0),
+    (-101, 'FT', 'Factura', 'FT', 1, 1, 0, 1),
+    (-103, 'NC', 'Nota de Crédito', 'NC', 0, 1, 0, 1),
+    (-104, 'RC', 'Recibo', 'RC', 0, 1, 1, 1);
+
+INSERT INTO FORMAS_PAGAMENTO (ID, DESCRICAO, CODIGO_SAFT, UtilizaPOS) VALUES
+    (1, 'Numerário', 'NU', 1), (2, 'Multicaixa', 'CD', 1), (3, 'Transferência bancária', 'TB', 1),
+    (4, 'Cheque', 'CH', 0);
+
+-- Catalogue -----------------------------------------------------------------------------------
+
+INSERT INTO IVA (ID, DESCRICAO, TAXA, CODIGO_SAFT) VALUES
+    (1, 'Isento (M11)', 0, 'ISE'), (2, 'Taxa reduzida', 5, 'RED'), (3, 'Taxa normal', 14, 'NOR');
+
+INSERT INTO PRODUTOS (ID, Artigo, ItemSKU, NOME, NOME2, Referencias, CodigoBarrasStock, CodigoBarrasGrosso, CodigoBarrasRetalho, UNIDADE, IVA_ID, MOVIMENTA_STOCK, DESCONTINUADO) VALUES
+    (1, 'A0001', 'MED-001', 'Paracetamol 500 mg comprimidos', 'Ben-u-ron', 'PAR500', '5601234000011', '15601234000018', NULL, 'CX', 1, 1, 0),
+    (2, 'A0002', 'MED-002', 'Ibuprofeno 400 mg comprimidos', 'Brufen', 'IBU400', '5601234000028', NULL, NULL, 'CX', 1, 1, 0),
+    (3, 'A0003', 'MED-003', 'Amoxicilina 500 mg cápsulas', 'Clamoxyl', 'AMX500', '5601234000035', NULL, NULL, 'CX', 1, 1, 0),
+    (4, 'A0004', 'HIG-001', 'Álcool etílico 70% 250 ml', NULL, 'ALC70', '5601234000042', NULL, '2000000000046', 'UN', 3, 1, 0),
+    (5, 'A0005', 'HIG-002', 'Protector solar FPS 50', 'Água termal', 'SOL50', '5601234000059', NULL, NULL, 'UN', 3, 1, 0),
+    (6, 'A0006', 'NUT-001', 'Leite em pó infantil 400 g', NULL, 'LPI400', '5601234000066', NULL, NULL, 'UN', 2, 1, 0),
+    (7, 'A0007', 'SRV-001', 'Medição da tensão arterial', NULL, 'TENSAO', NULL, NULL, NULL, 'UN', 3, 0, 0),
+    (8, 'A0008', 'MED-900', 'Xarope antigo descontinuado', NULL, 'XAR900', '5601234000097', NULL, NULL, 'FR', 1, 1, 1),
+    (9, 'A0009', 'MED-003B', '   ', NULL, 'SEMNOME', '5601234000103', NULL, NULL, 'UN', 1, 1, 0);
+
+INSERT INTO PRODUTOS_SUBUNIDADE (PRODUTO_ID, SUB_UNIDADE_ID, PVP1, STOCK) VALUES
+    (1, 1, 850, 120), (2, 1, 1250, 60), (3, 1, 3400, 25), (4, 1, 1140, 40), (5, 1, 9120, 8),
+    (6, 1, 6300, 0), (7, 1, 500, 0), (8, 1, 700, 3), (9, 1, 100, 5),
+    (1, 2, 900, 30), (2, 2, 1300, 10);
