@@ -5,14 +5,6 @@ namespace Zenvitor.PosGourmet.Infrastructure;
 
 public sealed partial class AccessErpFiscalDocumentWriter
 {
-    private sealed partial record DocumentTypeInfo
-    {
-        /// <summary>
-        /// Payment is required only when both flags are set; either one alone does not require it.
-        /// </summary>
-        public bool PaymentRequired => IsSettlementDocument && Financial;
-    }
-
     private sealed record NumeratorRow(
         int Id,
         int TypeId,
@@ -33,5 +25,4 @@ public sealed partial class AccessErpFiscalDocumentWriter
     /// </summary>
     private sealed record ReservedNumerator(int Id, int NewNumber, string Prefix, string Suffix, bool PerWarehouse, int PreviousDocumentId, string PreviousHash);
     private sealed record LineCalculation(decimal Quantity, decimal Net, decimal Vat, decimal Gross, decimal Discount, bool MovesStock);
-    private sealed partial record PreparedLine(IReadOnlyDictionary<string, object> Values, LineCalculation Calculation);
 }

@@ -1,5 +1,5 @@
-using Zenvitor.PosGourmet.Models;
-using Zenvitor.PosGourmet.Services;
+using Zenvitor.PosGourmet.Core.Domain;
+using Zenvitor.PosGourmet.Core.Services;
 using System.Data.Common;
 
 namespace Zenvitor.PosGourmet.Infrastructure;
