@@ -6,5 +6,6 @@ namespace Zenvitor.PosGourmet.Core.Domain;
 public enum ParticipationProviderType
 {
     Manual,
-    GenericRest
+    GenericRest,
+    AdvGateway
 }
