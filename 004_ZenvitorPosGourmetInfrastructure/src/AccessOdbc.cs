@@ -32,14 +32,16 @@ public static class AccessOdbcDiagnostics
     }
 
     /// <summary>
-    /// True when the ODBC layer or the Access driver itself is missing or can't be loaded (IM002,
-    /// IM003), as opposed to a database or settings failure.
+    /// True when the ODBC layer or the Access driver itself is missing or can't be loaded, as
+    /// opposed to a database or settings failure: IM002/IM003 from the Windows driver manager,
+    /// 01000 "Can't open lib" from unixODBC.
     /// </summary>
     public static bool IsDriverProblem(Exception exception)
     {
         for (Exception? current = exception; current != null; current = current.InnerException)
             if (current is DllNotFoundException or EntryPointNotFoundException
-                || current is OdbcException odbc && odbc.Errors.Cast<OdbcError>().Any(error => error.SQLState is "IM002" or "IM003"))
+                || current is OdbcException odbc && odbc.Errors.Cast<OdbcError>().Any(error => error.SQLState is "IM002" or "IM003"
+                    || error.SQLState == "01000" && error.Message.Contains("Can't open lib")))
                 return true;
         return false;
     }
