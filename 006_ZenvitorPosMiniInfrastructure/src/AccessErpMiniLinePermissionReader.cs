@@ -104,7 +104,7 @@ public sealed class AccessErpMiniLinePermissionReader(ZenvitorErpConfiguration c
         using OdbcDataReader reader = command.ExecuteReader();
         while (reader.Read())
         {
-            string[] parts = Text(reader, "Chave").Split(';', StringSplitOptions.TrimEntries);
+            string[] parts = Text(reader, "Chave").Split(';').Select(part => part.Trim()).ToArray();
             // Segments compare ignoring case and surrounding spaces; any segments after the action
             // are ignored.
             if (parts.Length >= 3 && parts[0].Equals("DocTipo", StringComparison.OrdinalIgnoreCase)
