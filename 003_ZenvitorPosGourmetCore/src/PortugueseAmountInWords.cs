@@ -74,7 +74,7 @@ public static class PortugueseAmountInWords
 
         return text.Length == 0
             ? string.Empty
-            : char.ToUpper(text[0], CultureInfo.GetCultureInfo("pt-AO")) + text[1..];
+            : char.ToUpper(text[0], CultureInfo.GetCultureInfo("pt-PT")) + text[1..];
     }
 
     private static string IntegerToWords(long value)
@@ -119,7 +119,7 @@ public static class PortugueseAmountInWords
 
             // The connector depends on the group that follows: 1000005 reads "um milhão e cinco",
             // 1250 reads "mil, duzentos e cinquenta".
-            result += Joiner(group.Value, group.Scale) + phrase;
+            result += Joiner(group.Value, groups[index - 1].Scale) + phrase;
         }
 
         return result;

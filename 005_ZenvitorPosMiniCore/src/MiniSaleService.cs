@@ -270,7 +270,7 @@ public sealed class MiniSaleService
         int registerTypeId,
         string registerTypeName)
     {
-        if (order.Channel != OnlineOrderChannel.EmployeeOrderingLink)
+        if (order.Channel != OnlineOrderChannel.Employee)
             throw new InvalidOperationException("Apenas vendas do link de empregado podem ser importadas automaticamente.");
         // An order id already on an open account of this till, compared case-insensitively, reuses
         // that account so the import lands on the same draft.

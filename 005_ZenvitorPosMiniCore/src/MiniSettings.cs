@@ -29,6 +29,7 @@ public sealed class MiniSettings
     public HashSet<MiniFeature> ActiveFeatures { get; set; } = SupportedFeatures();
     public PluBarcodeSettings Plu { get; set; } = new();
     public bool PrintAuthorizationTicket { get; set; }
+    public CashDrawerSettings CashDrawer { get; set; } = new();
 
     public static List<decimal> DefaultCashWithdrawalQuickAmounts() =>
         new() { 500m, 1000m, 2000m, 5000m, 10000m };
@@ -74,6 +75,7 @@ public sealed class MiniSettings
         ActiveFeatures ??= SupportedFeatures();
         CashWithdrawalQuickAmounts ??= DefaultCashWithdrawalQuickAmounts();
         Plu ??= new PluBarcodeSettings();
+        CashDrawer ??= new CashDrawerSettings();
         if (!Enum.IsDefined(typeof(PosThemeMode), ThemeMode)) ThemeMode = PosThemeMode.Light;
         if (SchemaVersion != CurrentSchemaVersion)
             throw new System.IO.InvalidDataException($"Versão de configuração não suportada: {SchemaVersion}.");

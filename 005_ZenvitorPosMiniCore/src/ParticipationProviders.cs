@@ -68,7 +68,7 @@ public sealed class ParticipationService
                 "O valor comparticipado deve ser maior que zero e não pode exceder o total da venda.");
 
         // Entities that do not use an API are routed to the provider registered under None.
-        var providerType = entity.UsesApi ? entity.ProviderType : ParticipationProviderType.None;
+        var providerType = entity.UsesApi ? entity.ProviderType : ParticipationProviderType.Manual;
         if (!_providers.TryGetValue(providerType, out var provider))
             throw new System.InvalidOperationException(
                 $"O provider {entity.ProviderType} não está disponível neste posto.");

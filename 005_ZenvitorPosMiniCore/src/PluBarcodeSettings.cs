@@ -15,14 +15,14 @@ public sealed class PluBarcodeSettings
     public int ValueLength { get; set; } = 5;
     public int DecimalPlaces { get; set; } = 3;
     public bool LastDigitIsCheckDigit { get; set; } = true;
-    public PluValueMode ValueMode { get; set; } = PluValueMode.Price;
+    public PluValueMode ValueMode { get; set; } = PluValueMode.TotalPrice;
 
     /// <summary>
     /// Splits on commas, trims, and drops empty or non-digit entries, so "20, 2a,,21" gives
     /// {"20","21"}.
     /// </summary>
-    public IReadOnlySet<string> PrefixSet() => Prefixes
-        .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+    public HashSet<string> PrefixSet() => Prefixes
+        .Split(',').Select(value => value.Trim()).Where(value => value.Length > 0)
         .Where(value => value.All(char.IsDigit))
         .ToHashSet(StringComparer.Ordinal);
 }

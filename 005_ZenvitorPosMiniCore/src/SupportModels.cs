@@ -81,5 +81,6 @@ public enum RestrictedOperation
     SellWithoutStock,
     IdentifyCustomer,
     OpenCashDrawer,
-    CashWithdrawal
+    CashWithdrawal,
+    ManualMemberCategory
 }

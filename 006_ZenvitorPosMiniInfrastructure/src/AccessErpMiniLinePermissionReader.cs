@@ -30,9 +30,9 @@ public sealed class AccessErpMiniLinePermissionReader(ZenvitorErpConfiguration c
     {
         // Allowed only when the profile is not restricted to manual entities.
         RestrictedOperation.ManualMemberCategory => !HasAction(user.ProfileId, ["RestringirEntidadeManual"]),
-        RestrictedOperation.UnitPriceBelowSalePrice => HasAction(user.ProfileId, ["SemStock"])
+        RestrictedOperation.SellWithoutStock => HasAction(user.ProfileId, ["SemStock"])
             && !HasAction(user.ProfileId, ["RestringirSemStock"]),
-        RestrictedOperation.OpenDrawer or RestrictedOperation.Withdrawal => false,
+        RestrictedOperation.OpenCashDrawer or RestrictedOperation.CashWithdrawal => false,
         _ => HasAction(user.ProfileId, ActionAliases(operation))
     };
 
@@ -45,9 +45,9 @@ public sealed class AccessErpMiniLinePermissionReader(ZenvitorErpConfiguration c
             {
                 // Direct required: supervisor can authorize when member flag is NOT restricted.
                 RestrictedOperation.ManualMemberCategory => !HasAction(supervisor.ProfileId, ["RestringirEntidadeManual"]),
-                RestrictedOperation.UnitPriceBelowSalePrice => HasAction(supervisor.ProfileId, ["SemStock"])
+                RestrictedOperation.SellWithoutStock => HasAction(supervisor.ProfileId, ["SemStock"])
                     && !HasAction(supervisor.ProfileId, ["RestringirSemStock"]),
-                RestrictedOperation.OpenDrawer or RestrictedOperation.Withdrawal => true,
+                RestrictedOperation.OpenCashDrawer or RestrictedOperation.CashWithdrawal => true,
                 _ => HasAction(supervisor.ProfileId, ActionAliases(operation))
             };
 
@@ -128,15 +128,15 @@ public sealed class AccessErpMiniLinePermissionReader(ZenvitorErpConfiguration c
     /// </summary>
     internal static IReadOnlyList<string> ActionAliases(RestrictedOperation operation) => operation switch
     {
-        RestrictedOperation.Quantity => ["quantidade"],
-        RestrictedOperation.UnitPrice => ["preco", "PrecoUnitario"],
-        RestrictedOperation.LineDiscount => ["desconto"],
-        RestrictedOperation.LineTax => ["taxa", "iva", "imposto"],
-        RestrictedOperation.ReplaceOrRemoveLine => ["RemoverLinhas", "remover"],
-        RestrictedOperation.UnitPriceBelowSalePrice => ["SemStock"],
+        RestrictedOperation.ChangeQuantity => ["quantidade"],
+        RestrictedOperation.ChangeUnitPrice => ["preco", "PrecoUnitario"],
+        RestrictedOperation.Discount => ["desconto"],
+        RestrictedOperation.ChangeTaxRate => ["taxa", "iva", "imposto"],
+        RestrictedOperation.RemoveProduct => ["RemoverLinhas", "remover"],
+        RestrictedOperation.SellWithoutStock => ["SemStock"],
         RestrictedOperation.ManualMemberCategory => ["RestringirEntidadeManual"],
-        RestrictedOperation.Withdrawal => ["sangria"],
-        RestrictedOperation.OpenDrawer => ["AbrirGaveta"],
+        RestrictedOperation.CashWithdrawal => ["sangria"],
+        RestrictedOperation.OpenCashDrawer => ["AbrirGaveta"],
         _ => []
     };
 

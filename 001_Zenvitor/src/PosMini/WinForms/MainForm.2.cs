@@ -206,9 +206,9 @@ internal sealed partial class MainForm : Form
         // EffectiveShortcut can return an empty string, in which case the drawer button has no
         // shortcut.
         if (_settings.CashDrawer.Enabled) AddAction("Abrir gaveta", "printer", EffectiveShortcut("CashDrawer"), OpenCashDrawer);
-        if (Feature(MiniFeature.QuantityAdjustment)) AddAction("Alterar quantidade", "price", "F6", SetQuantityFromKeypad);
-        if (Feature(MiniFeature.ItemRemoval)) AddAction("Remover item", "delete", "Del", RemoveSelected);
-        if (Feature(MiniFeature.Holds)) { AddAction("Suspender atendimento", "suspend", "F8", SuspendSale); AddAction("Recuperar atendimento", "recover", "F9", ResumeSale); }
+        if (Feature(MiniFeature.ChangeQuantity)) AddAction("Alterar quantidade", "price", "F6", SetQuantityFromKeypad);
+        if (Feature(MiniFeature.RemoveProduct)) AddAction("Remover item", "delete", "Del", RemoveSelected);
+        if (Feature(MiniFeature.SuspendedSales)) { AddAction("Suspender atendimento", "suspend", "F8", SuspendSale); AddAction("Recuperar atendimento", "recover", "F9", ResumeSale); }
 
         _closeSaleButton = ActionButton("Finalizar atendimento", "close", "F12", CloseSale, PosThemeRole.PrimaryAction);
         _closeSaleButton.Dock = DockStyle.Fill;
@@ -278,8 +278,8 @@ internal sealed partial class MainForm : Form
         if (_settings.CashDrawer.Enabled) AddMenu("Abrir gaveta", OpenCashDrawer);
         else AddMenu("Configurar abertura da gaveta", OpenErpSettings);
         if (Feature(MiniFeature.Promotions)) AddMenu("Promoções / preços", OpenPromotions);
-        if (Feature(MiniFeature.DualPricing)) AddMenu("PVP / Unidade", CyclePriceUnit);
-        if (Feature(MiniFeature.Withdrawal)) AddMenu("Sangria", CashWithdrawal);
+        if (Feature(MiniFeature.ChangeUnitPrice)) AddMenu("PVP / Unidade", CyclePriceUnit);
+        if (Feature(MiniFeature.CashWithdrawal)) AddMenu("Sangria", CashWithdrawal);
         AddMenu("Tipo de documento", ChangeDocumentType);
         AddMenu("Terminar sessão", Logout);
         AddMenu("Sair da aplicação", ExitApplication);

@@ -192,7 +192,7 @@ internal sealed partial class MainForm : Form
             _whatsApp,
             true,
             -20001,
-            OnlineOrderChannel.MobileEmployee);
+            OnlineOrderChannel.Employee);
         ModalMask.ShowDialog(orders, this);
         // An accepted order's account is resumed only when no account is open, so a sale already
         // in progress is never replaced.
@@ -399,7 +399,7 @@ internal sealed partial class MainForm : Form
             {
                 // Only mobile employee orders are imported. Each order has its own try, so one
                 // failure is counted and logged without stopping the rest.
-                foreach (var order in orders.Where(order => order.Channel == OnlineOrderChannel.MobileEmployee))
+                foreach (var order in orders.Where(order => order.Channel == OnlineOrderChannel.Employee))
                 {
                     try
                     {
@@ -459,7 +459,7 @@ internal sealed partial class MainForm : Form
         {
             throw new InvalidOperationException("A abertura da gaveta ainda não está configurada. Abra Configuração POS > Opções POS Farmácia > Gaveta.");
         }
-        if (!AuthorizeOperation(RestrictedOperation.CashDrawer, "Abertura da gaveta de dinheiro").Granted) return;
+        if (!AuthorizeOperation(RestrictedOperation.OpenCashDrawer, "Abertura da gaveta de dinheiro").Granted) return;
         CashDrawerController.Open(_settings.CashDrawer);
         Feedback(true, "COMANDO DE ABERTURA ENVIADO À GAVETA");
     }

@@ -49,7 +49,7 @@ internal sealed partial class MainForm : Form
         // adding 1 gives 2 < 3, so exceedsStock is true. Overselling needs ChangeSaleTotal
         // authorization, and the flag is passed on to AddProduct.
         var exceedsStock = selected.ControlsStock && selected.Stock < currentLinkedQuantity + quantity;
-        if (exceedsStock && !AuthorizeOperation(RestrictedOperation.ChangeSaleTotal, "Venda sem stock de " + selected.Name, selected.Id, quantity).Granted)
+        if (exceedsStock && !AuthorizeOperation(RestrictedOperation.SellWithoutStock, "Venda sem stock de " + selected.Name, selected.Id, quantity).Granted)
             return;
 
         var line = _sale.AddProduct(selected.Id, quantity, modifierIds, exceedsStock);
@@ -104,7 +104,7 @@ internal sealed partial class MainForm : Form
     {
         // Authorization is asked before the dialog opens, so an unauthorized cashier never sees
         // the customer list.
-        if (!AuthorizeOperation(RestrictedOperation.ChangeCustomer, "Identificação/alteração do cliente").Granted)
+        if (!AuthorizeOperation(RestrictedOperation.IdentifyCustomer, "Identificação/alteração do cliente").Granted)
             return;
 
         using var dialog = new CustomerSelectionDialog(_customers, _erpSettings, _whatsApp, _user, _permissions);
@@ -135,7 +135,7 @@ internal sealed partial class MainForm : Form
             return;
         }
 
-        if (!AuthorizeOperation(RestrictedOperation.ChangeCustomer, "Remoção do cliente da venda").Granted)
+        if (!AuthorizeOperation(RestrictedOperation.IdentifyCustomer, "Remoção do cliente da venda").Granted)
             return;
 
         _sale.ClearCustomer();
@@ -244,7 +244,7 @@ internal sealed partial class MainForm : Form
         using var dialog = new DecimalInputDialog("Desconto", "Percentagem de desconto", line.DiscountPercent, 0, 100);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         // Authorization follows the dialog so the requested percentage appears in the reason.
-        if (!Authorize(RestrictedOperation.ChangeDiscount, $"Desconto de {dialog.Value:N2}%", line, line.Quantity)) return;
+        if (!Authorize(RestrictedOperation.Discount, $"Desconto de {dialog.Value:N2}%", line, line.Quantity)) return;
         _sale.SetDiscount(line.Id, dialog.Value);
         Feedback(true, $"DESCONTO {dialog.Value:N2}%  ·  {line.Description}");
         RefreshAll(line.Id);
@@ -346,7 +346,7 @@ internal sealed partial class MainForm : Form
         // Rate is limited to 0–100 and starts at the line's current VAT rate.
         using var dialog = new DecimalInputDialog("Taxa de imposto", "Nova taxa de IVA (%)", line.VatRate, 0, 100);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        if (!Authorize(RestrictedOperation.ChangeVatRate, $"Taxa de IVA de {line.Description}: {dialog.Value:N2}%", line, line.Quantity)) return;
+        if (!Authorize(RestrictedOperation.ChangeTaxRate, $"Taxa de IVA de {line.Description}: {dialog.Value:N2}%", line, line.Quantity)) return;
         _sale.SetVatRate(line.Id, dialog.Value);
         Feedback(true, $"IVA {dialog.Value:N2}%  ·  {line.Description}");
         RefreshAll(line.Id);

@@ -139,7 +139,7 @@ internal sealed partial class MainForm : Form
                     EntityTaxId = customer.TaxId,
                     Enabled = true,
                     UsesApi = true,
-                    ProviderType = ParticipationProviderType.Api
+                    ProviderType = ParticipationProviderType.GenericRest
                 };
             Load(profile);
         }
@@ -153,7 +153,7 @@ internal sealed partial class MainForm : Form
             current.UsesApi = api.Checked;
             // The provider type always follows the API checkbox, so UsesApi and ProviderType agree
             // after saving.
-            current.ProviderType = api.Checked ? ParticipationProviderType.Api : ParticipationProviderType.Manual;
+            current.ProviderType = api.Checked ? ParticipationProviderType.GenericRest : ParticipationProviderType.Manual;
             current.ExternalCode = payer.Text.Trim();
             current.AssociatedDocumentTypeId = selectedDocument.Id;
             // Validation runs before anything is stored, so an invalid profile leaves both the

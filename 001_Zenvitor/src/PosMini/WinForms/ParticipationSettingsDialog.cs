@@ -182,7 +182,7 @@ internal sealed class ParticipationSettingsDialog : Form
             _document.DataSource=choices;_document.DisplayMember=nameof(DocumentChoice.Label);_provider.DataSource=Enum.GetValues<ParticipationProviderType>();
             // A new entity defaults to enabled, no API, provider None and the first document
             // choice.
-            _enabled.Checked=current?.Enabled??true;_api.Checked=current?.UsesApi??false;_provider.SelectedItem=current?.ProviderType??ParticipationProviderType.None;_external.Text=current?.ExternalCode??string.Empty;_document.SelectedItem=choices.FirstOrDefault(value=>value.Id==current?.AssociatedDocumentTypeId)??choices.FirstOrDefault();
+            _enabled.Checked=current?.Enabled??true;_api.Checked=current?.UsesApi??false;_provider.SelectedItem=current?.ProviderType??ParticipationProviderType.Manual;_external.Text=current?.ExternalCode??string.Empty;_document.SelectedItem=choices.FirstOrDefault(value=>value.Id==current?.AssociatedDocumentTypeId)??choices.FirstOrDefault();
             var panel=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=7};for(var i=0;i<6;i++)panel.RowStyles.Add(new RowStyle(SizeType.Absolute,58));panel.RowStyles.Add(new RowStyle(SizeType.Percent,100));
             panel.Controls.Add(Theme.Label($"{customer.Name}  ·  NIF {customer.TaxId}  ·  ID {customer.Id}",12,FontStyle.Bold,Theme.Navy));panel.Controls.Add(_enabled);panel.Controls.Add(_api);
             panel.Controls.Add(Field("Tipo de provider",_provider));panel.Controls.Add(Field("Código externo",_external));panel.Controls.Add(Field("Documento associado",_document));
