@@ -25,6 +25,14 @@ public sealed class EncryptedParticipationConfigurationStore(int companyId, stri
         Write(content);
     }
 
+    public void SaveEntities(IReadOnlyList<ParticipationEntityProfile> profiles)
+    {
+        foreach (ParticipationEntityProfile profile in profiles) profile.Validate();
+        Content content = Read();
+        content.Entities = [.. profiles];
+        Write(content);
+    }
+
     public void RemoveEntity(int entityId)
     {
         Content content = Read();
