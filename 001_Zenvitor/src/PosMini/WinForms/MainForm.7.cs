@@ -98,7 +98,7 @@ internal sealed partial class MainForm : Form
             AdvConfiguration advConfiguration = _advConfiguration.Read();
             // A stored identity starting with "Test|" is refused even when the current
             // configuration is not Homologation.
-            if (advConfiguration.Environment == AdvEnvironment.Homologation || encounter.ProviderIdentity.StartsWith("Test|", StringComparison.Ordinal)) throw new InvalidOperationException("A autorização de homologação não pode liquidar uma venda real. Cancele o pedido de teste antes de continuar.");
+            if (advConfiguration.Environment == AdvEnvironment.Test || encounter.ProviderIdentity.StartsWith("Test|", StringComparison.Ordinal)) throw new InvalidOperationException("A autorização de homologação não pode liquidar uma venda real. Cancele o pedido de teste antes de continuar.");
             // The identity must match the one rebuilt from today's configuration; changing
             // environment, provider or local code after authorizing forces a new request.
             if (!encounter.IsCurrent(account, PharmacyProductLookup) || encounter.ProviderIdentity != ProviderIdentity(advConfiguration)) throw new InvalidOperationException("O atendimento mudou desde a autorização ADV. Cancele a anterior em F10 e volte a autorizar em F5.");
