@@ -107,7 +107,7 @@ internal sealed partial class MainForm : Form
         if (!AuthorizeOperation(RestrictedOperation.ChangeCustomer, "Identificação/alteração do cliente").Granted)
             return;
 
-        using var dialog = new CustomerSelectionDialog(_customers, _erpSettings, _whatsApp, _user, _permissions);
+        using var dialog = new CustomerSelectionDialog(_customers);
         if (ModalMask.ShowDialog(dialog, this) != DialogResult.OK || dialog.SelectedCustomer is null)
             return;
 

@@ -127,7 +127,7 @@ internal sealed partial class MainForm : Form
 
         internal void SelectCustomer()
         {
-            using var dialog = new Zenvitor.PosGourmet.WinForms.CustomerSelectionDialog(owner._customers, owner._erpSettings, null, owner._user, owner._permissions);
+            using var dialog = new CustomerSelectionDialog(owner._customers);
             if (dialog.ShowDialog(form) != DialogResult.OK || dialog.SelectedCustomer is not ErpCustomer customer) return;
             // An already configured entity is reused so its saved settings reload; otherwise a new
             // profile starts enabled and API-based, with no external code or document.

@@ -102,7 +102,7 @@ internal sealed class ParticipationSettingsDialog : Form
         ErpCustomer customer;
         // Add path: the customer comes from a selection dialog, and cancelling it or returning no
         // customer ends the method without changes.
-        if(current is null){using var selector=new CustomerSelectionDialog(_customers,_erpSettings,null,_user,_permissions);if(ModalMask.ShowDialog(selector,this)!=DialogResult.OK||selector.SelectedCustomer is null)return;customer=selector.SelectedCustomer;}
+        if(current is null){using var selector=new CustomerSelectionDialog(_customers);if(ModalMask.ShowDialog(selector,this)!=DialogResult.OK||selector.SelectedCustomer is null)return;customer=selector.SelectedCustomer;}
         else customer=_customers.Read(current.EntityId);
         using var editor=new ParticipationEntityEditor(customer,current,_documents);
         if(editor.ShowDialog(this)!=DialogResult.OK||editor.Profile is null)return;
