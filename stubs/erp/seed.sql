@@ -67,3 +67,20 @@ INSERT INTO PRODUTOS_SUBUNIDADE (PRODUTO_ID, SUB_UNIDADE_ID, PVP1, STOCK) VALUES
     (1, 1, 850, 120), (2, 1, 1250, 60), (3, 1, 3400, 25), (4, 1, 1140, 40), (5, 1, 9120, 8),
     (6, 1, 6300, 0), (7, 1, 500, 0), (8, 1, 700, 3), (9, 1, 100, 5),
     (1, 2, 900, 30), (2, 2, 1300, 10);
+
+-- Fiscal documents ----------------------------------------------------------------------------
+
+INSERT INTO EMPRESA (ID, NOME, NIF, MORADA, LOCALIDADE, TELEFONE) VALUES
+    (1, 'Farmácia Central, Lda', '5417093310', 'Rua Rainha Ginga 120', 'Luanda', '+244 222 331 400');
+
+UPDATE FACTURAS_TIPO SET DOCUMENTO_SAFT = 'SalesInvoices', MOVIMENTO_FINANCEIRO = 1, MOVIMENTO_STOCK = -1, STOCK = 1 WHERE ID IN (-102, -101);
+UPDATE FACTURAS_TIPO SET DOCUMENTO_SAFT = 'SalesInvoices', MOVIMENTO_FINANCEIRO = -1, MOVIMENTO_STOCK = 1, STOCK = 1 WHERE ID = -103;
+UPDATE FACTURAS_TIPO SET DOCUMENTO_SAFT = 'Payments', MOVIMENTO_FINANCEIRO = -1, PROCESSA_IVA = 0, DOCUMENTO_LIQUIDACAO = 1 WHERE ID = -104;
+
+-- Numerators for the current year: the invoice/receipt numbers per shop, the others company-wide.
+INSERT INTO FACTURAS_NUMERADOR (FACTURA_TIPO_ID, SUB_UNIDADE_ID, ANO, PREFIXO, DATA_INICIAL, DATA_FINAL, POR_SUBUNIDADE)
+SELECT T.TIPO_ID, T.SUB_UNIDADE_ID, CAST(strftime('%Y', 'now', 'localtime') AS INTEGER),
+       T.SERIE || strftime('%Y', 'now', 'localtime') || '/', date('now', 'localtime', 'start of year'),
+       date('now', 'localtime', 'start of year', '+1 year', '-1 day'), T.SUB_UNIDADE_ID <> 0
+  FROM (SELECT -102 AS TIPO_ID, 1 AS SUB_UNIDADE_ID, 'A' AS SERIE UNION ALL SELECT -102, 2, 'B'
+        UNION ALL SELECT -101, 0, 'A' UNION ALL SELECT -103, 0, 'A' UNION ALL SELECT -104, 0, 'A') AS T;
