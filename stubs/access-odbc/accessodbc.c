@@ -57,7 +57,8 @@ static const char *function_name(const char *word, size_t length)
 
 /*
  * Turns Access SQL into SQLite SQL outside string literals and bracketed names: "SELECT TOP n" ends
- * its (sub)query with "LIMIT n", "&" joins text as "||" and the functions above take their SQLite names.
+ * its (sub)query with "LIMIT n", "&" joins text as "||", @@IDENTITY is last_insert_rowid() and the
+ * functions above take their SQLite names.
  */
 static char *translate(const char *sql, size_t length)
 {
@@ -77,6 +78,9 @@ static char *translate(const char *sql, size_t length)
                 }
             if (p < end) p++;
             put(&out, start, p - start);
+        } else if (*p == '@' && end - p >= 10 && strncasecmp(p, "@@IDENTITY", 10) == 0) {
+            puts_(&out, "last_insert_rowid()"); /* the id the connection's last INSERT gave */
+            p += 10;
         } else if (*p == '&') {
             puts_(&out, "||");
             p++;
