@@ -99,4 +99,69 @@ public class FiscalDocumentTests
         }
         Assert.Equal([first.FiscalHash, second.FiscalHash], stored.Select(row => row[3]));
     }
+
+    [Fact]
+    public void CoPaymentMovesTheEntitysPartToItsOwnDocumentThroughACreditNote()
+    {
+        var configuration = ErpTestDatabase.Create();
+        var (sale, user) = Till(configuration, "marta", "gerente1");
+        var writer = new AccessErpFiscalDocumentWriter(configuration);
+        sale.AddProduct(1, 2m);
+        sale.AddProduct(4);
+        var allocation = new ParticipationAllocation { EntityId = 50, EntityName = "ENSA Seguros", EntityTaxId = "5410000123", Amount = 1000m, DocumentTypeId = -101, AuthorizationCode = "AUT-77" };
+        sale.SetParticipation(allocation);
+        var account = sale.CurrentAccount!;
+        var main = Close(writer, sale, user, Request(sale, "FR", 1840m, 2000m));
+        var credit = writer.IssueParticipationCreditNote(main.DocumentId, account, allocation, "", Counter, user);
+        var companion = new Account { Id = allocation.CompanionAccountId, CustomerId = 50, CustomerName = "ENSA Seguros",
+            Lines = [new OrderLine { Code = "SCX", Quantity = 1, Description = "Comparticipação de " + main.DocumentNumber, UnitGrossPrice = 1000m, SuppressStockMovement = true }] };
+        var entity = writer.Issue(companion, new CloseAccountRequest { CustomerId = 50, CustomerName = "ENSA Seguros", CustomerTaxId = "5410000123",
+            SalesDocumentTypeId = -101, Settlement = new PaymentSettlement { DocumentTotal = 1000m } }, sale.SalesDocumentTypes.Single(type => type.Id == -101), Counter, user);
+        writer.LinkParticipation(main.DocumentId, credit.DocumentId, entity.DocumentId, allocation);
+        writer.LinkParticipation(main.DocumentId, credit.DocumentId, entity.DocumentId, allocation);
+
+        int year = DateTime.Today.Year;
+        Assert.Equal([$"FR A{year}/1", $"NC A{year}/1", $"FT A{year}/1"], new[] { main, credit, entity }.Select(issued => issued.DocumentNumber));
+        // The customer paid 1840; the credit note settles the 1000 left, which the entity now owes.
+        Assert.Equal([[main.DocumentId, 2840m, 1840m, 0m, 0, "Consumidor final"], [credit.DocumentId, 1000m, 0m, 0m, main.DocumentId, "Consumidor final"],
+                [entity.DocumentId, 1000m, 0m, 1000m, 0, "ENSA Seguros"]],
+            Rows(configuration, "SELECT ID,TOTAL,TOTAL_PAGO,VALOR_PENDENTE,DOCUMENTO_ORIGEM_ID,CLIENTE_NOME FROM FACTURAS ORDER BY ID"));
+        Assert.Equal([["SCX", $"Comparticipação ENSA Seguros - FR A{year}/1", 0]],
+            Rows(configuration, $"SELECT ARTIGO,DESIGNACAO,MOVIMENTA_STOCK FROM FACTURAS_LINHAS WHERE FACTURA_ID={credit.DocumentId}"));
+        Assert.Equal([[main.DocumentId, credit.DocumentId, entity.DocumentId, 50, 1000m, "AUT-77"]],
+            Rows(configuration, "SELECT FACTURA_ID,NOTA_CREDITO_ID,DOCUMENTO_ENTIDADE_ID,ENTIDADE_ID,VALOR,CODIGO_AUTORIZACAO FROM FACTURAS_COMPARTICIPACAO"));
+    }
+
+    [Fact]
+    public void AFailureMidwayLeavesNoDocument()
+    {
+        var configuration = ErpTestDatabase.Create();
+        var (sale, user) = Till(configuration, "ana", "1234");
+        sale.AddProduct(1);
+        sale.AddProduct(2);
+        Rows(configuration, "DELETE FROM PRODUTOS_SUBUNIDADE WHERE PRODUTO_ID=2 AND SUB_UNIDADE_ID=1"); // gone from the shop since the catalogue was read
+        var request = Request(sale, "FR", 2100m, 2100m);
+        var failure = Assert.Throws<InvalidOperationException>(() => Close(new AccessErpFiscalDocumentWriter(configuration), sale, user, request));
+
+        Assert.Contains("Ibuprofeno", failure.Message);
+        Assert.Equal([[0, 0, 0, 0]], Rows(configuration, "SELECT (SELECT COUNT(*) FROM FACTURAS),(SELECT COUNT(*) FROM FACTURAS_LINHAS),(SELECT COUNT(*) FROM STOCK_MOVIMENTOS),(SELECT COUNT(*) FROM FACTURAS_PAGAMENTOS)"));
+        Assert.Equal([[0, 120m]], Rows(configuration, "SELECT N.NUMERO,S.STOCK FROM FACTURAS_NUMERADOR AS N, PRODUTOS_SUBUNIDADE AS S WHERE N.ID=1 AND S.PRODUTO_ID=1 AND S.SUB_UNIDADE_ID=1"));
+        Assert.NotNull(sale.CurrentAccount);
+    }
+
+    [Fact]
+    public void ReadinessNamesAMissingNumerator()
+    {
+        var configuration = ErpTestDatabase.Create();
+        var writer = new AccessErpFiscalDocumentWriter(configuration);
+        writer.ValidateReadiness();
+        Rows(configuration, "DELETE FROM FACTURAS_NUMERADOR WHERE FACTURA_TIPO_ID=-101");
+        var failure = Assert.Throws<InvalidOperationException>(writer.ValidateReadiness);
+        Assert.Contains($"o numerador de {DateTime.Today.Year} de FT (Factura)", failure.Message);
+        Assert.DoesNotContain("FR", failure.Message);
+    }
+
+    [Fact]
+    public void ClosingDocumentsIsRefusedWithoutAnErpLicence() =>
+        Assert.Contains("licença", Assert.Throws<InvalidOperationException>(new AccessErpFiscalDocumentWriter(ErpTestDatabase.Create()).ValidateLicenseForDocumentClosing).Message);
 }
