@@ -227,7 +227,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
         InsertedLines inserted = new();
         foreach (PreparedLine line in prepared)
         {
-            Insert(connection, transaction, "FACTURAS_LINHAS", new Dictionary<string, object?>(line.Values.ToDictionary(pair => pair.Key, pair => pair.Value)) { ["FACTURA_ID"] = id });
+            Insert(connection, transaction, "FACTURAS_LINHAS", line.Values.Prepend(new("FACTURA_ID", id)));
             inserted.Add(line.Calculation, Removed(line));
             if (!line.Calculation.MovesStock) continue;
             ProductInfo product = products[(int)line.Values["PRODUTO_ID"]!];
@@ -414,10 +414,11 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
         return command.ExecuteNonQuery();
     }
 
-    private static int Insert(OdbcConnection connection, OdbcTransaction? transaction, string table, IReadOnlyDictionary<string, object?> values)
+    private static int Insert(OdbcConnection connection, OdbcTransaction? transaction, string table, IEnumerable<KeyValuePair<string, object?>> values)
     {
-        Execute(connection, transaction, $"INSERT INTO {table} ({string.Join(",", values.Keys)}) VALUES ({string.Join(",", values.Keys.Select(_ => "?"))})",
-            [.. values.Values]);
+        List<KeyValuePair<string, object?>> columns = [.. values];
+        Execute(connection, transaction, $"INSERT INTO {table} ({string.Join(",", columns.Select(pair => pair.Key))}) VALUES ({string.Join(",", columns.Select(_ => "?"))})",
+            [.. columns.Select(pair => pair.Value)]);
         using OdbcCommand identity = Command(connection, transaction, "SELECT @@IDENTITY");
         return Convert.ToInt32(identity.ExecuteScalar());
     }
