@@ -5,9 +5,12 @@ namespace Zenvitor.PosGourmet.Infrastructure;
 public static class AccessOdbcConnectionFactory
 {
     /// <summary>Opens the company's ERP database through the Access ODBC driver; read-only connections refuse writes.</summary>
-    public static OdbcConnection Open(ZenvitorErpConfiguration configuration, bool readOnly)
+    public static OdbcConnection Open(ZenvitorErpConfiguration configuration, bool readOnly) =>
+        Open(configuration.ErpConnectionString, readOnly);
+
+    public static OdbcConnection Open(string connectionString, bool readOnly)
     {
-        OdbcConnection connection = new(configuration.ErpConnectionString + (readOnly ? ";ReadOnly=1" : ""));
+        OdbcConnection connection = new(connectionString + (readOnly ? ";ReadOnly=1" : ""));
         try
         {
             connection.Open();

@@ -257,3 +257,89 @@ CREATE TABLE LICENCA (
     POSTOS INTEGER NOT NULL DEFAULT 1,
     FECHO_DOCUMENTOS BIT NOT NULL DEFAULT 0
 );
+
+-- Till operations (POS options, cash registers, shifts, customers, reports, licence seats) ------
+
+-- The user's short name as other systems know it, such as the insurer's portal.
+ALTER TABLE UTILIZADOR ADD COLUMN LOGIN_ALIAS VARCHAR(50);
+
+-- Price levels 2 and 3 of a product: their unit, how many level-1 units it holds and its price per
+-- sub-unit (a sub-unit's prices are the price list of the same id).
+ALTER TABLE PRODUTOS ADD COLUMN UNIDADE2 VARCHAR(10);
+ALTER TABLE PRODUTOS ADD COLUMN FACTOR2 DOUBLE NOT NULL DEFAULT 0;
+ALTER TABLE PRODUTOS ADD COLUMN UNIDADE3 VARCHAR(10);
+ALTER TABLE PRODUTOS ADD COLUMN FACTOR3 DOUBLE NOT NULL DEFAULT 0;
+ALTER TABLE PRODUTOS_SUBUNIDADE ADD COLUMN PVP2 DOUBLE NOT NULL DEFAULT 0;
+ALTER TABLE PRODUTOS_SUBUNIDADE ADD COLUMN PVP3 DOUBLE NOT NULL DEFAULT 0;
+
+-- Customers, insurers and suppliers; CLIENTE marks those a document may be issued to.
+CREATE TABLE TERCEIROS (
+    ID INTEGER PRIMARY KEY,
+    CODIGO VARCHAR(20) NOT NULL,
+    NOME VARCHAR(200) NOT NULL,
+    NIF VARCHAR(30),
+    TELEFONE VARCHAR(30),
+    CLIENTE BIT NOT NULL DEFAULT 1,
+    INACTIVO BIT NOT NULL DEFAULT 0
+);
+
+-- POS options as CHAVE=VALOR: POSTO '' holds the company's, a workstation's machine name its own.
+CREATE TABLE POS_CONFIGURACAO (
+    ID INTEGER PRIMARY KEY,
+    POSTO VARCHAR(100) NOT NULL DEFAULT '',
+    CHAVE VARCHAR(100) NOT NULL,
+    VALOR VARCHAR(255)
+);
+
+-- The cash registers of a sub-unit that shifts are opened on.
+CREATE TABLE CAIXA_TIPO (
+    ID INTEGER PRIMARY KEY,
+    NOME VARCHAR(100) NOT NULL,
+    DESCRICAO VARCHAR(200),
+    SUB_UNIDADE_ID INTEGER NOT NULL REFERENCES SUB_UNIDADE(ID),
+    INACTIVO BIT NOT NULL DEFAULT 0
+);
+
+-- A workstation's shift; on closing, the cash counted and its difference to opening balance plus cash.
+CREATE TABLE TURNOS (
+    ID INTEGER PRIMARY KEY,
+    CAIXA_TIPO_ID INTEGER NOT NULL REFERENCES CAIXA_TIPO(ID),
+    SUB_UNIDADE_ID INTEGER NOT NULL,
+    POSTO VARCHAR(100) NOT NULL,
+    UTILIZADOR_ID INTEGER NOT NULL,
+    DATA_ABERTURA DATETIME NOT NULL,
+    SALDO_INICIAL DOUBLE NOT NULL DEFAULT 0,
+    FECHADO BIT NOT NULL DEFAULT 0,
+    DATA_FECHO DATETIME,
+    UTILIZADOR_FECHO_ID INTEGER,
+    VALOR_CONTADO DOUBLE,
+    DIFERENCA DOUBLE
+);
+
+-- A cancelled document keeps why, by whom and when.
+ALTER TABLE FACTURAS ADD COLUMN ANULACAO_MOTIVO VARCHAR(255);
+ALTER TABLE FACTURAS ADD COLUMN ANULACAO_UTILIZADOR_ID INTEGER;
+ALTER TABLE FACTURAS ADD COLUMN ANULACAO_DATA DATETIME;
+
+-- Extra reports: a Crystal report file (Ficheiro) with its record filter, or an SQL query
+-- (FiltroSQL), both naming the chosen values as {?Parametro}. Categoria 0 day, 1 month, 2 other;
+-- Chave is the permission key (Navegador_Permissoes) that opens it.
+CREATE TABLE Navegador_Relatorios (
+    ID INTEGER PRIMARY KEY,
+    Chave VARCHAR(100) NOT NULL,
+    Nome VARCHAR(200) NOT NULL,
+    Modulo VARCHAR(50),
+    Ficheiro VARCHAR(255),
+    FiltroSQL VARCHAR(4000),
+    Categoria INTEGER NOT NULL DEFAULT 2,
+    Ordem INTEGER NOT NULL DEFAULT 0,
+    UtilizaPOS BIT NOT NULL DEFAULT 1
+);
+
+-- The workstations that took a seat of a licence.
+CREATE TABLE LICENCA_POSTOS (
+    ID INTEGER PRIMARY KEY,
+    LICENCA_ID INTEGER NOT NULL REFERENCES LICENCA(ID),
+    POSTO VARCHAR(100) NOT NULL,
+    DATA_REGISTO DATETIME NOT NULL
+);

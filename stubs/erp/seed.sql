@@ -84,3 +84,42 @@ SELECT T.TIPO_ID, T.SUB_UNIDADE_ID, CAST(strftime('%Y', 'now', 'localtime') AS I
        date('now', 'localtime', 'start of year', '+1 year', '-1 day'), T.SUB_UNIDADE_ID <> 0
   FROM (SELECT -102 AS TIPO_ID, 1 AS SUB_UNIDADE_ID, 'A' AS SERIE UNION ALL SELECT -102, 2, 'B'
         UNION ALL SELECT -101, 0, 'A' UNION ALL SELECT -103, 0, 'A' UNION ALL SELECT -104, 0, 'A') AS T;
+
+-- Till operations -----------------------------------------------------------------------------
+
+UPDATE UTILIZADOR SET LOGIN_ALIAS = 'ADOMINGOS' WHERE ID = 3;
+UPDATE UTILIZADOR SET LOGIN_ALIAS = 'MLOPES' WHERE ID = 2;
+
+-- Paracetamol also sells by the blister (half a box) and by the tablet (a twentieth).
+UPDATE PRODUTOS SET UNIDADE2 = 'BL', FACTOR2 = 0.5, UNIDADE3 = 'CP', FACTOR3 = 0.05 WHERE ID = 1;
+UPDATE PRODUTOS_SUBUNIDADE SET PVP2 = 450, PVP3 = 45 WHERE PRODUTO_ID = 1 AND SUB_UNIDADE_ID = 1;
+UPDATE PRODUTOS_SUBUNIDADE SET PVP2 = 480 WHERE PRODUTO_ID = 1 AND SUB_UNIDADE_ID = 2;
+
+INSERT INTO TERCEIROS (ID, CODIGO, NOME, NIF, TELEFONE, CLIENTE, INACTIVO) VALUES
+    (1, 'C0001', 'Maria da Conceição Neto', '004512378LA041', '+244923456789', 1, 0),
+    (2, 'C0002', 'Clínica Boa Saúde, Lda', '5410003344', '+244222310000', 1, 0),
+    (3, 'C0003', 'José Eduardo Mbala', '001234567UE032', '+244912000111', 1, 0),
+    (4, 'S0001', 'Seguradora Kwanza, SA', '5410000234', '+244222670000', 1, 0),
+    (5, 'C0004', 'Manuel Antigo', '000000001LA000', NULL, 1, 1),
+    (6, 'F0001', 'Distribuidora Farmacêutica do Cazenga', '5417000011', NULL, 0, 0);
+
+INSERT INTO CAIXA_TIPO (ID, NOME, DESCRICAO, SUB_UNIDADE_ID, INACTIVO) VALUES
+    (1, 'Caixa 1', 'Balcão de atendimento', 1, 0), (2, 'Caixa Talatona', 'Balcão do posto', 2, 0),
+    (3, 'Caixa 2', 'Dermocosmética', 1, 0), (4, 'Caixa antiga', NULL, 1, 1);
+
+-- The company's POS options; each workstation's own (devices, printers, addresses) are saved by it.
+INSERT INTO POS_CONFIGURACAO (POSTO, CHAVE, VALOR) VALUES
+    ('', 'DocumentoVenda', '-102'), ('', 'TipoCaixa', '1'), ('', 'PastaRelatorios', 'Relatorios'),
+    ('', 'EncomendasOnline.Activo', '0'), ('', 'EncomendasOnline.Intervalo', '30'), ('', 'WhatsApp.Activo', '0');
+
+INSERT INTO Navegador_Relatorios (Chave, Nome, Modulo, Ficheiro, FiltroSQL, Categoria, Ordem) VALUES
+    ('RelatorioVendasDiarias', 'Vendas diárias', 'Vendas', NULL,
+     'SELECT F.DATA AS Dia, Count(F.ID) AS Documentos, Sum(F.TOTAL) AS Total FROM FACTURAS AS F WHERE F.ANULADO=0 AND F.SUB_UNIDADE_ID={?SubUnidade} AND F.DATA>={?DataInicial} AND F.DATA<={?DataFinal} GROUP BY F.DATA ORDER BY F.DATA', 0, 1),
+    ('MapaCaixa', 'Mapa de caixa', 'Caixa', 'MapaCaixa.rpt',
+     '{FACTURAS.DATA} in {?DataInicial} to {?DataFinal} and {FACTURAS.CAIXA_TIPO_ID} = {?TipoCaixa}', 0, 2),
+    ('RelatorioVendasArtigo', 'Vendas por artigo', 'Vendas', NULL,
+     'SELECT L.ARTIGO AS Artigo, L.DESIGNACAO AS Designacao, Sum(L.QUANTIDADE) AS Quantidade, Sum(L.TOTAL) AS Total FROM FACTURAS_LINHAS AS L INNER JOIN FACTURAS AS F ON L.FACTURA_ID=F.ID WHERE F.ANULADO=0 AND L.REMOVIDA=0 AND F.SUB_UNIDADE_ID={?SubUnidade} AND F.DATA>={?DataInicial} AND F.DATA<={?DataFinal} GROUP BY L.ARTIGO, L.DESIGNACAO ORDER BY Sum(L.TOTAL) DESC', 1, 1),
+    ('StockArmazem', 'Stock da loja', 'Stock', NULL,
+     'SELECT P.ItemSKU AS Codigo, P.NOME AS Designacao, S.STOCK AS Stock FROM PRODUTOS AS P INNER JOIN PRODUTOS_SUBUNIDADE AS S ON S.PRODUTO_ID=P.ID WHERE S.SUB_UNIDADE_ID={?SubUnidade} AND P.MOVIMENTA_STOCK<>0 ORDER BY P.NOME', 2, 1);
+
+INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite) VALUES (3, 'StockArmazem', 1), (4, 'MapaCaixa', 1);
