@@ -180,6 +180,29 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
             "DOCUMENTO_ORIGEM_ID=? AND FACTURA_TIPO_ID=?", source.Id, type.Id);
     }
 
+    /// <summary>
+    /// Issues to the document's customer, on the shift, the credit note returning the lines
+    /// (AccessErpCreditNoteManager.ReadCreditableLines gives what is left to return); it first
+    /// settles what the document had pending.
+    /// </summary>
+    public ErpFiscalIssueResult IssueCreditNote(int documentId, IReadOnlyList<OrderLine> lines, ErpShiftSummary? shift, ErpUserSession user)
+    {
+        using OdbcConnection connection = AccessOdbcConnectionFactory.Open(configuration, false);
+        ReceiptSource source = ReadSource(connection, documentId);
+        if (source.Cancelled || source.Locked || source.IsSettlementDocument || source.FinancialType <= 0 || lines.Count == 0)
+            throw new InvalidOperationException($"O documento {source.Number} não admite nota de crédito.");
+        DocumentTypeInfo type = ReadTypes(connection, "T.TIPO_SAFT=?", CreditNoteType).FirstOrDefault()
+            ?? throw new InvalidOperationException("O Zenvitor ERP não tem o tipo de documento nota de crédito.");
+        Account account = new() { Id = Guid.NewGuid(), ShiftId = shift?.Id ?? 0, CashRegisterTypeId = shift?.RegisterTypeId ?? 0 };
+        CloseAccountRequest request = new()
+        {
+            CustomerId = source.CustomerId, CustomerName = source.Customer, CustomerTaxId = source.CustomerTaxId,
+            CustomerPhone = source.CustomerPhone, SalesDocumentTypeId = type.Id
+        };
+        return Write(connection, type, account, request, lines, source, new DiningTable(),
+            user, "POS_CONTA_ID=?", account.Id.ToString());
+    }
+
     /// <summary>Records the credit note and the entity's document of a sale's co-payment; a repeated link is kept once.</summary>
     public void LinkParticipation(int mainId, int creditId, int companionId, ParticipationAllocation allocation)
     {

@@ -343,3 +343,8 @@ CREATE TABLE LICENCA_POSTOS (
     POSTO VARCHAR(100) NOT NULL,
     DATA_REGISTO DATETIME NOT NULL
 );
+
+-- Co-payment partners: a third party's code at the till (an insurer's ADV payer code) and whether
+-- it is a partner entity.
+ALTER TABLE TERCEIROS ADD COLUMN CODIGO_POS VARCHAR(20);
+ALTER TABLE TERCEIROS ADD COLUMN ENTIDADE_PARCEIRA BIT NOT NULL DEFAULT 0;

@@ -123,3 +123,13 @@ INSERT INTO Navegador_Relatorios (Chave, Nome, Modulo, Ficheiro, FiltroSQL, Cate
      'SELECT P.ItemSKU AS Codigo, P.NOME AS Designacao, S.STOCK AS Stock FROM PRODUTOS AS P INNER JOIN PRODUTOS_SUBUNIDADE AS S ON S.PRODUTO_ID=P.ID WHERE S.SUB_UNIDADE_ID={?SubUnidade} AND P.MOVIMENTA_STOCK<>0 ORDER BY P.NOME', 2, 1);
 
 INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite) VALUES (3, 'StockArmazem', 1), (4, 'MapaCaixa', 1);
+
+-- Back office ---------------------------------------------------------------------------------
+
+UPDATE TERCEIROS SET CODIGO_POS = '500000001', ENTIDADE_PARCEIRA = 1 WHERE ID = 4;
+
+-- What the dashboard does with an issued document: DocTipo;<type>;Reimprimir|WhatsApp|Anular, and
+-- a credit note is created (DocTipo;NC;Criar).
+INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite) VALUES
+    (1, 'DocTipo;FR;Reimprimir', 1), (1, 'DocTipo;FR;WhatsApp', 1), (1, 'DocTipo;FR;Anular', 1), (1, 'DocTipo;NC;Criar', 1),
+    (2, 'DocTipo;FR;Reimprimir', 1), (2, 'DocTipo;FR;WhatsApp', 1);
