@@ -48,6 +48,25 @@ internal static class BackOfficeUi
         }
     }
 
+    /// <summary>Asks for a line of text; null when cancelled or left blank.</summary>
+    public static string? Ask(Control owner, string title, string label, string initial = "")
+    {
+        using var form = new Form { FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false };
+        Prepare(form, title, 560, 230);
+        var input = new TextBox { Text = initial, Dock = DockStyle.Top, Font = new Font("Segoe UI", 13F) };
+        var ok = Button("OK", DashboardButtonKind.Primary, () => form.DialogResult = DialogResult.OK, 120);
+        var cancel = Button("CANCELAR", DashboardButtonKind.Neutral, () => form.DialogResult = DialogResult.Cancel, 120);
+        var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16) };
+        body.Controls.Add(input);
+        body.Controls.Add(new Label { Text = label, Dock = DockStyle.Top, Height = 30 });
+        form.Controls.Add(body);
+        form.Controls.Add(Bar(DockStyle.Bottom, ok, cancel));
+        body.BringToFront();
+        form.AcceptButton = ok;
+        form.CancelButton = cancel;
+        return ModalMask.ShowDialog(form, owner) == DialogResult.OK && input.Text.Trim().Length > 0 ? input.Text.Trim() : null;
+    }
+
     public static TableLayoutPanel Fields() => new() { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true, Padding = new Padding(12), ColumnStyles = { new ColumnStyle(SizeType.Absolute, 230), new ColumnStyle(SizeType.Percent, 100) } };
 
     /// <summary>Adds a row of a label and its input; the input is named by the label for screen readers.</summary>
