@@ -69,7 +69,7 @@ public class BackOfficeTests
         form.IssueCreditNote();
 
         Assert.Equal(["NC", "FR"], documents.Rows.Cast<DataGridViewRow>().Select(row => (string)row.Cells[1].Value));
-        Assert.Contains($"2 documentos · total {0m:N2} Kz", All(form).OfType<Label>().Single(label => label.Text.StartsWith("VENDAS")).Text);
+        Assert.Contains($"Documentos: 2 · total {0m:N2} Kz", All(form).OfType<Label>().Single(label => label.Text.StartsWith("VENDAS")).Text);
         Assert.Throws<InvalidOperationException>(() => new AccessErpCreditNoteManager(configuration).ReadCreditableLines(sold.DocumentId));
     }
 

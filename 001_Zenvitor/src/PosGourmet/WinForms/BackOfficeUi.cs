@@ -20,7 +20,10 @@ internal static class BackOfficeUi
         form.BackColor = Theme.Background;
         form.ForeColor = Theme.Text;
         form.Font = new Font("Segoe UI", 10F);
-        form.Controls.Add(new Label { Dock = DockStyle.Top, Height = 50, Text = title, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(16, 0, 0, 0), BackColor = Theme.Brand, ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 14F) });
+        var header = new Label { Dock = DockStyle.Top, Height = 50, Text = title, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(16, 0, 0, 0), BackColor = Theme.Brand, ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 14F) };
+        form.Controls.Add(header);
+        // The last in the z-order docks first, so the band stays on top of what the screen adds.
+        form.ControlAdded += (_, _) => header.SendToBack();
     }
 
     public static Button Button(string text, DashboardButtonKind kind, Action click, int width = 150)
@@ -67,7 +70,8 @@ internal static class BackOfficeUi
         return ModalMask.ShowDialog(form, owner) == DialogResult.OK && input.Text.Trim().Length > 0 ? input.Text.Trim() : null;
     }
 
-    public static TableLayoutPanel Fields() => new() { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true, Padding = new Padding(12), ColumnStyles = { new ColumnStyle(SizeType.Absolute, 230), new ColumnStyle(SizeType.Percent, 100) } };
+    /// <summary>Only as tall as its rows: a filled table stretches its last row.</summary>
+    public static TableLayoutPanel Fields() => new() { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(12), ColumnStyles = { new ColumnStyle(SizeType.Absolute, 230), new ColumnStyle(SizeType.Percent, 100) } };
 
     /// <summary>Adds a row of a label and its input; the input is named by the label for screen readers.</summary>
     public static T Field<T>(TableLayoutPanel table, string label, T input) where T : Control
@@ -91,7 +95,7 @@ internal static class BackOfficeUi
         var grid = new DataGridView
         {
             Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, MultiSelect = false,
-            RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+            RowHeadersVisible = false, ScrollBars = ScrollBars.Vertical, SelectionMode = DataGridViewSelectionMode.FullRowSelect,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = Theme.Surface, BorderStyle = BorderStyle.None
         };
         foreach (var column in columns) grid.Columns.Add(column, column);

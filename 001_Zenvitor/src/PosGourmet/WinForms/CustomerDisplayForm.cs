@@ -28,7 +28,9 @@ public sealed class CustomerDisplayForm : Form
         BackColor = Theme.Background;
         ForeColor = Theme.Text;
         Theme.Ignore(this);
-        _lines.Font = new Font("Segoe UI", 18F);
+        _lines.DefaultCellStyle.Font = _lines.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", 18F);
+        // Nothing is chosen on the customer's side, so no row looks selected.
+        (_lines.DefaultCellStyle.SelectionBackColor, _lines.DefaultCellStyle.SelectionForeColor) = (Theme.Surface, Theme.Text);
         _lines.RowTemplate.Height = 44;
         _lines.ColumnHeadersHeight = 44;
         _lines.Columns[0].FillWeight = 300;

@@ -99,7 +99,7 @@ public sealed class DashboardForm : Form
     private static Label Card() => new() { Dock = DockStyle.Fill, Margin = new Padding(6), Padding = new Padding(12), BackColor = Theme.Surface, Font = new Font("Segoe UI", 11F) };
 
     private static string Figures(ErpSalesFigures figures) =>
-        $"{figures.Documents} documentos · total {figures.Total:N2} Kz · IVA {figures.VatTotal:N2} Kz\nNumerário na gaveta: {figures.Cash:N2} Kz\n" +
+        $"Documentos: {figures.Documents} · total {figures.Total:N2} Kz · IVA {figures.VatTotal:N2} Kz\nNumerário na gaveta: {figures.Cash:N2} Kz\nRecebido: " +
         string.Join(" · ", figures.Payments.Select(payment => $"{payment.Method} {payment.Amount:N2} Kz"));
 
     private void Reload(DateTime day)

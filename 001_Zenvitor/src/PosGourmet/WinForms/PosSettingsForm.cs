@@ -22,7 +22,7 @@ public sealed class PosSettingsForm : Form
         var tabs = new TabControl { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 10F) };
         TableLayoutPanel Page(string name)
         {
-            var page = new TabPage(name) { BackColor = Theme.Background };
+            var page = new TabPage(name) { BackColor = Theme.Background, AutoScroll = true };
             var fields = BackOfficeUi.Fields();
             page.Controls.Add(fields);
             tabs.TabPages.Add(page);

@@ -69,10 +69,12 @@ public sealed class ShiftManagementForm : Form
                 $"Fundo inicial {shift.OpeningBalance:N2} Kz · numerário recebido {shift.CashTotal:N2} Kz · na gaveta {shift.OpeningBalance + shift.CashTotal:N2} Kz";
         else if (_closing.Length == 0)
             _status.Text = "Não existe turno aberto neste posto.";
-        _registers.Visible = _open.Visible = shift is null && _permissions.CanOpenShift;
-        _close.Visible = shift is not null && _permissions.CanCloseShift;
+        // Visible reads false until the form shows, so the choice is worked out apart.
+        bool canOpen = shift is null && _permissions.CanOpenShift, canClose = shift is not null && _permissions.CanCloseShift;
+        _registers.Visible = _open.Visible = canOpen;
+        _close.Visible = canClose;
         _amountLabel.Text = shift is null ? "Fundo inicial" : "Numerário contado";
-        _amountLabel.Visible = _amount.Visible = _open.Visible || _close.Visible;
+        _amountLabel.Visible = _amount.Visible = canOpen || canClose;
         _amount.Value = 0;
     }
 

@@ -12,9 +12,9 @@ namespace Zenvitor.PosMini.WinForms;
 internal sealed class PharmacyProductManagementForm : Form
 {
     private readonly AccessErpProductManager _products;
-    private readonly DataGridView _grid = new() { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, MultiSelect = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
+    private readonly DataGridView _grid = new() { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, MultiSelect = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = Color.White };
     private readonly TextBox _search = new() { Dock = DockStyle.Top, AccessibleName = "Pesquisar", Font = new Font("Segoe UI", 12F) };
-    private readonly TableLayoutPanel _editor = new() { Dock = DockStyle.Right, Width = 460, ColumnCount = 2, Padding = new Padding(12), AutoScroll = true };
+    private readonly TableLayoutPanel _editor = new() { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(12) };
     private readonly TextBox _code = new(), _name = new(), _secondary = new(), _reference = new(), _barcode = new(), _unit = new(), _stock = new() { ReadOnly = true };
     private readonly ComboBox _vat = new() { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = nameof(ErpVatRate.Description) };
     private readonly NumericUpDown _price = new() { DecimalPlaces = 2, Maximum = 999999999, ThousandsSeparator = true };
@@ -33,9 +33,9 @@ internal sealed class PharmacyProductManagementForm : Form
         _grid.Columns[1].FillWeight = 280;
         _editor.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
         _editor.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        foreach (var (label, input) in new (string, Control)[] { ("Código", _code), ("Designação", _name), ("Nome secundário", _secondary), ("Referência", _reference), ("Código de barras", _barcode), ("Unidade", _unit), ("IVA", _vat), ("Preço (Kz)", _price), ("Stock", _stock), ("", _movesStock), (" ", _discontinued) })
+        foreach (var (label, input) in new (string, Control)[] { ("Código", _code), ("Designação", _name), ("Nome secundário", _secondary), ("Referência", _reference), ("Código de barras", _barcode), ("Unidade", _unit), ("IVA", _vat), ("Preço (Kz)", _price), ("Stock", _stock), ("", _movesStock), ("", _discontinued) })
         {
-            input.AccessibleName = label.Trim().Length > 0 ? label : ((CheckBox)input).Text;
+            input.AccessibleName = input is CheckBox box ? box.Text : label;
             input.Dock = DockStyle.Fill;
             _editor.Controls.Add(new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft });
             _editor.Controls.Add(input);
@@ -63,7 +63,10 @@ internal sealed class PharmacyProductManagementForm : Form
         _grid.SelectionChanged += (_, _) => { if (_grid.CurrentRow?.Tag is ErpProduct product && product.Id != _id) Edit(product); };
         Controls.Add(_grid);
         Controls.Add(_search);
-        Controls.Add(_editor);
+        // Only as tall as its rows, inside the side panel: a filled table stretches its last row.
+        var side = new Panel { Dock = DockStyle.Right, Width = 460, AutoScroll = true };
+        side.Controls.Add(_editor);
+        Controls.Add(side);
         Controls.Add(buttons);
         _grid.BringToFront();
         // Listed once shown: the grid picks its first row when it is first laid out.
