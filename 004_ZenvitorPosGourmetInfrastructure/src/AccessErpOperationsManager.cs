@@ -77,9 +77,10 @@ public sealed class AccessErpOperationsManager(ZenvitorErpConfiguration configur
         ErpShiftSummary shift = WithTotals(Read(connection, shiftId));
         if (shift.Closed) throw new InvalidOperationException($"O turno #{shiftId} já está fechado.");
         decimal difference = countedCash - shift.OpeningBalance - shift.CashTotal;
-        connection.Execute(null, """
-            UPDATE TURNOS SET FECHADO=1,DATA_FECHO=?,UTILIZADOR_FECHO_ID=?,VALOR_CONTADO=?,DIFERENCA=? WHERE ID=? AND FECHADO=0
-            """, Now(), user.Id, countedCash, difference, shiftId);
+        if (connection.Execute(null, """
+                UPDATE TURNOS SET FECHADO=1,DATA_FECHO=?,UTILIZADOR_FECHO_ID=?,VALOR_CONTADO=?,DIFERENCA=? WHERE ID=? AND FECHADO=0
+                """, Now(), user.Id, countedCash, difference, shiftId) == 0)
+            throw new InvalidOperationException($"O turno #{shiftId} já está fechado.");
         return shift with { Closed = true, CountedCash = countedCash, Difference = difference };
     }
 
