@@ -84,7 +84,7 @@ public sealed class DashboardForm : Form
             BackOfficeUi.Button("REIMPRIMIR", DashboardButtonKind.Neutral, () =>
             {
                 var document = reports.ReadDocument(Selected("Reimprimir").Id);
-                _status.Text = SalesDocumentPrinter.PrintIfConfigured(new Account(), new DiningTable(), erpSettings.Read(), document) is null
+                _status.Text = SalesDocumentPrinter.PrintIfConfigured(new Account(), new DiningTable { Name = "2.ª via" }, erpSettings.Read(), document) is null
                     ? $"O documento {document.TypeCode} não tem impressora configurada." : $"Documento {document.Number} enviado para a impressora.";
             }, 140));
         Controls.Add(_documents);
