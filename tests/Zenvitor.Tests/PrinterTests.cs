@@ -6,7 +6,7 @@ using Zenvitor.PosMini.Infrastructure;
 
 namespace Zenvitor.Tests;
 
-/// <summary>Starts the printer stand-in (stubs/printer): a private CUPS server with one raw queue.</summary>
+/// <summary>Starts the printer stand-in (stubs/raw-printer): a private CUPS server with one raw queue.</summary>
 public sealed class PrinterStandIn : IDisposable
 {
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "zenvitor-printer-" + Guid.NewGuid().ToString("N"));
@@ -14,7 +14,7 @@ public sealed class PrinterStandIn : IDisposable
 
     public PrinterStandIn()
     {
-        _server = Process.Start(new ProcessStartInfo(Path.Combine(StandIns.Root, "stubs", "printer", "printer"), $"\"{Folder}\" {StandIns.FreePort()}") { UseShellExecute = false })!;
+        _server = Process.Start(new ProcessStartInfo(Path.Combine(StandIns.Root, "stubs", "raw-printer", "raw-printer"), $"\"{Folder}\" {StandIns.FreePort()}") { UseShellExecute = false })!;
         for (int attempt = 0; attempt < 50 && !File.Exists(Path.Combine(Folder, "cups.sock")); attempt++) Thread.Sleep(100);
     }
 
