@@ -14,10 +14,10 @@ namespace Zenvitor.Tests;
 [Collection(ErpTestDatabase.Collection)]
 public class FiscalDocumentTests
 {
-    private static readonly DiningTable Counter = new() { Id = -20001, RoomId = -20001, RoomName = "POS Farmácia", Name = "Balcão" };
+    internal static readonly DiningTable Counter = new() { Id = -20001, RoomId = -20001, RoomName = "POS Farmácia", Name = "Balcão" };
 
     /// <summary>The till's sale service over the ERP catalogue, as Program builds it.</summary>
-    private static (MiniSaleService Sale, ErpUserSession User) Till(ZenvitorErpConfiguration configuration, string login, string password)
+    internal static (MiniSaleService Sale, ErpUserSession User) Till(ZenvitorErpConfiguration configuration, string login, string password)
     {
         var user = new AccessErpUserAuthenticator(configuration).Authenticate(login, password);
         var repository = new ErpCatalogOverlayRepository(
@@ -26,7 +26,7 @@ public class FiscalDocumentTests
         return (new MiniSaleService(new PosService(repository), new MiniSettings(), -20001), user);
     }
 
-    private static CloseAccountRequest Request(MiniSaleService sale, string type, decimal due, decimal received)
+    internal static CloseAccountRequest Request(MiniSaleService sale, string type, decimal due, decimal received)
     {
         var settlement = new PaymentSettlement { DocumentTotal = due };
         settlement.Add(sale.PaymentMethods.First(), received);
@@ -35,7 +35,7 @@ public class FiscalDocumentTests
             SalesDocumentTypeId = sale.SalesDocumentTypes.Single(value => value.Abbreviation == type).Id, Settlement = settlement };
     }
 
-    private static ErpFiscalIssueResult Close(AccessErpFiscalDocumentWriter writer, MiniSaleService sale, ErpUserSession user, CloseAccountRequest request)
+    internal static ErpFiscalIssueResult Close(AccessErpFiscalDocumentWriter writer, MiniSaleService sale, ErpUserSession user, CloseAccountRequest request)
     {
         sale.ValidateClose(request);
         var issued = writer.Issue(sale.CurrentAccount!, request, sale.SalesDocumentTypes.Single(value => value.Id == request.SalesDocumentTypeId), Counter, user);

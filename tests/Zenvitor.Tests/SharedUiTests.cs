@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
 using Xunit;
+using Zenvitor.PosGourmet.Infrastructure;
 using Zenvitor.PosGourmet.WinForms;
 
 namespace Zenvitor.Tests;
@@ -66,6 +67,38 @@ public class SharedUiTests
         }
     }
 
+    /// <summary>The control of that type whose accessible name or text is the given one.</summary>
+    internal static T Find<T>(Control root, string name) where T : Control =>
+        All(root).OfType<T>().First(control => control.AccessibleName == name || control.Text == name);
+
+    internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+
     private static IEnumerable<Button> Buttons(Control root) =>
         root.Controls.Cast<Control>().SelectMany(child => child is Button button ? [button] : Buttons(child));
+}
+
+[Collection(ErpTestDatabase.Collection)]
+public class LoginFormTests
+{
+    [Fact]
+    public void SignsASeededUserInAndRefusesAWrongPassword()
+    {
+        ErpTestDatabase.Create();
+        using var login = new LoginForm([new ZenvitorErpCompany(1, "Farmácia Central")], 1, "POS FARMÁCIA", _ => { });
+        var refusal = "";
+        login.Shown += (_, _) =>
+        {
+            SharedUiTests.Find<TextBox>(login, "Utilizador").Text = "ana";
+            SharedUiTests.Find<TextBox>(login, "Palavra-passe").Text = "4321";
+            SharedUiTests.Find<Button>(login, "ENTRAR").PerformClick();
+            refusal = SharedUiTests.Find<Label>(login, "Mensagem").Text;
+            Assert.Null(login.Session);
+            SharedUiTests.Find<TextBox>(login, "Palavra-passe").Text = "1234";
+            SharedUiTests.Find<Button>(login, "ENTRAR").PerformClick();
+        };
+
+        Assert.Equal(DialogResult.OK, login.ShowDialog());
+        Assert.Equal("Utilizador ou palavra-passe inválidos.", refusal);
+        Assert.Equal((1, "ana", 3), (login.Configuration!.CompanyId, login.Session!.LoginName, login.Session.Id));
+    }
 }

@@ -33,19 +33,23 @@ public static class SalesDocumentPrinter
         using Font font = new(FontFamily.GenericMonospace, 8.5f);
         using Font bold = new(font, FontStyle.Bold);
         using Font large = new(FontFamily.GenericMonospace, 12f, FontStyle.Bold);
-        using StringFormat right = new() { Alignment = StringAlignment.Far };
-        const float QrSize = 110;
+        const float QrSize = 80;
         int next = 0;
         document.PrintPage += (_, args) =>
         {
             Graphics graphics = args.Graphics ?? throw new InvalidOperationException("A impressora não forneceu uma superfície de impressão.");
-            Rectangle area = args.MarginBounds;
+            // The page is laid out in points, which Mono also draws text in whatever the page unit;
+            // margins come in hundredths of an inch. Lines are drawn at a point, never in a
+            // rectangle, which Mono's printing clips wrongly.
+            graphics.PageUnit = GraphicsUnit.Point;
+            RectangleF area = new(args.MarginBounds.X * 0.72f, args.MarginBounds.Y * 0.72f, args.MarginBounds.Width * 0.72f, args.MarginBounds.Height * 0.72f);
+            float width = graphics.MeasureString(new string('0', TextTicketLayout.Width), font).Width;
             float y = area.Top;
             for (; next < lines.Count; next++)
             {
                 TicketPrintLine line = lines[next];
                 Font lineFont = line.Kind switch { TicketPrintLineKind.EmphasizedText => bold, TicketPrintLineKind.LargeRightText => large, _ => font };
-                float height = line.Kind == TicketPrintLineKind.QrCode ? QrSize : graphics.MeasureString(line.Text, lineFont, area.Width).Height;
+                float height = line.Kind == TicketPrintLineKind.QrCode ? QrSize + 4 : lineFont.GetHeight(graphics);
                 if (y + height > area.Bottom && y > area.Top) break;
                 if (line.Kind == TicketPrintLineKind.QrCode)
                 {
@@ -53,12 +57,12 @@ public static class SalesDocumentPrinter
                     using QRCodeData data = generator.CreateQrCode(line.Text, QRCodeGenerator.ECCLevel.M);
                     using QRCode code = new(data);
                     using Bitmap image = code.GetGraphic(4);
-                    graphics.DrawImage(image, area.Left + (area.Width - QrSize) / 2, y, QrSize, QrSize);
+                    graphics.DrawImage(image, area.Left + (width - QrSize) / 2, y + 4, QrSize, QrSize);
                 }
                 else
-                    graphics.DrawString(line.Text, lineFont, Brushes.Black, new RectangleF(area.Left, y, area.Width, height),
-                        line.Kind == TicketPrintLineKind.LargeRightText ? right : StringFormat.GenericDefault);
-                y += height + 2;
+                    graphics.DrawString(line.Text, lineFont, Brushes.Black, line.Kind == TicketPrintLineKind.LargeRightText
+                        ? area.Left + width - graphics.MeasureString(line.Text, lineFont).Width : area.Left, y);
+                y += height;
             }
             args.HasMorePages = next < lines.Count;
         };

@@ -16,7 +16,7 @@ internal sealed record TicketPrintLine(TicketPrintLineKind Kind, string Text);
 
 public static class TextTicketLayout
 {
-    private const int Width = 42;
+    internal const int Width = 42;
     private static readonly string Rule = new('-', Width);
 
     public static string OperationalUnitLabel { get; private set; } = "Mesa";
@@ -26,8 +26,8 @@ public static class TextTicketLayout
     internal static List<TicketPrintLine> Document(ErpDocument document, Account account, DiningTable table)
     {
         List<TicketPrintLine> lines = [];
-        void Text(string text) => lines.Add(new(TicketPrintLineKind.Text, text));
-        void Bold(string text) => lines.Add(new(TicketPrintLineKind.EmphasizedText, text));
+        void Text(string text) => lines.AddRange(Wrap(text).Select(part => new TicketPrintLine(TicketPrintLineKind.Text, part)));
+        void Bold(string text) => lines.AddRange(Wrap(text).Select(part => new TicketPrintLine(TicketPrintLineKind.EmphasizedText, part)));
         ErpCompanyHeader company = document.Company;
         Bold(company.Name);
         foreach (string value in new[] { "NIF: " + company.TaxId, company.Address, company.City, company.Phone.Length > 0 ? "Tel.: " + company.Phone : "" })
@@ -44,7 +44,7 @@ public static class TextTicketLayout
         foreach (ErpDocumentLine line in document.Lines)
         {
             Text(line.Description);
-            Text(Row($"  {line.Quantity:0.###} {line.Unit} x {line.UnitPrice:N2}" + (line.DiscountPercent != 0 ? $" -{line.DiscountPercent:0.##}%" : "")
+            Text(Row($"{line.Quantity:0.###} {line.Unit} x {line.UnitPrice:N2}" + (line.DiscountPercent != 0 ? $" -{line.DiscountPercent:0.##}%" : "")
                 + $" IVA {line.VatRate:0.##}%", line.Total.ToString("N2")));
         }
         Text(Rule);
@@ -56,8 +56,10 @@ public static class TextTicketLayout
         foreach (ErpDocumentPayment payment in document.Payments) Text(Row(payment.Method, payment.Amount.ToString("N2")));
         if (document.Change != 0) Text(Row("Troco", document.Change.ToString("N2")));
         Text(Rule);
-        Text(Row("Taxa IVA        Incidência", "IVA"));
-        foreach (ErpVatSummaryLine vat in document.VatSummary) Text(Row($"{vat.Rate,6:0.##}%  {vat.Base,16:N2}", vat.Vat.ToString("N2")));
+        // Printing drops leading spaces, so columns are padded on the right of what comes before.
+        Text(Row("Taxa IVA".PadRight(10) + "Incidência".PadLeft(16), "IVA"));
+        foreach (ErpVatSummaryLine vat in document.VatSummary)
+            Text(Row($"{vat.Rate:0.##}%".PadRight(10) + vat.Base.ToString("N2").PadLeft(16), vat.Vat.ToString("N2")));
         Text(Rule);
         // The excerpt is the hash's 1st, 11th, 21st and 31st characters.
         string excerpt = new(document.Hash.Where((_, index) => index % 10 == 0 && index < 40).ToArray());
@@ -68,6 +70,22 @@ public static class TextTicketLayout
             "N:" + document.VatTotal.ToString("0.00", CultureInfo.InvariantCulture), "O:" + document.Total.ToString("0.00", CultureInfo.InvariantCulture),
             "Q:" + excerpt)));
         return lines;
+    }
+
+    /// <summary>The text in lines of at most Width columns, broken between words.</summary>
+    private static IEnumerable<string> Wrap(string text)
+    {
+        string line = "";
+        foreach (string word in text.Split(' '))
+        {
+            if (line.Length > 0 && line.Length + 1 + word.Length > Width)
+            {
+                yield return line;
+                line = "";
+            }
+            line = line.Length == 0 ? word : line + " " + word;
+        }
+        yield return line;
     }
 
     /// <summary>The left text and the right one on one line, the right one ending at the last column.</summary>
