@@ -9,7 +9,7 @@ namespace Zenvitor.PosGourmet.Infrastructure;
 /// </summary>
 public sealed class SerialBarcodeScanner(ErpSerialDeviceSettings settings) : IDisposable
 {
-    private readonly SerialPort _port = new(settings.PortName, settings.BaudRate) { ReadTimeout = 500 };
+    private SerialPort? _port;
     private SynchronizationContext? _context;
     private volatile bool _disposed;
 
@@ -20,6 +20,7 @@ public sealed class SerialBarcodeScanner(ErpSerialDeviceSettings settings) : IDi
     {
         if (string.IsNullOrWhiteSpace(settings.PortName)) throw new InvalidOperationException("A porta do scanner não está configurada.");
         _context = SynchronizationContext.Current;
+        _port = new(settings.PortName, settings.BaudRate) { ReadTimeout = 500 };
         _port.Open();
         // Mono raises no DataReceived events, so a background thread reads the port.
         new Thread(Read) { IsBackground = true, Name = "Scanner " + settings.PortName }.Start();
@@ -32,7 +33,7 @@ public sealed class SerialBarcodeScanner(ErpSerialDeviceSettings settings) : IDi
         while (!_disposed)
         {
             int count;
-            try { count = _port.Read(buffer, 0, buffer.Length); }
+            try { count = _port!.Read(buffer, 0, buffer.Length); }
             catch (TimeoutException) { continue; }
             catch (Exception exception)
             {
@@ -58,6 +59,6 @@ public sealed class SerialBarcodeScanner(ErpSerialDeviceSettings settings) : IDi
     public void Dispose()
     {
         _disposed = true;
-        _port.Dispose();
+        _port?.Dispose();
     }
 }
