@@ -34,6 +34,9 @@ public interface IParticipationConfigurationStore
 
     void SaveEntity(ParticipationEntityProfile profile);
 
+    /// <summary>Replaces the whole list of entities.</summary>
+    void SaveEntities(IReadOnlyList<ParticipationEntityProfile> profiles);
+
     void RemoveEntity(int entityId);
 
     ParticipationStationConfiguration ReadStation();

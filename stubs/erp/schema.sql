@@ -343,3 +343,14 @@ CREATE TABLE LICENCA_POSTOS (
     POSTO VARCHAR(100) NOT NULL,
     DATA_REGISTO DATETIME NOT NULL
 );
+
+-- Stock kept by lot (batch) with its expiry, per product and sub-unit: the till leaves products
+-- with tracked lots in stock to be issued in the ERP (PharmacyProductRepository).
+CREATE TABLE PRODUTOS_LOTES (
+    ID INTEGER PRIMARY KEY,
+    PRODUTO_ID INTEGER NOT NULL REFERENCES PRODUTOS(ID),
+    SUB_UNIDADE_ID INTEGER NOT NULL,
+    LOTE VARCHAR(50) NOT NULL,
+    VALIDADE DATETIME,
+    STOCK DOUBLE NOT NULL DEFAULT 0
+);

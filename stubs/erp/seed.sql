@@ -123,3 +123,7 @@ INSERT INTO Navegador_Relatorios (Chave, Nome, Modulo, Ficheiro, FiltroSQL, Cate
      'SELECT P.ItemSKU AS Codigo, P.NOME AS Designacao, S.STOCK AS Stock FROM PRODUTOS AS P INNER JOIN PRODUTOS_SUBUNIDADE AS S ON S.PRODUTO_ID=P.ID WHERE S.SUB_UNIDADE_ID={?SubUnidade} AND P.MOVIMENTA_STOCK<>0 ORDER BY P.NOME', 2, 1);
 
 INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite) VALUES (3, 'StockArmazem', 1), (4, 'MapaCaixa', 1);
+
+-- The antibiotic's stock in the central shop is kept by lot; one older lot is used up.
+INSERT INTO PRODUTOS_LOTES (PRODUTO_ID, SUB_UNIDADE_ID, LOTE, VALIDADE, STOCK) VALUES
+    (3, 1, 'AMX-2407', '2027-06-30', 25), (3, 1, 'AMX-2311', '2025-11-30', 0);

@@ -115,6 +115,7 @@ public class MiniCoreTests
         public ParticipationStationConfiguration Station { get; } = new();
         public IReadOnlyList<ParticipationEntityProfile> ReadEntities() => entities;
         public void SaveEntity(ParticipationEntityProfile profile) { }
+        public void SaveEntities(IReadOnlyList<ParticipationEntityProfile> profiles) { }
         public void RemoveEntity(int entityId) { }
         public ParticipationStationConfiguration ReadStation() => Station;
         public void SaveStation(ParticipationStationConfiguration configuration) { }

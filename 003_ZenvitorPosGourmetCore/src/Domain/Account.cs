@@ -30,6 +30,8 @@ public sealed record Account
     public DateTime? ClosedAt { get; set; }
     public int ErpDocumentId { get; set; }
     public string SalesDocumentNumber { get; set; } = "";
+    /// <summary>The fiscal series the sale's document numbers fall under, when the till knows it.</summary>
+    public string FiscalSeries { get; set; } = "";
     public string FiscalHash { get; set; } = "";
 
     public decimal Total => Money.Round(Lines.Where(line => !line.IsRemoved).Sum(line => line.Total));

@@ -40,12 +40,24 @@ public sealed class PaymentSettlement
 /// <summary>The part of a sale an entity pays, issued to it on a companion current-account document.</summary>
 public sealed class ParticipationAllocation
 {
+    public ParticipationAllocation() { }
+
+    /// <summary>An allocation made at the till: usesApi and manual pick its provider type.</summary>
+    public ParticipationAllocation(Guid companionAccountId, int entityId, string entityName, string beneficiaryReference,
+        string authorizationCode, decimal amount, bool usesApi, bool manual)
+    {
+        CompanionAccountId = companionAccountId; EntityId = entityId; EntityName = entityName; BeneficiaryReference = beneficiaryReference;
+        AuthorizationCode = authorizationCode; Amount = amount;
+        ProviderType = usesApi && !manual ? ParticipationProviderType.GenericRest : ParticipationProviderType.Manual;
+    }
+
     public int EntityId { get; set; }
     public string EntityName { get; set; } = "";
     public string EntityTaxId { get; set; } = "";
     public decimal Amount { get; set; }
     public decimal Percentage { get; set; }
     public ParticipationProviderType ProviderType { get; set; }
+    public ParticipationType Type { get; set; }
     public string ExternalCode { get; set; } = "";
     public string BeneficiaryReference { get; set; } = "";
     public string AuthorizationCode { get; set; } = "";

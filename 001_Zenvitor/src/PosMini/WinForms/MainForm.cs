@@ -109,7 +109,7 @@ internal sealed partial class MainForm : Form
         // longer matches the basket, is removed from the sale. The refresh then starts over, and
         // on that pass the code no longer matches, so this branch does not repeat.
         if (encounter.State == PharmacyAuthorizationState.Authorized && account.Participation?.AuthorizationCode == encounter.ReservationCode && !encounter.IsCurrent(account, PharmacyProductLookup)) { _sale.SetParticipation(null); RefreshAll(); return; }
-        if (encounter.State is not PharmacyAuthorizationState.None and not PharmacyAuthorizationState.Cancelled)
+        if (encounter.State is not PharmacyAuthorizationState.Draft and not PharmacyAuthorizationState.Cancelled)
         {
             bool current = encounter.IsCurrent(account, PharmacyProductLookup);
             // A matching encounter shows as authorised. A stale authorisation from the test
@@ -140,7 +140,7 @@ internal sealed partial class MainForm : Form
             IReadOnlyList<ParticipationEntityProfile> entities = _participationService.AvailableEntities();
             var entity = form.Field("Entidade comparticipadora", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, DataSource = entities.ToList(), DisplayMember = nameof(ParticipationEntityProfile.EntityName) }, 48);
             // Preselects the entity already on the encounter, otherwise the first available one.
-            entity.SelectedItem = entities.FirstOrDefault(item => item.EntityCode == encounter.EntityCode) ?? entities.FirstOrDefault();
+            entity.SelectedItem = entities.FirstOrDefault(item => item.EntityId == encounter.EntityId) ?? entities.FirstOrDefault();
             TextBox member = form.TextField("Número de beneficiário", encounter.MemberCode, false);
             // Maximum is assigned before Value in the initializer, because NumericUpDown rejects a
             // Value above its current Maximum (100 by default). The value is the existing
@@ -160,7 +160,7 @@ internal sealed partial class MainForm : Form
                 // reservation number and code; then a manual one from the "NoProvider|" identity,
                 // with the authority and reference; then no co-payment at all; otherwise the state
                 // text from PharmacyStatus.
-                status.Text = authorized ? encounter.ProviderIdentity.StartsWith("Test|", StringComparison.Ordinal) ? "Autorizado via API de teste" : $"Reserva {encounter.ReservationNumber} · {encounter.ReservationCode}" : encounter.ProviderIdentity.StartsWith("NoProvider|", StringComparison.Ordinal) ? $"Autorização manual por {encounter.AuthorityName} · registo {encounter.AuthorizationReference}" : encounter.State == PharmacyAuthorizationState.None ? "Sem comparticipação; pagamento integral do cliente." : PharmacyStatus(encounter);
+                status.Text = authorized ? encounter.ProviderIdentity.StartsWith("Test|", StringComparison.Ordinal) ? "Autorizado via API de teste" : $"Reserva {encounter.ReservationNumber} · {encounter.ReservationCode}" : encounter.ProviderIdentity.StartsWith("NoProvider|", StringComparison.Ordinal) ? $"Autorização manual por {encounter.Authorizer} · registo {encounter.ReservationCode}" : encounter.State == PharmacyAuthorizationState.Draft ? "Sem comparticipação; pagamento integral do cliente." : PharmacyStatus(encounter);
             }
             entity.SelectedIndexChanged += (_, _) =>
             {
@@ -168,10 +168,10 @@ internal sealed partial class MainForm : Form
                 // An entity counts as manual when it uses native rules or is set to manual mode.
                 // Only then is the beneficiary number editable and are default per-line amounts
                 // restored or filled in.
-                bool manual = selected?.UsesNativeRules == true || selected?.Mode == ParticipationMode.Manual;
+                bool manual = selected?.UsesNativeRules == true || selected?.UsesApi == false;
                 if (manual && selected is not null) PharmacyEncounterGuard.RestoreOrPopulateManualDefaults(encounter, selected, account.Lines, PharmacyProductLookup, PharmacyLineParticipation);
                 // If nothing is selected, the encounter keeps its previous entity code and name.
-                encounter.SetEntity(selected?.EntityCode ?? encounter.EntityCode, selected?.EntityName ?? encounter.EntityName); member.ReadOnly = !manual; member.BackColor = manual ? Theme.Raised : Theme.Input;
+                encounter.SetEntity(selected?.EntityId ?? encounter.EntityId, selected?.EntityName ?? encounter.EntityName); member.ReadOnly = !manual; member.BackColor = manual ? Theme.Raised : Theme.Input;
                 UpdateMode();
             };
             UpdateMode();
@@ -189,7 +189,7 @@ internal sealed partial class MainForm : Form
                 try
                 {
                     if (entity.SelectedItem is not ParticipationEntityProfile selected) throw new InvalidOperationException("Seleccione a entidade comparticipadora.");
-                    bool manual = selected.UsesNativeRules || selected.Mode == ParticipationMode.Manual;
+                    bool manual = selected.UsesNativeRules || !selected.UsesApi;
                     if (manual)
                     {
                         encounter.SetBeneficiary(member.Text);
@@ -203,10 +203,10 @@ internal sealed partial class MainForm : Form
                         // series and a six-digit document number. For example, series A, number 42
                         // gives "FAR-MAN-A/000042". Later registrations reuse the stored
                         // reservation code.
-                        string manualCode = encounter.State == PharmacyAuthorizationState.None ? $"FAR-MAN-{account.FiscalSeries}/{account.DisplayNumber:000000}" : encounter.ReservationCode;
+                        string manualCode = encounter.State == PharmacyAuthorizationState.Draft ? $"FAR-MAN-{account.FiscalSeries}/{account.Number:000000}" : encounter.ReservationCode;
                         // The amount registered is the one typed in the dialog, not the sum of the
                         // line allocations.
-                        ParticipationAllocation allocation = _participationService.Register(account, encounter.EntityCode, encounter.EntityName, selected.EntityId, selected.Type, encounter.MemberCode, (decimal)amount.Value, manualCode, encounter.LineAmounts);
+                        ParticipationAllocation allocation = _participationService.Register(account, encounter.EntityId, encounter.EntityName, selected.EntityId, selected.Type, encounter.MemberCode, (decimal)amount.Value, manualCode, encounter.LineAmounts);
                         encounter.RecordManual(allocation, manualCode);
                     }
                     else
@@ -217,7 +217,7 @@ internal sealed partial class MainForm : Form
                         // modes may go on. Test mode runs against a simulated provider, and
                         // no-provider mode passes null. The request carries the encounter,
                         // hospital bed and customer data.
-                        if (!config.Enabled) { if (config.ProviderMode is not (AdvProviderMode.Test or AdvProviderMode.NoProvider)) throw new InvalidOperationException("A autorização automática ADV está desactivada nas definições."); PharmacyAuthorizationRequest localRequest = PharmacyAuthorizationRequest.Empty with { Entity = encounter.EntityCode, EntityName = encounter.EntityName, Member = member.Text, Prescription = encounter.PrescriptionReference, Episode = encounter.AccessCode, Reference = encounter.ReservationCode, DocumentName = account.DisplayNumber.ToString(), HospitalBedEpisode = encounter.HospitalBedEpisode, HospitalBedNumber = encounter.HospitalBedNumber, HospitalBedId = encounter.HospitalBedId, CustomerNif = account.CustomerNif, CustomerPhone = account.CustomerPhone }; PharmacyAuthorizationService local = config.ProviderMode == AdvProviderMode.Test ? new PharmacyAuthorizationService(new SimulatedPharmacyAuthorizationProvider()) : new PharmacyAuthorizationService(null); PharmacyPatientMatches localToMatch = local.SearchPatient(localRequest);
+                        if (!config.Enabled) { if (config.ProviderMode is not (AdvProviderMode.Test or AdvProviderMode.NoProvider)) throw new InvalidOperationException("A autorização automática ADV está desactivada nas definições."); PharmacyAuthorizationRequest localRequest = PharmacyAuthorizationRequest.Empty with { Entity = encounter.EntityId, EntityName = encounter.EntityName, Member = member.Text, Prescription = encounter.PrescriptionReference, Episode = encounter.AccessCode, Reference = encounter.ReservationCode, DocumentName = account.Number.ToString(), HospitalBedEpisode = encounter.HospitalBedEpisode, HospitalBedNumber = encounter.HospitalBedNumber, HospitalBedId = encounter.HospitalBedId, CustomerNif = account.CustomerTaxId, CustomerPhone = account.CustomerPhone }; PharmacyAuthorizationService local = config.ProviderMode == AdvProviderMode.Test ? new PharmacyAuthorizationService(new SimulatedPharmacyAuthorizationProvider()) : new PharmacyAuthorizationService(null); PharmacyPatientMatches localToMatch = local.SearchPatient(localRequest);
                             // The patient search must return a match that is flagged as a
                             // beneficiary; otherwise its message becomes the error shown.
                             if (localToMatch.Status != PharmacyAuthorizationStatus.Matched || !localToMatch.Beneficiary) throw new InvalidOperationException(localToMatch.Message);
@@ -236,10 +236,10 @@ internal sealed partial class MainForm : Form
                         // Used only for the entity id and type passed to Register below; when the
                         // account has no participation yet, a default is built from the selected
                         // entity and the full total.
-                        ParticipationAllocation current = account.Participation ?? new ParticipationAllocation(Guid.NewGuid(), selected.EntityId, selected.EntityName, encounter.MemberCode, $"FAR-ADV-{account.FiscalSeries}/{account.DisplayNumber:000000}", encounter.Allocation?.Amount ?? account.Total, false, true);
+                        ParticipationAllocation current = account.Participation ?? new ParticipationAllocation(Guid.NewGuid(), selected.EntityId, selected.EntityName, encounter.MemberCode, $"FAR-ADV-{account.FiscalSeries}/{account.Number:000000}", encounter.Allocation?.Amount ?? account.Total, false, true);
                         // The claim lists only lines that are not removed, each with its quantity,
                         // total and the generated item code for its product name.
-                        ParticipationClaimRequest claim = new(account, encounter.EntityCode, encounter.EntityName, encounter.MemberCode, username, password, account.Lines.Where(l => !l.IsRemoved).Select(l => new ParticipationClaimLine(l.Id, l.ProductId, l.ProductName, l.Quantity, l.Total, GeneratedPharmacyItemCode(l.ProductName)!)).ToList(), AdvAccessPhone: encounter.EffectiveAccessPhone ?? string.Empty); 
+                        ParticipationClaimRequest claim = new(account, encounter.EntityId, encounter.EntityName, encounter.MemberCode, username, password, account.Lines.Where(l => !l.IsRemoved).Select(l => new ParticipationClaimLine(l.Id, l.ProductId, l.Description, l.Quantity, l.Total, GeneratedPharmacyItemCode(l.Description)!)).ToList(), AdvAccessPhone: encounter.EffectiveAccessPhone ?? string.Empty); 
                         if (encounter.CoverageMode != PharmacyCoverageMode.Specialty)
                             claim = claim with { ClientName = account.CustomerName };
                         ParticipationClaimResult result = _participationService.Validate(claim);
@@ -247,7 +247,7 @@ internal sealed partial class MainForm : Form
                         // code or "AUT-RECUSADO". The encounter is cleared and marked as rejected
                         // with a fingerprint of the credentials, and the reason is thrown so the
                         // dialog shows it.
-                        if (!result.IsAuthorized) { string code = result.AuthorizationCode ?? "AUT-RECUSADO"; _participationService.Register(account, encounter.EntityCode, encounter.EntityName, selected.EntityId, selected.Type, encounter.MemberCode, 0m, code, encounter.LineAmounts); encounter.ClearState(); encounter.RecordRejection(result.Reason ?? "A API Farmácia recusou a autorização.", code, username, authorizer, PharmacyEmployeePin.CredentialFingerprint(username, password)); throw new InvalidOperationException(result.Reason ?? "A API Farmácia recusou a autorização."); }
+                        if (!result.IsAuthorized) { string code = result.AuthorizationCode ?? "AUT-RECUSADO"; _participationService.Register(account, encounter.EntityId, encounter.EntityName, selected.EntityId, selected.Type, encounter.MemberCode, 0m, code, encounter.LineAmounts); encounter.ClearState(); encounter.RecordRejection(result.Reason ?? "A API Farmácia recusou a autorização.", code, username, authorizer, PharmacyEmployeePin.CredentialFingerprint(username, password)); throw new InvalidOperationException(result.Reason ?? "A API Farmácia recusou a autorização."); }
                         if (selected.IsApiFarmacia)
                         {
                             // For API Farmácia entities, the encounter is moved to the catalogue's
@@ -255,19 +255,19 @@ internal sealed partial class MainForm : Form
                             // exists.
                             ParticipationEntityProfile? advProfile = _participationService.AvailableEntities().FirstOrDefault(item => item.Type == ParticipationType.Hospital && item.IsApiFarmacia);
                             if (advProfile is null) throw new InvalidOperationException("O catálogo não contém a entidade comparticipadora autorizada.");
-                            encounter.SetEntity(advProfile.EntityCode, advProfile.EntityName);
+                            encounter.SetEntity(advProfile.EntityId, advProfile.EntityName);
                         }
                         // Only an Approved status becomes Authorized; any other authorised result
                         // is kept as Pending.
-                        encounter.RecordAuthorization(result.Status == PharmacyAuthorizationStatus.Approved ? PharmacyAuthorizationState.Authorized : PharmacyAuthorizationState.Pending, result.AuthorizationCode ?? string.Empty, result.Reservation, result.Episode, result.Message, username, authorizer, encounter.MemberStatus, encounter.PatientIdentification);
-                        RecordReservationLots(account, result.Reservation);
+                        encounter.RecordAuthorization(result.Status == PharmacyAuthorizationStatus.Approved ? PharmacyAuthorizationState.Authorized : PharmacyAuthorizationState.InReview, result.AuthorizationCode ?? string.Empty, result.Reservation, result.Episode, result.Message, username, authorizer, encounter.MemberStatus, encounter.PatientIdentification);
+                        RecordReservationLots(account, encounter, result.Reservation);
                         // Registration uses the amount returned by the claim, not the value typed
                         // in the dialog.
-                        ParticipationAllocation reserved = _participationService.Register(account, encounter.EntityCode, encounter.EntityName, current.EntityId, current.Type, encounter.MemberCode, result.Amount, result.AuthorizationCode ?? string.Empty, encounter.LineAmounts);
+                        ParticipationAllocation reserved = _participationService.Register(account, encounter.EntityId, encounter.EntityName, current.EntityId, current.Type, encounter.MemberCode, result.Amount, result.AuthorizationCode ?? string.Empty, encounter.LineAmounts);
                         // Authorisation is recorded a second time after Register, reusing the
                         // encounter's own state, code, message and users together with the same
                         // reservation and episode.
-                        encounter.RecordAuthorization(encounter.State, encounter.ReservationCode!, result.Reservation, result.Episode, encounter.AuthorizationMessage ?? string.Empty, encounter.Username ?? string.Empty, encounter.Authorizer ?? string.Empty, encounter.MemberStatus, encounter.PatientIdentification);
+                        encounter.RecordAuthorization(encounter.State, encounter.ReservationCode!, result.Reservation, result.Episode, encounter.Message, encounter.Username ?? string.Empty, encounter.Authorizer ?? string.Empty, encounter.MemberStatus, encounter.PatientIdentification);
                         encounter.RecordAllocation(reserved);
                     }
                     // The encounter is saved before line pricing so the pricing reads the new
@@ -294,4 +294,47 @@ internal sealed partial class MainForm : Form
     /// updates the co-payment panel.
     /// </summary>
     private void ShowPharmacySettings() { if (!_user.CanManageCatalog && !_permissions.AllowsArticle("edit")) throw new InvalidOperationException("O perfil não permite alterar a configuração da farmácia."); using AdvSettingsDialog dialog = new(_advConfiguration, OpenParticipationSettings); dialog.ShowDialog(this); RefreshAll(); }
+
+    private void ApplyFinalLinePricing() => ApplyFinalLinePricing(_sale, _pharmacyData, PharmacyProductLookup, ProviderIdentity(_advConfiguration.Read()));
+
+    /// <summary>
+    /// Puts the saved encounter's allocation on the sale. Its lines share the allocated amount in
+    /// proportion to their recorded amounts, or to their totals when none are recorded, the last
+    /// line taking the rounding. An authorisation is bound to the basket as it now stands and to
+    /// the ADV configuration in force, which the close check compares again.
+    /// </summary>
+    internal static void ApplyFinalLinePricing(MiniSaleService sale, PharmacyDataStore data, Func<int, PharmacyProductProfile?> lookup, string providerIdentity)
+    {
+        Account account = sale.CurrentAccount ?? throw new InvalidOperationException("Não existe atendimento activo.");
+        PharmacyEncounter encounter = data.Encounter(account.Id);
+        ParticipationAllocation allocation = encounter.Allocation ?? throw new InvalidOperationException("O atendimento não tem comparticipação registada.");
+        List<OrderLine> lines = account.Lines.Where(line => !line.IsRemoved).ToList();
+        Func<OrderLine, decimal> weight = lines.Any(line => encounter.LineAmounts.GetValueOrDefault(line.Id) > 0m) ? line => encounter.LineAmounts.GetValueOrDefault(line.Id) : line => line.Total;
+        decimal weights = lines.Sum(weight), left = allocation.Amount;
+        encounter.LineAmounts = [];
+        for (int index = 0; index < lines.Count && weights > 0m; index++)
+        {
+            decimal share = index == lines.Count - 1 ? left : Money.Round(allocation.Amount * weight(lines[index]) / weights);
+            encounter.LineAmounts[lines[index].Id] = share; left -= share;
+        }
+        if (encounter.State == PharmacyAuthorizationState.Authorized) { encounter.ProviderIdentity = providerIdentity; encounter.Fingerprint = PharmacyEncounter.ComputeFingerprint(account, encounter, lookup); }
+        data.SaveEncounterStrict(encounter);
+        sale.SetParticipation(allocation);
+    }
+
+    /// <summary>The code a claim gives an article, made from its name, so a name always gets the same code; none for a blank name.</summary>
+    internal static string? GeneratedPharmacyItemCode(string name) =>
+        string.IsNullOrWhiteSpace(name) ? null : "FAR-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(name.Trim().ToUpperInvariant()))).Substring(0, 12);
+
+    /// <summary>
+    /// Fixes the lots dispensed under a reservation: each active line still without one gets the
+    /// default lot, as the prescription screen (F4) would store it, so saving that screen later
+    /// leaves the authorised basket unchanged.
+    /// </summary>
+    internal static void RecordReservationLots(Account account, PharmacyEncounter encounter, string? reservation)
+    {
+        if (string.IsNullOrWhiteSpace(reservation)) return;
+        foreach (OrderLine line in account.Lines.Where(line => !line.IsRemoved && encounter.DispensingLines.All(lot => lot.LineId != line.Id)))
+            encounter.DispensingLines.Add(new PharmacyDispensingLine { LineId = line.Id, Lot = PharmacyDispensingLine.DefaultLot });
+    }
 }

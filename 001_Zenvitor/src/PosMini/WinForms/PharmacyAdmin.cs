@@ -140,6 +140,22 @@ internal sealed class PharmacyEncounter
     public string PendingNoteNumber { get; set; } = "";
     public string ReconciliationNote { get; set; } = "";
     public DateTime? ClosedAt { get; set; }
+    /// <summary>The access (episode) code of the coverage; a specialty needs one before it can be registered.</summary>
+    public string AccessCode { get; set; } = "";
+    public PharmacyCoverageMode CoverageMode { get; set; }
+    /// <summary>The professional recorded for entities that need a second authority.</summary>
+    public string? Authority { get; set; }
+    public string ReservationNumber { get; set; } = "";
+    public string? Username { get; set; }
+    public string? Authorizer { get; set; }
+    public string? MemberStatus { get; set; }
+    public string? PatientIdentification { get; set; }
+    public string HospitalBedEpisode { get; set; } = "";
+    public string HospitalBedNumber { get; set; } = "";
+    public int HospitalBedId { get; set; }
+    /// <summary>Who was refused, without keeping the key they typed.</summary>
+    public string CredentialFingerprint { get; set; } = "";
+    internal string? EffectiveAccessPhone => Request?.MemberPhoneNo;
 
     /// <summary>
     /// Serialises the customer identity, the clinical fields and the non-removed lines, ordered by
@@ -183,6 +199,121 @@ internal sealed class PharmacyEncounter
     internal bool RequiresReconciliation =>
         State is PharmacyAuthorizationState.Unknown or
             PharmacyAuthorizationState.Submitting or PharmacyAuthorizationState.Cancelling;
+
+    internal void SetEntity(int entityId, string entityName) { EntityId = entityId; EntityName = entityName; }
+
+    internal void SetBeneficiary(string memberCode) => MemberCode = memberCode.Trim();
+
+    /// <summary>
+    /// A manual registration is no authorisation to reconcile: the encounter stays a draft that
+    /// carries the allocation, under a "NoProvider|" identity so the dialog shows it as manual.
+    /// </summary>
+    internal void RecordManual(ParticipationAllocation allocation, string code)
+    {
+        State = PharmacyAuthorizationState.Draft; Allocation = allocation; ReservationCode = code;
+        ProviderIdentity = "NoProvider|Manual"; Message = "Comparticipação manual registada."; VerifiedAt = DateTime.Now;
+    }
+
+    /// <summary>
+    /// A test authorisation stays Authorized under its "Test|" identity, which the close check refuses;
+    /// without a provider the approval is a local registration, kept as a draft like a manual one.
+    /// </summary>
+    internal void RecordLocalProvider(PharmacyAuthorizationResult result, string mode, string? username, string? authorizer, PharmacyPatientMatches match)
+    {
+        State = mode == "Test" ? PharmacyAuthorizationState.Authorized : PharmacyAuthorizationState.Draft;
+        ProviderIdentity = $"{mode}|{username}"; SetEntity(result.Entity, result.EntityName);
+        AccessCode = result.AccessCode; ReservationCode = result.ReservationCode; Message = result.Message;
+        Username = username; Authorizer = authorizer; MemberStatus = match.MemberStatus; PatientIdentification = match.PatientIdentification; VerifiedAt = DateTime.Now;
+    }
+
+    internal void RecordAuthorization(PharmacyAuthorizationState state, string code, string? reservation, string? episode, string message,
+        string username, string authorizer, string? memberStatus, string? patientIdentification)
+    {
+        State = state; ReservationCode = code; ReservationNumber = reservation ?? ""; AccessCode = episode ?? AccessCode; Message = message;
+        Username = username; Authorizer = authorizer; MemberStatus = memberStatus; PatientIdentification = patientIdentification; VerifiedAt = DateTime.Now;
+    }
+
+    internal void RecordRejection(string reason, string code, string username, string authorizer, string credentialFingerprint)
+    {
+        State = PharmacyAuthorizationState.Rejected; Message = reason; ReservationCode = code;
+        Username = username; Authorizer = authorizer; CredentialFingerprint = credentialFingerprint; VerifiedAt = DateTime.Now;
+    }
+
+    internal void RecordAllocation(ParticipationAllocation allocation) => Allocation = allocation;
+
+    /// <summary>Drops every authorisation result; the prescription, dispensing and claim records stay.</summary>
+    internal void ClearState()
+    {
+        State = PharmacyAuthorizationState.Draft; Allocation = null; LineAmounts = []; Fingerprint = ""; ProviderIdentity = "";
+        ReservationCode = ""; ReservationNumber = ""; Message = ""; Username = null; Authorizer = null; VerifiedAt = null;
+    }
+
+    /// <summary>Takes back every value of a captured snapshot.</summary>
+    internal void ReplaceWith(PharmacyEncounterGuard snapshot)
+    {
+        PharmacyEncounter captured = snapshot.Restore();
+        foreach (var property in typeof(PharmacyEncounter).GetProperties().Where(p => p.CanWrite)) property.SetValue(this, property.GetValue(captured));
+    }
+}
+
+/// <summary>
+/// A snapshot of an encounter taken before a co-payment attempt, to roll it back on failure, and
+/// the default per-line amounts of a manual co-payment.
+/// </summary>
+internal sealed class PharmacyEncounterGuard
+{
+    private readonly string _snapshot;
+    private PharmacyEncounterGuard(string snapshot) => _snapshot = snapshot;
+
+    internal static PharmacyEncounterGuard Capture(PharmacyEncounter encounter) => new(JsonSerializer.Serialize(encounter));
+
+    /// <summary>A fresh copy each time, so one snapshot can be rolled back to more than once.</summary>
+    internal PharmacyEncounter Restore() => JsonSerializer.Deserialize<PharmacyEncounter>(_snapshot)!;
+
+    /// <summary>
+    /// On choosing a manual entity: amounts already held for that entity are kept, otherwise every
+    /// active line gets its default.
+    /// </summary>
+    internal static void RestoreOrPopulateManualDefaults(PharmacyEncounter encounter, ParticipationEntityProfile entity, IEnumerable<OrderLine> lines, Func<int, PharmacyProductProfile?> lookup, Func<Guid, decimal> participation) =>
+        Fill(encounter, lines, encounter.EntityId == entity.EntityId, lookup, participation);
+
+    /// <summary>Before registering: the encounter takes the entity, and each active line (only those) has an amount.</summary>
+    internal static void EnsureManualAllocations(PharmacyEncounter encounter, ParticipationEntityProfile entity, IEnumerable<OrderLine> lines, Func<int, PharmacyProductProfile?> lookup, Func<Guid, decimal> participation)
+    {
+        bool sameEntity = encounter.EntityId == entity.EntityId;
+        encounter.SetEntity(entity.EntityId, entity.EntityName);
+        Fill(encounter, lines, sameEntity, lookup, participation);
+    }
+
+    /// <summary>
+    /// A line's default is the amount the sale already co-pays on it or, failing that, the whole
+    /// line for a medicine (a product with a pharmacy profile) and nothing for other articles.
+    /// </summary>
+    private static void Fill(PharmacyEncounter encounter, IEnumerable<OrderLine> lines, bool keep, Func<int, PharmacyProductProfile?> lookup, Func<Guid, decimal> participation) =>
+        encounter.LineAmounts = lines.Where(line => !line.IsRemoved).ToDictionary(line => line.Id, line =>
+            keep && encounter.LineAmounts.TryGetValue(line.Id, out decimal kept) ? kept
+            : participation(line.Id) is > 0m and var current ? current
+            : lookup(line.ProductId) is null ? 0m : line.Total);
+}
+
+/// <summary>
+/// The pharmacy catalogue: medicine profiles from the company's local file and, from the ERP, the
+/// products whose stock in the till's sub-unit is kept by lot.
+/// </summary>
+internal sealed class PharmacyProductRepository(ZenvitorErpConfiguration configuration)
+{
+    internal IReadOnlyList<PharmacyProductProfile> Profiles() => new PharmacyDataStore(configuration.CompanyId).Products();
+
+    internal HashSet<int> ProductsWithTrackedLots()
+    {
+        using OdbcConnection connection = AccessOdbcConnectionFactory.Open(configuration, true);
+        using OdbcCommand command = new("SELECT DISTINCT PRODUTO_ID FROM PRODUTOS_LOTES WHERE SUB_UNIDADE_ID=? AND STOCK>0", connection);
+        command.Parameters.AddWithValue("?", configuration.WarehouseId);
+        using OdbcDataReader reader = command.ExecuteReader();
+        HashSet<int> products = [];
+        while (reader.Read()) products.Add(Convert.ToInt32(reader[0]));
+        return products;
+    }
 }
 
 internal sealed class PharmacyDataStore
@@ -214,6 +345,16 @@ internal sealed class PharmacyDataStore
     /// Overwrites the file with no state check, unlike the Begin methods.
     /// </summary>
     internal void SaveEncounter(PharmacyEncounter value) => Update($"atendimentos/{value.AccountId:N}.json", () => value, _ => value);
+    /// <summary>
+    /// Like SaveEncounter, but refuses to overwrite an ADV request still awaiting reconciliation,
+    /// checked under the same lock. Returns what was saved.
+    /// </summary>
+    internal PharmacyEncounter SaveEncounterStrict(PharmacyEncounter value)
+    {
+        Update($"atendimentos/{value.AccountId:N}.json", () => value, current => current.RequiresReconciliation
+            ? throw new InvalidOperationException("O resultado ADV deste atendimento é incerto. Reconcilie o pedido em F10.") : value);
+        return value;
+    }
 
     // Check and advance under the same shared lock. This prevents two Mini
     // clients sharing the installation from creating duplicate ADV requests.
@@ -364,17 +505,17 @@ internal class PharmacyEditorForm : Form
     /// Each call appends a row with a fixed height, puts the label in column 0 and the input in
     /// column 1, and returns the input for further setup.
     /// </summary>
-    internal T Field<T>(string label, T input, int height = 48) where T : Control
+    internal T Field<T>(string label, T input, int rowHeight = 48) where T : Control
     {
         var row = Fields.RowCount++;
-        Fields.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
+        Fields.RowStyles.Add(new RowStyle(SizeType.Absolute, rowHeight));
         var text = new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Theme.Muted };
         input.Dock = DockStyle.Fill; input.Margin = new Padding(4, 8, 4, 8); input.Font = Font; Fields.Controls.Add(text, 0, row); Fields.Controls.Add(input, 1, row); return input;
     }
     internal TextBox TextField(string label, string value = "", bool secret = false) => Field(label, new TextBox { Text = value, UseSystemPasswordChar = secret });
-    internal Button ActionButton(string title, Action action, bool primary = false)
+    internal Button ActionButton(string title, Action action, bool accent = false)
     {
-        var button = new Button { Text = title, AutoSize = true, MinimumSize = new Size(114, 40), FlatStyle = FlatStyle.Flat, BackColor = primary ? Theme.Brand : Theme.Surface, ForeColor = primary ? Color.White : Theme.Text, Cursor = Cursors.Hand };
+        var button = new Button { Text = title, AutoSize = true, MinimumSize = new Size(114, 40), FlatStyle = FlatStyle.Flat, BackColor = accent ? Theme.Brand : Theme.Surface, ForeColor = accent ? Color.White : Theme.Text, Cursor = Cursors.Hand };
         // Exceptions from the action are shown as a warning and do not propagate, so the dialog
         // stays open.
         button.Click += (_, _) => { try { action(); } catch (Exception e) { Warn(e.Message); } };
