@@ -146,8 +146,8 @@ public sealed class ParticipationService
             // provider sees only the client name the claim carries.
             var allocation = Task.Run(() => AuthorizeAsync(claim.Account with { CustomerName = claim.ClientName ?? "" }, entity,
                 claim.Lines.Sum(line => line.Total), claim.MemberCode)).GetAwaiter().GetResult();
-            return new(true, PharmacyAuthorizationStatus.Approved, allocation.Amount, allocation.AuthorizationCode, null,
-                "Comparticipação autorizada.", allocation.AuthorizationCode, null);
+            string? code = allocation.AuthorizationCode.Length == 0 ? null : allocation.AuthorizationCode;
+            return new(true, PharmacyAuthorizationStatus.Approved, allocation.Amount, code, null, "Comparticipação autorizada.", code, null);
         }
         catch (System.InvalidOperationException refused)
         {

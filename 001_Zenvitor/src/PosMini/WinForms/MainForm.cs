@@ -309,7 +309,8 @@ internal sealed partial class MainForm : Form
         PharmacyEncounter encounter = data.Encounter(account.Id);
         ParticipationAllocation allocation = encounter.Allocation ?? throw new InvalidOperationException("O atendimento não tem comparticipação registada.");
         List<OrderLine> lines = account.Lines.Where(line => !line.IsRemoved).ToList();
-        Func<OrderLine, decimal> weight = lines.Any(line => encounter.LineAmounts.GetValueOrDefault(line.Id) > 0m) ? line => encounter.LineAmounts.GetValueOrDefault(line.Id) : line => line.Total;
+        Dictionary<Guid, decimal> recorded = encounter.LineAmounts;
+        Func<OrderLine, decimal> weight = lines.Any(line => recorded.GetValueOrDefault(line.Id) > 0m) ? line => recorded.GetValueOrDefault(line.Id) : line => line.Total;
         decimal weights = lines.Sum(weight), left = allocation.Amount;
         encounter.LineAmounts = [];
         for (int index = 0; index < lines.Count && weights > 0m; index++)
