@@ -9,7 +9,6 @@
  * the encounter and remove the sale's participation.
  */
 using Zenvitor.PosGourmet.Core.Domain;
-using Zenvitor.PosGourmet.Core.Models;
 using Zenvitor.PosGourmet.Infrastructure;
 using Zenvitor.PosGourmet.WinForms;
 using Zenvitor.PosFarmacia.Adv;

@@ -14,7 +14,6 @@ using Zenvitor.PosMini.Infrastructure;
 using Zenvitor.PosGourmet.Infrastructure;
 using Zenvitor.PosFarmacia.Adv;
 using Zenvitor.PosGourmet.Core.Domain;
-using Zenvitor.PosGourmet.Core.Application;
 using Zenvitor.PosGourmet.WinForms;
 
 namespace Zenvitor.PosMini.WinForms;

@@ -7,7 +7,6 @@
  * can recolor the whole tree. ApplySize, which also re-runs on DPI change, switches row heights,
  * fonts and densities between a normal and a compact layout.
  */
-using Zenvitor.PosMini.Core.Models;
 namespace Zenvitor.PosMini.WinForms;
 
 internal sealed class PharmacyScreen : UserControl
