@@ -257,7 +257,7 @@ internal sealed partial class MainForm : Form
                             encounter.SetEntity(advProfile.EntityId, advProfile.EntityName);
                         }
                         // Only an Approved status becomes Authorized; any other authorised result
-                        // is kept as Pending.
+                        // is kept in review.
                         encounter.RecordAuthorization(result.Status == PharmacyAuthorizationStatus.Approved ? PharmacyAuthorizationState.Authorized : PharmacyAuthorizationState.InReview, result.AuthorizationCode ?? string.Empty, result.Reservation, result.Episode, result.Message, username, authorizer, encounter.MemberStatus, encounter.PatientIdentification);
                         RecordReservationLots(account, encounter, result.Reservation);
                         // Registration uses the amount returned by the claim, not the value typed
