@@ -344,6 +344,11 @@ CREATE TABLE LICENCA_POSTOS (
     DATA_REGISTO DATETIME NOT NULL
 );
 
+-- Co-payment partners: a third party's code at the till (an insurer's ADV payer code) and whether
+-- it is a partner entity.
+ALTER TABLE TERCEIROS ADD COLUMN CODIGO_POS VARCHAR(20);
+ALTER TABLE TERCEIROS ADD COLUMN ENTIDADE_PARCEIRA BIT NOT NULL DEFAULT 0;
+
 -- Stock kept by lot (batch) with its expiry, per product and sub-unit: the till leaves products
 -- with tracked lots in stock to be issued in the ERP (PharmacyProductRepository).
 CREATE TABLE PRODUTOS_LOTES (

@@ -124,6 +124,16 @@ INSERT INTO Navegador_Relatorios (Chave, Nome, Modulo, Ficheiro, FiltroSQL, Cate
 
 INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite) VALUES (3, 'StockArmazem', 1), (4, 'MapaCaixa', 1);
 
+-- Back office ---------------------------------------------------------------------------------
+
+UPDATE TERCEIROS SET CODIGO_POS = '500000001', ENTIDADE_PARCEIRA = 1 WHERE ID = 4;
+
+-- What the dashboard does with an issued document: DocTipo;<type>;Reimprimir|WhatsApp|Anular, and
+-- a credit note is created (DocTipo;NC;Criar).
+INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite) VALUES
+    (1, 'DocTipo;FR;Reimprimir', 1), (1, 'DocTipo;FR;WhatsApp', 1), (1, 'DocTipo;FR;Anular', 1), (1, 'DocTipo;NC;Criar', 1),
+    (2, 'DocTipo;FR;Reimprimir', 1), (2, 'DocTipo;FR;WhatsApp', 1);
+
 -- The antibiotic's stock in the central shop is kept by lot; one older lot is used up.
 INSERT INTO PRODUTOS_LOTES (PRODUTO_ID, SUB_UNIDADE_ID, LOTE, VALIDADE, STOCK) VALUES
     (3, 1, 'AMX-2407', '2027-06-30', 25), (3, 1, 'AMX-2311', '2025-11-30', 0);
