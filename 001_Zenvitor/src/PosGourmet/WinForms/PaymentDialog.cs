@@ -47,26 +47,26 @@ public sealed class PaymentDialog : Form
         StartPosition = FormStartPosition.CenterParent;
         ClientSize = ResponsiveLayout.DialogSize(860, 560);
         Font = new Font("Segoe UI", 11F);
-        Paint(this, PaymentVisualRole.Background);
+        Style(this, PaymentVisualRole.Background);
 
-        var header = Paint(new Panel { Dock = DockStyle.Top, Height = 76, Padding = new Padding(16, 0, 16, 0) }, PaymentVisualRole.Brand);
-        header.Controls.Add(Paint(new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Text = $"PAGAMENTO · {unitLabel.ToUpperInvariant()} #{account.Number:0000} · {table.Name}" }, PaymentVisualRole.Brand));
-        header.Controls.Add(Paint(new Label { Dock = DockStyle.Right, Width = 320, TextAlign = ContentAlignment.MiddleRight, Text = $"{_due:N2} Kz", Font = new Font("Segoe UI Semibold", 22F) }, PaymentVisualRole.Total));
+        var header = Style(new Panel { Dock = DockStyle.Top, Height = 76, Padding = new Padding(16, 0, 16, 0) }, PaymentVisualRole.Brand);
+        header.Controls.Add(Style(new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Text = $"PAGAMENTO · {unitLabel.ToUpperInvariant()} #{account.Number:0000} · {table.Name}" }, PaymentVisualRole.Brand));
+        header.Controls.Add(Style(new Label { Dock = DockStyle.Right, Width = 320, TextAlign = ContentAlignment.MiddleRight, Text = $"{_due:N2} Kz", Font = new Font("Segoe UI Semibold", 22F) }, PaymentVisualRole.Total));
 
         var left = Column();
         var find = Button("PROCURAR", PaymentVisualRole.Secondary, 110, 34);
         find.Click += (_, _) => Find();
-        foreach (Control input in new Control[] { _documents, _search, _found }) Paint(input, PaymentVisualRole.Surface);
-        Paint(_whatsApp, PaymentVisualRole.Secondary);
+        foreach (Control input in new Control[] { _documents, _search, _found }) Style(input, PaymentVisualRole.Surface);
+        Style(_whatsApp, PaymentVisualRole.Secondary);
         left.Controls.AddRange([Caption("Documento"), _documents, Caption("Cliente"), _customer, Row(_search, find), _found, _whatsApp]);
         var right = Column();
         right.Controls.Add(Caption("Valor recebido"));
         foreach (var method in paymentMethods)
         {
-            var amount = Paint(new NumericUpDown { DecimalPlaces = 2, Maximum = 999999999999M, ThousandsSeparator = true, Width = 200, AccessibleName = method.DisplayName }, PaymentVisualRole.Surface);
+            var amount = Style(new NumericUpDown { DecimalPlaces = 2, Maximum = 999999999999M, ThousandsSeparator = true, Width = 200, AccessibleName = method.DisplayName }, PaymentVisualRole.Surface);
             amount.ValueChanged += (_, _) => RefreshChange();
             _amounts.Add((method, amount));
-            right.Controls.Add(Row(Paint(new Label { Text = method.DisplayName, AutoSize = false, Size = new Size(150, 30), TextAlign = ContentAlignment.MiddleLeft }, PaymentVisualRole.Secondary), amount));
+            right.Controls.Add(Row(Style(new Label { Text = method.DisplayName, AutoSize = false, Size = new Size(150, 30), TextAlign = ContentAlignment.MiddleLeft }, PaymentVisualRole.Secondary), amount));
         }
         right.Controls.AddRange([_received, _change]);
         var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(12) };
@@ -157,7 +157,7 @@ public sealed class PaymentDialog : Form
         }
     }
 
-    private T Paint<T>(T control, PaymentVisualRole role) where T : Control
+    private T Style<T>(T control, PaymentVisualRole role) where T : Control
     {
         (control.BackColor, control.ForeColor) = role switch
         {
@@ -173,14 +173,14 @@ public sealed class PaymentDialog : Form
 
     private Button Button(string text, PaymentVisualRole role, int width, int height)
     {
-        var button = Paint(Theme.Button(text, Color.Empty, height), role);
+        var button = Style(Theme.Button(text, Color.Empty, height), role);
         button.Width = width;
         button.FlatAppearance.BorderColor = _palette.Border;
         return button;
     }
 
     private Label Caption(string text) =>
-        Paint(new Label { Text = text, AutoSize = true, Margin = new Padding(3, 10, 3, 2), Font = new Font("Segoe UI Semibold", 10F) }, PaymentVisualRole.Secondary);
+        Style(new Label { Text = text, AutoSize = true, Margin = new Padding(3, 10, 3, 2), Font = new Font("Segoe UI Semibold", 10F) }, PaymentVisualRole.Secondary);
 
     private static FlowLayoutPanel Column() => new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
 
