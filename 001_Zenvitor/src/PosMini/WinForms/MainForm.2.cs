@@ -93,7 +93,7 @@ internal sealed partial class MainForm : Form
         // The sale service's product list is reloaded from the catalog only when the product form
         // reports a change.
         if (form.Changed)
-            _sale.BaseService.ReplaceProducts(_catalogReader.Read().Products, true);
+            _sale.BaseService.ReplaceProducts(_catalogReader.Read().Products);
         RefreshAll();
     }
 
@@ -158,7 +158,7 @@ internal sealed partial class MainForm : Form
         _pharmacyScreen.BrandClicked += (_, _) => Execute(OpenDashboard);
         _pharmacyScreen.TerminalClicked += (_, _) => Execute(OpenShifts);
         // forceChecks makes a click on the connection indicator always run the sync health checks.
-        _pharmacyScreen.ConnectionClicked += async (_, _) => await RefreshSyncHealthAsync(forceChecks: true);
+        _pharmacyScreen.ConnectionClicked += async (_, _) => await RefreshSyncHealthAsync(showDetails: true);
         _pharmacyScreen.ParticipationDetailsClicked += (_, _) => Execute(() => ShowPharmacyDetails());
         _pharmacyScreen.ProductDetailsClicked += (_, _) => Execute(() => ShowPharmacyProduct());
         _syncStatusCard = new PosStatusCard("LIGAÇÃO", string.Empty, "recover") { StatusText = "A VALIDAR" };
@@ -361,7 +361,7 @@ internal sealed partial class MainForm : Form
         // the product form reports a change.
         if (!form.Changed) return;
         using var _ = PosWaitOverlay.Show(this, "A actualizar o catálogo de artigos…");
-        _sale.BaseService.ReplaceProducts(_catalogReader.Read().Products, true);
+        _sale.BaseService.ReplaceProducts(_catalogReader.Read().Products);
         RefreshCustomerDisplay(); RefreshAll();
     }
 
@@ -382,7 +382,7 @@ internal sealed partial class MainForm : Form
         // After the settings dialog, the operational context, customer display, line display and
         // scanner are all reloaded, so device and display settings are read again.
         ReloadOperationalContext();
-        RefreshCustomerDisplay(force: true, reloadLineDisplay: true);
+        RefreshCustomerDisplay(recreate: true, showError: true);
         RefreshAll();
         _lineDisplay.Reload();
         StartScanner();

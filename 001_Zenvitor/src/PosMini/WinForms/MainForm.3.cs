@@ -8,8 +8,8 @@
  * already Danger. Online polling turns pending employee orders for the open shift into suspended
  * accounts. Product search tries PLU, then the search service, then pharmacy profile fields.
  */
+using Zenvitor.PosGourmet.Core;
 using Zenvitor.PosGourmet.Core.Domain;
-using PrinterSettings = Zenvitor.PosMini.Core.PrinterSettings;
 using Zenvitor.PosGourmet.Infrastructure;
 using Zenvitor.PosGourmet.WinForms;
 using Zenvitor.PosMini.Core;
@@ -67,7 +67,7 @@ internal sealed partial class MainForm : Form
         Shown += (_, _) =>
         {
             AdjustResponsiveLayout();
-            RefreshCustomerDisplay(first: false, ensureDisplay: true);
+            RefreshCustomerDisplay(recreate: false, showError: true);
             FocusSearch();
             StartSyncHealthMonitoring();
             StartOnlineOrderPolling();
@@ -87,7 +87,7 @@ internal sealed partial class MainForm : Form
         _themeManager.Toggle(this);
         Theme.SetRuntimeMode(_themeManager.Mode == PosThemeMode.Dark);
         ApplyCurrentTheme();
-        RefreshCustomerDisplay(first: true, ensureDisplay: false);
+        RefreshCustomerDisplay(recreate: true, showError: false);
         PaintRows();
     }
 
@@ -126,7 +126,7 @@ internal sealed partial class MainForm : Form
         _printerStatus.StatusText = printerAvailable ? "OK" : "INDISPONÍVEL";
         // The role is registered again on every refresh, so the card's colour follows the current
         // availability.
-        _themeManager.Register(_printerStatus, printerAvailable ? PosThemeRole.Available : PosThemeRole.Unavailable);
+        _themeManager.Register(_printerStatus, printerAvailable ? PosThemeRole.Positive : PosThemeRole.Danger);
         _themeManager.Register(_documentStatus, PosThemeRole.Surface);
     }
 
@@ -459,7 +459,7 @@ internal sealed partial class MainForm : Form
         {
             throw new InvalidOperationException("A abertura da gaveta ainda não está configurada. Abra Configuração POS > Opções POS Farmácia > Gaveta.");
         }
-        if (!AuthorizeOperation(RestrictedOperation.OpenCashDrawer, "Abertura da gaveta de dinheiro").Granted) return;
+        if (!AuthorizeOperation(RestrictedOperation.OpenCashDrawer, "Abertura da gaveta de dinheiro", null, null).Granted) return;
         CashDrawerController.Open(_settings.CashDrawer);
         Feedback(true, "COMANDO DE ABERTURA ENVIADO À GAVETA");
     }

@@ -104,7 +104,7 @@ internal sealed partial class MainForm : Form
     {
         // Authorization is asked before the dialog opens, so an unauthorized cashier never sees
         // the customer list.
-        if (!AuthorizeOperation(RestrictedOperation.IdentifyCustomer, "Identificação/alteração do cliente").Granted)
+        if (!AuthorizeOperation(RestrictedOperation.IdentifyCustomer, "Identificação/alteração do cliente", null, null).Granted)
             return;
 
         using var dialog = new CustomerSelectionDialog(_customers);
@@ -135,7 +135,7 @@ internal sealed partial class MainForm : Form
             return;
         }
 
-        if (!AuthorizeOperation(RestrictedOperation.IdentifyCustomer, "Remoção do cliente da venda").Granted)
+        if (!AuthorizeOperation(RestrictedOperation.IdentifyCustomer, "Remoção do cliente da venda", null, null).Granted)
             return;
 
         _sale.ClearCustomer();
@@ -374,7 +374,7 @@ internal sealed partial class MainForm : Form
     {
         var account = _sale.CurrentAccount ?? throw new InvalidOperationException("Não existe venda activa.");
         // Promotions are authorized under ChangeUnitPrice before the dialog opens.
-        if (!AuthorizeOperation(RestrictedOperation.ChangeUnitPrice, "Aplicação de promoção/lista de preços à venda").Granted)
+        if (!AuthorizeOperation(RestrictedOperation.ChangeUnitPrice, "Aplicação de promoção/lista de preços à venda", null, null).Granted)
             return;
 
         using var dialog = new AccountPriceListDialog(_sale.BaseService, _priceLists, account, _user, true);
@@ -473,7 +473,7 @@ internal sealed partial class MainForm : Form
                 {
                     var authorization = AuthorizeOperation(
                         RestrictedOperation.CashWithdrawal,
-                        $"Sangria de {amount:N2} Kz — {reason}");
+                        $"Sangria de {amount:N2} Kz — {reason}", null, null);
                     if (!authorization.Granted)
                         return null;
 

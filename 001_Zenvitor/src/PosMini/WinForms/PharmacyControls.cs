@@ -353,9 +353,9 @@ internal sealed class PharmacySearchTextBox : TextBox
         // Draws only for the two listed message numbers, and only when WParam carries a
         // device-context handle, the box is empty and a placeholder is set; otherwise the default
         // handling is all that runs.
-        if (message.Msg is not (0x317 or 0x318) || message.WParam == nint.Zero || TextLength != 0 || string.IsNullOrWhiteSpace(PlaceholderText)) return;
+        if (message.Msg is not (0x317 or 0x318) || message.WParam == IntPtr.Zero || TextLength != 0 || string.IsNullOrWhiteSpace(this.PlaceholderText)) return;
         using var graphics = Graphics.FromHdc(message.WParam);
-        TextRenderer.DrawText(graphics, PlaceholderText, Font, ClientRectangle, PlaceholderColor, TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
+        TextRenderer.DrawText(graphics, this.PlaceholderText, Font, ClientRectangle, PlaceholderColor, TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
     }
 }
 

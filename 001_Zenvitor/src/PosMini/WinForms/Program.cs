@@ -23,7 +23,7 @@ internal static class Program
     {
         // Setting the defaults for new threads as well as the UI culture makes later pool threads
         // format numbers and dates with pt-AO too.
-        var portugueseCulture = CultureInfo.GetCultureInfo("pt-AO");
+        var portugueseCulture = CultureInfo.GetCultureInfo("pt-PT");
         CultureInfo.DefaultThreadCurrentCulture = portugueseCulture;
         CultureInfo.DefaultThreadCurrentUICulture = portugueseCulture;
         ApplicationConfiguration.Initialize();

@@ -275,7 +275,7 @@ internal sealed class SettingsForm : Form
     {
         var values = new List<decimal>();
         // Each piece is trimmed and empty pieces are dropped, so "20; ;50" yields "20" and "50".
-        foreach (var raw in text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var raw in text.Split(';').Select(part => part.Trim()).Where(part => part.Length > 0))
         {
             // The current culture is tried first and the invariant culture only if that fails, so
             // text either culture accepts parses, and the current culture's reading wins when both
