@@ -134,6 +134,7 @@ public sealed class AccessErpMiniLinePermissionReader(ZenvitorErpConfiguration c
         RestrictedOperation.ChangeTaxRate => ["taxa", "iva", "imposto"],
         RestrictedOperation.RemoveProduct => ["RemoverLinhas", "remover"],
         RestrictedOperation.SellWithoutStock => ["SemStock"],
+        RestrictedOperation.IdentifyCustomer => ["cliente"],
         RestrictedOperation.ManualMemberCategory => ["RestringirEntidadeManual"],
         RestrictedOperation.CashWithdrawal => ["sangria"],
         RestrictedOperation.OpenCashDrawer => ["AbrirGaveta"],

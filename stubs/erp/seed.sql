@@ -137,3 +137,7 @@ INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite) VALUES
 -- The antibiotic's stock in the central shop is kept by lot; one older lot is used up.
 INSERT INTO PRODUTOS_LOTES (PRODUTO_ID, SUB_UNIDADE_ID, LOTE, VALIDADE, STOCK) VALUES
     (3, 1, 'AMX-2407', '2027-06-30', 25), (3, 1, 'AMX-2311', '2025-11-30', 0);
+
+-- Identifying the sale's customer at the till (DocTipo;<type>;cliente); a cashier asks a supervisor.
+INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite) VALUES
+    (1, 'DocTipo;FR;cliente', 1), (2, 'DocTipo;FR;cliente', 1), (4, 'DocTipo;FR;cliente', 1);

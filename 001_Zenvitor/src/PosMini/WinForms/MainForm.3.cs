@@ -19,6 +19,8 @@ namespace Zenvitor.PosMini.WinForms;
 
 internal sealed partial class MainForm : Form
 {
+    private new int DeviceDpi => ControlDpi.Of(this);
+    private new int LogicalToDeviceUnits(int value) => value * DeviceDpi / 96;
     /// <summary>
     /// Every handler here is added with +=, so each extra call would attach a second copy and run
     /// every action twice.

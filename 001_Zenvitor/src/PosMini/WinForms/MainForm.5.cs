@@ -373,7 +373,7 @@ internal sealed partial class MainForm : Form
                 // The caption tag carries the lot label, the prescription flag and the line
                 // conditions that are used when drawing the description cell.
                 row.Cells["Description"].Tag = new PharmacyLineCaption(PharmacyLineLotLabel?.Invoke(line.Id) ?? "", product?.RequiresPrescription ?? false, LineConditions(line, visible));
-                if (line.Id == (selectLine ?? _highlightedLine)) row.Selected = true;
+                if (line.Id == (selectLine ?? _highlightedLine)) { _grid.ClearSelection(); row.Selected = true; }
             }
         }
         RefreshTotals(account);

@@ -431,6 +431,7 @@ internal sealed class PharmacyDataStore
 
 internal class PharmacyEditorForm : Form
 {
+    private new int LogicalToDeviceUnits(int value) => value * ControlDpi.Of(this) / 96;
     private readonly Label _descriptionHeader;
     /// <summary>
     /// Blocks re-entry while OnLayout resizes the header, since that resize triggers layout again.

@@ -269,6 +269,7 @@ internal sealed class PharmacyActionButton : Control, IPosThemeAware
 /// </summary>
 internal sealed class PharmacySearchControl : UserControl, IPosThemeAware
 {
+    private new int DeviceDpi => ControlDpi.Of(this);
     internal event EventHandler? LongPressed;
     /// <summary>
     /// Kept as the text box's placeholder, which PharmacySearchTextBox paints in the theme colour.
@@ -371,6 +372,7 @@ internal sealed record PharmacyLineCaption(string Lot, bool RequiresPrescription
 /// </summary>
 internal sealed class PharmacyProductGrid : DataGridView, IPosThemeAware
 {
+    private new int DeviceDpi => ControlDpi.Of(this);
     /// <summary>
     /// Row density can differ from header density; the fonts in the custom cell painting follow
     /// this flag.

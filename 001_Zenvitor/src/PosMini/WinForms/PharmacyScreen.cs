@@ -11,6 +11,7 @@ namespace Zenvitor.PosMini.WinForms;
 
 internal sealed class PharmacyScreen : UserControl
 {
+    private new int DeviceDpi => ControlDpi.Of(this);
     private readonly PosThemeManager _theme;
     /// <summary>
     /// These tables are kept as fields because ApplySize later rewrites their row and column styles
