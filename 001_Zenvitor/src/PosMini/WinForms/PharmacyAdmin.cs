@@ -496,11 +496,12 @@ internal class PharmacyEditorForm : Form
         finally { _measuringDescription = false; }
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    protected override void WndProc(ref Message m)
     {
-        base.OnDpiChanged(e);
-        // Scaled units change with DPI, so the header is measured again.
-        PerformLayout();
+        base.WndProc(ref m);
+        // Scaled units change with DPI (WM_DPICHANGED), so the header is measured again. Watched
+        // here because Mono lacks DpiChangedEventArgs, so an OnDpiChanged override fails to load.
+        if (m.Msg == 0x02E0) PerformLayout();
     }
     /// <summary>
     /// Each call appends a row with a fixed height, puts the label in column 0 and the input in
