@@ -280,22 +280,4 @@ internal sealed partial class MainForm : Form
         }, true);
         if (form.ShowDialog(owner) == DialogResult.OK) owner.Close();
     }
-
-    /// <summary>
-    /// Stops and disposes the window's timers, devices and services; the null-conditional calls
-    /// cover the online-order timer and scanner, which may not exist.
-    /// </summary>
-    private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
-    {
-        _clockTimer.Stop();
-        _clockTimer.Dispose();
-        _syncHealthTimer.Stop();
-        _syncHealthTimer.Dispose();
-        _onlineOrderTimer?.Stop();
-        _onlineOrderTimer?.Dispose();
-        _scanner?.Dispose();
-        _onlineOrderManager.Dispose();
-        CloseCustomerDisplay();
-        _lineDisplay.Dispose();
-    }
 }
