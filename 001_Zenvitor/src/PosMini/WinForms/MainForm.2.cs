@@ -157,7 +157,7 @@ internal sealed partial class MainForm : Form
         _pharmacyScreen.HeaderTools.Controls.Add(HeaderToolButton("menu", ShowMainMenu));
         _pharmacyScreen.BrandClicked += (_, _) => Execute(OpenDashboard);
         _pharmacyScreen.TerminalClicked += (_, _) => Execute(OpenShifts);
-        // forceChecks makes a click on the connection indicator always run the sync health checks.
+        // showDetails makes a click on the connection indicator show the checks as running.
         _pharmacyScreen.ConnectionClicked += async (_, _) => await RefreshSyncHealthAsync(showDetails: true);
         _pharmacyScreen.ParticipationDetailsClicked += (_, _) => Execute(() => ShowPharmacyDetails());
         _pharmacyScreen.ProductDetailsClicked += (_, _) => Execute(() => ShowPharmacyProduct());
