@@ -34,6 +34,8 @@ var certificateRequest = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorit
 var names = new SubjectAlternativeNameBuilder();
 names.AddIpAddress(IPAddress.Loopback);
 names.AddDnsName("localhost");
+// Mono checks the name asked for only against DNS names, so the address stands as one too.
+names.AddDnsName("127.0.0.1");
 certificateRequest.CertificateExtensions.Add(names.Build());
 var certificate = certificateRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
 if (args.Length > 1) File.WriteAllText(args[1], certificate.ExportCertificatePem());
