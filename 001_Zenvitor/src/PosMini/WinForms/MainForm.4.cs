@@ -46,7 +46,7 @@ internal sealed partial class MainForm : Form
             .Where(line => !line.IsRemoved && line.ProductId == selected.Id)
             .Sum(line => Math.Max(0m, line.Quantity)) ?? 0m;
         // Only stock-controlled products are checked. Example: stock 2, already 2 on the sale,
-        // adding 1 gives 2 < 3, so exceedsStock is true. Overselling needs ChangeSaleTotal
+        // adding 1 gives 2 < 3, so exceedsStock is true. Overselling needs SellWithoutStock
         // authorization, and the flag is passed on to AddProduct.
         var exceedsStock = selected.ControlsStock && selected.Stock < currentLinkedQuantity + quantity;
         if (exceedsStock && !AuthorizeOperation(RestrictedOperation.SellWithoutStock, "Venda sem stock de " + selected.Name, selected.Id, quantity).Granted)
