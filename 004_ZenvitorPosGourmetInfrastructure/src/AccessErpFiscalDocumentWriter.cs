@@ -104,13 +104,13 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
     public void ValidateLicenseForDocumentClosing()
     {
         using OdbcConnection connection = AccessOdbcConnectionFactory.Open(configuration, true);
-        using OdbcCommand command = Command(connection, null, """
+        using OdbcCommand command = ErpSql.Command(connection, null, """
             SELECT L.VALIDADE FROM LICENCA AS L INNER JOIN EMPRESA AS E ON L.NIF=E.NIF
              WHERE L.FECHO_DOCUMENTOS<>0 AND Len(Trim(L.CHAVE & ''))>0
             """);
         using OdbcDataReader reader = command.ExecuteReader();
         while (reader.Read())
-            if (Date(reader, "VALIDADE") >= DateTime.Today) return;
+            if (reader.Date("VALIDADE") >= DateTime.Today) return;
         throw new InvalidOperationException("A licença do Zenvitor ERP não permite fechar documentos neste posto. Contacte o suporte Zenvitor.");
     }
 
@@ -119,7 +119,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
     {
         using OdbcConnection connection = AccessOdbcConnectionFactory.Open(configuration, true);
         List<string> missing = [];
-        using (OdbcCommand company = Command(connection, null, "SELECT TOP 1 NOME,NIF FROM EMPRESA ORDER BY ID"))
+        using (OdbcCommand company = ErpSql.Command(connection, null, "SELECT TOP 1 NOME,NIF FROM EMPRESA ORDER BY ID"))
         using (OdbcDataReader reader = company.ExecuteReader())
             if (!reader.Read() || reader.Text("NOME").Length == 0 || reader.Text("NIF").Length == 0)
                 missing.Add("os dados da empresa (nome e NIF)");
@@ -207,7 +207,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
     public void LinkParticipation(int mainId, int creditId, int companionId, ParticipationAllocation allocation)
     {
         using OdbcConnection connection = AccessOdbcConnectionFactory.Open(configuration, false);
-        using OdbcCommand linked = Command(connection, null, "SELECT TOP 1 ID FROM FACTURAS_COMPARTICIPACAO WHERE FACTURA_ID=?", mainId);
+        using OdbcCommand linked = ErpSql.Command(connection, null, "SELECT TOP 1 ID FROM FACTURAS_COMPARTICIPACAO WHERE FACTURA_ID=?", mainId);
         if (linked.ExecuteScalar() is not (null or DBNull)) return;
         Insert(connection, null, "FACTURAS_COMPARTICIPACAO", new Dictionary<string, object?>
         {
@@ -256,7 +256,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
             ProductInfo product = products[(int)line.Values["PRODUTO_ID"]!];
             decimal quantity = type.StockMovement * line.Calculation.Quantity;
             // A product with no stock record in the sub-unit can't move there, and the document stops.
-            if (Execute(connection, transaction, "UPDATE PRODUTOS_SUBUNIDADE SET STOCK=STOCK+? WHERE PRODUTO_ID=? AND SUB_UNIDADE_ID=?",
+            if (connection.Execute(transaction, "UPDATE PRODUTOS_SUBUNIDADE SET STOCK=STOCK+? WHERE PRODUTO_ID=? AND SUB_UNIDADE_ID=?",
                     quantity, product.Id, configuration.WarehouseId) != 1)
                 throw new InvalidOperationException($"O artigo {product.Name} não tem stock registado na subunidade {configuration.WarehouseId}.");
             Insert(connection, transaction, "STOCK_MOVIMENTOS", new Dictionary<string, object?>
@@ -280,16 +280,16 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
         }
         if (source is not null && Math.Min(outstanding, source.Outstanding) is > 0m and var applied)
         {
-            Execute(connection, transaction, "UPDATE FACTURAS SET VALOR_PENDENTE=VALOR_PENDENTE-? WHERE ID=?", applied, source.Id);
+            connection.Execute(transaction, "UPDATE FACTURAS SET VALOR_PENDENTE=VALOR_PENDENTE-? WHERE ID=?", applied, source.Id);
             outstanding -= applied;
         }
         string hash = Hash(now, number, inserted.GrossTotal, numerator.PreviousHash);
-        Execute(connection, transaction, """
+        connection.Execute(transaction, """
             UPDATE FACTURAS SET TOTAL_ILIQUIDO=?,TOTAL_IVA=?,TOTAL_DESCONTO=?,TOTAL=?,TOTAL_PAGO=?,TROCO=?,VALOR_PENDENTE=?,
              LINHAS=?,LINHAS_REMOVIDAS=?,HASH=? WHERE ID=?
             """, inserted.NetTotal, inserted.VatTotal, inserted.DiscountTotal, inserted.GrossTotal, paid, change, outstanding,
             inserted.ActiveCount, inserted.RemovedCount, hash, id);
-        Execute(connection, transaction, "UPDATE FACTURAS_NUMERADOR SET ULTIMO_DOCUMENTO_ID=?,ULTIMO_HASH=? WHERE ID=?", id, hash, numerator.Id);
+        connection.Execute(transaction, "UPDATE FACTURAS_NUMERADOR SET ULTIMO_DOCUMENTO_ID=?,ULTIMO_HASH=? WHERE ID=?", id, hash, numerator.Id);
         transaction.Commit();
         return new(id, number, hash);
     }
@@ -330,7 +330,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
         if (now < row.LastDate)
             throw new InvalidOperationException($"A data do computador é anterior à do último documento {type.Code} ({row.LastDate:dd/MM/yyyy HH:mm}). Corrija a data e hora.");
         // The number must still be the last one read: a till that took it first makes this fail.
-        if (Execute(connection, transaction, "UPDATE FACTURAS_NUMERADOR SET NUMERO=?,DATA_ULTIMO=? WHERE ID=? AND NUMERO=?",
+        if (connection.Execute(transaction, "UPDATE FACTURAS_NUMERADOR SET NUMERO=?,DATA_ULTIMO=? WHERE ID=? AND NUMERO=?",
                 row.Number + 1, now, row.Id, row.Number) != 1)
             throw new InvalidOperationException("O numerador foi usado por outro posto ao mesmo tempo; volte a emitir.");
         return new(row.Id, row.Number + 1, row.Prefix, row.Suffix, row.PerWarehouse, row.LastDocumentId, row.LastHash);
@@ -339,7 +339,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
     /// <summary>The type's series for the year: the sub-unit's own before a company-wide one.</summary>
     private NumeratorRow? FindNumerator(OdbcConnection connection, OdbcTransaction? transaction, int typeId, int year)
     {
-        using OdbcCommand command = Command(connection, transaction, """
+        using OdbcCommand command = ErpSql.Command(connection, transaction, """
             SELECT TOP 1 ID,FACTURA_TIPO_ID,SUB_UNIDADE_ID,ANO,PREFIXO,SUFIXO,NUMERO,DATA_INICIAL,DATA_FINAL,DATA_ULTIMO,
              ULTIMO_DOCUMENTO_ID,ULTIMO_HASH,POR_SUBUNIDADE FROM FACTURAS_NUMERADOR
              WHERE FACTURA_TIPO_ID=? AND ANO=? AND (POR_SUBUNIDADE=0 OR SUB_UNIDADE_ID=?) ORDER BY Abs(POR_SUBUNIDADE) DESC
@@ -347,15 +347,15 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
         using OdbcDataReader reader = command.ExecuteReader();
         return reader.Read()
             ? new(reader.Integer("ID"), reader.Integer("FACTURA_TIPO_ID"), reader.Integer("SUB_UNIDADE_ID"), reader.Integer("ANO"),
-                reader.Text("PREFIXO"), reader.Text("SUFIXO"), reader.Integer("NUMERO"), Date(reader, "DATA_INICIAL"),
-                Date(reader, "DATA_FINAL"), Date(reader, "DATA_ULTIMO"), reader.Integer("ULTIMO_DOCUMENTO_ID"),
+                reader.Text("PREFIXO"), reader.Text("SUFIXO"), reader.Integer("NUMERO"), reader.Date("DATA_INICIAL"),
+                reader.Date("DATA_FINAL"), reader.Date("DATA_ULTIMO"), reader.Integer("ULTIMO_DOCUMENTO_ID"),
                 reader.Text("ULTIMO_HASH"), reader.Flag("POR_SUBUNIDADE"))
             : null;
     }
 
     private static List<DocumentTypeInfo> ReadTypes(OdbcConnection connection, string filter, params object[] values)
     {
-        using OdbcCommand command = Command(connection, null, TypeQuery + " " + filter + " ORDER BY T.ID", values);
+        using OdbcCommand command = ErpSql.Command(connection, null, TypeQuery + " " + filter + " ORDER BY T.ID", values);
         using OdbcDataReader reader = command.ExecuteReader();
         List<DocumentTypeInfo> types = [];
         while (reader.Read())
@@ -370,7 +370,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
 
     private static ProductInfo? ReadProduct(OdbcConnection connection, int productId)
     {
-        using OdbcCommand command = Command(connection, null, """
+        using OdbcCommand command = ErpSql.Command(connection, null, """
             SELECT P.ID,P.Artigo,P.NOME,P.IVA_ID,I.TAXA,P.MOVIMENTA_STOCK,P.UNIDADE_BASE_ID,P.UNIDADE_VENDA_ID,P.FACTOR_VENDA,P.UNIDADE
              FROM PRODUTOS AS P LEFT JOIN IVA AS I ON I.ID=P.IVA_ID WHERE P.ID=?
             """, productId);
@@ -384,7 +384,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
 
     private static ReceiptSource ReadSource(OdbcConnection connection, int documentId)
     {
-        using OdbcCommand command = Command(connection, null, """
+        using OdbcCommand command = ErpSql.Command(connection, null, """
             SELECT F.ID,F.DOCUMENTO,F.FACTURA_TIPO_ID,F.CLIENTE_ID,F.CLIENTE_NOME,F.CLIENTE_NIF,F.CLIENTE_TELEFONE,F.TOTAL,
              F.TOTAL_PAGO,F.VALOR_PENDENTE,F.ANULADO,F.BLOQUEADO,T.MOVIMENTO_FINANCEIRO,T.DOCUMENTO_LIQUIDACAO,T.CONTA_CORRENTE
              FROM FACTURAS AS F INNER JOIN FACTURAS_TIPO AS T ON T.ID=F.FACTURA_TIPO_ID WHERE F.ID=?
@@ -400,7 +400,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
 
     private static ExistingFiscalIssue? FindIssued(OdbcConnection connection, string where, object[] key)
     {
-        using OdbcCommand command = Command(connection, null, "SELECT TOP 1 ID,DOCUMENTO,HASH,FACTURA_TIPO_ID,TOTAL FROM FACTURAS WHERE ANULADO=0 AND " + where, key);
+        using OdbcCommand command = ErpSql.Command(connection, null, "SELECT TOP 1 ID,DOCUMENTO,HASH,FACTURA_TIPO_ID,TOTAL FROM FACTURAS WHERE ANULADO=0 AND " + where, key);
         using OdbcDataReader reader = command.ExecuteReader();
         return reader.Read()
             ? new(new(reader.Integer("ID"), reader.Text("DOCUMENTO"), reader.Text("HASH")), reader.Integer("FACTURA_TIPO_ID"), Money.Round(reader.Amount("TOTAL")))
@@ -416,33 +416,10 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
             entry.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), entry.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
             number, total.ToString("0.00", CultureInfo.InvariantCulture), previousHash))));
 
-    private static DateTime Date(OdbcDataReader reader, string name) =>
-        reader.Value(name) is { } value ? Convert.ToDateTime(value, CultureInfo.InvariantCulture) : DateTime.MinValue;
-
-    /// <summary>A command with its ? parameters in order; amounts go to the ERP as Double, flags as 1/0.</summary>
-    private static OdbcCommand Command(OdbcConnection connection, OdbcTransaction? transaction, string sql, params object?[] values)
-    {
-        OdbcCommand command = new(sql, connection, transaction) { CommandTimeout = 30 };
-        foreach (object? value in values)
-            command.Parameters.AddWithValue("@p" + command.Parameters.Count, value switch
-            {
-                null => DBNull.Value, decimal amount => (double)amount, bool flag => flag ? 1 : 0, _ => value
-            });
-        return command;
-    }
-
-    private static int Execute(OdbcConnection connection, OdbcTransaction? transaction, string sql, params object?[] values)
-    {
-        using OdbcCommand command = Command(connection, transaction, sql, values);
-        return command.ExecuteNonQuery();
-    }
-
     private static int Insert(OdbcConnection connection, OdbcTransaction? transaction, string table, IEnumerable<KeyValuePair<string, object?>> values)
     {
         List<KeyValuePair<string, object?>> columns = [.. values];
-        Execute(connection, transaction, $"INSERT INTO {table} ({string.Join(",", columns.Select(pair => pair.Key))}) VALUES ({string.Join(",", columns.Select(_ => "?"))})",
+        return connection.Insert(transaction, $"INSERT INTO {table} ({string.Join(",", columns.Select(pair => pair.Key))}) VALUES ({string.Join(",", columns.Select(_ => "?"))})",
             [.. columns.Select(pair => pair.Value)]);
-        using OdbcCommand identity = Command(connection, transaction, "SELECT @@IDENTITY");
-        return Convert.ToInt32(identity.ExecuteScalar());
     }
 }

@@ -39,7 +39,8 @@ internal static class ErpSql
     public static DateTime Date(this OdbcDataReader reader, string name) =>
         reader.Value(name) is { } value ? Convert.ToDateTime(value, CultureInfo.InvariantCulture) : DateTime.MinValue;
 
-    private static OdbcCommand Command(OdbcConnection connection, OdbcTransaction? transaction, string sql, object?[] values)
+    /// <summary>A command with its ? parameters in order.</summary>
+    public static OdbcCommand Command(OdbcConnection connection, OdbcTransaction? transaction, string sql, params object?[] values)
     {
         OdbcCommand command = new(sql, connection, transaction) { CommandTimeout = 30 };
         foreach (object? value in values)
