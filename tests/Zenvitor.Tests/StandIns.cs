@@ -28,29 +28,20 @@ internal static class StandIns
 
     /// <summary>
     /// Runs stubs/NAME/bin/PROJECT.dll (built with the solution) with the given arguments, the first
-    /// being its port, and waits until the port accepts connections.
+    /// being its port, and waits for the line each stand-in prints once it listens. Probing the port
+    /// instead races HttpListener.Start, which can crash on a connection that arrives while it starts.
     /// </summary>
     public static Server Start(string name, string project, int port, params string[] arguments)
     {
         var dll = Path.Combine(Root, "stubs", name, "bin", project + ".dll");
         var quoted = new[] { dll, port.ToString() }.Concat(arguments).Select(value => "\"" + value + "\"");
-        var start = new ProcessStartInfo("dotnet", string.Join(" ", quoted)) { UseShellExecute = false };
+        var start = new ProcessStartInfo("dotnet", string.Join(" ", quoted)) { UseShellExecute = false, RedirectStandardOutput = true };
         var process = Process.Start(start)!;
-        for (var attempt = 0; attempt < 100; attempt++)
-        {
-            try
-            {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, port);
-                return new Server(process, port);
-            }
-            catch (SocketException)
-            {
-                if (process.HasExited) break;
-                Thread.Sleep(100);
-            }
-        }
-        process.Kill();
+        var ready = new TaskCompletionSource<bool>();
+        process.OutputDataReceived += (_, line) => { if (line.Data is not null) ready.TrySetResult(true); };
+        process.BeginOutputReadLine();
+        if (ready.Task.Wait(TimeSpan.FromSeconds(10))) return new Server(process, port);
+        if (!process.HasExited) process.Kill();
         throw new InvalidOperationException($"The stand-in {name} did not start on port {port}.");
     }
 
