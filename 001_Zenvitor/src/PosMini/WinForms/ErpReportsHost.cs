@@ -265,6 +265,7 @@ internal sealed class ExtraReportResultForm : Form
         {
             BackColor = _colors.Surface,
             ForeColor = _colors.TextPrimary,
+            Font = _grid.Font,
             SelectionBackColor = _colors.SelectedRow,
             SelectionForeColor = _colors.TextPrimary
         };

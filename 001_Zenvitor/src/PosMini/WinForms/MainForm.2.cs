@@ -88,12 +88,15 @@ internal sealed partial class MainForm : Form
         // Preselects the product only when exactly one row is selected and that row carries an
         // order line. Otherwise it passes 0.
         var productId = _grid.SelectedRows.Count == 1 && _grid.SelectedRows[0].Tag is OrderLine line ? line.ProductId : 0;
-        using var form = new PharmacyProductManagementForm(_configuration, _productManager, _user, _permissions, productId);
+        using var form = new PharmacyProductManagementForm(_configuration, _productManager, _user, _permissions, productId, _pharmacyData);
         form.ShowDialog(this);
-        // The sale service's product list is reloaded from the catalog only when the product form
-        // reports a change.
+        // The sale service's product list and the pharmacy profiles are reloaded only when the
+        // product form reports a change.
         if (form.Changed)
+        {
             _sale.BaseService.ReplaceProducts(_catalogReader.Read().Products);
+            _pharmacyProfiles = _pharmacyCatalog.Profiles().ToDictionary(p => p.ProductId);
+        }
         RefreshAll();
     }
 

@@ -161,7 +161,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private void OpenSettings()
     {
-        using SettingsForm form = new(_settings, _settingsStore, _erpSettings.Read().Documents, OpenParticipationSettings);
+        using SettingsForm form = new(_settings, _settingsStore, _erpSettings.Read().Documents, OpenStationParticipationSettings);
         if (form.ShowDialog(this) != DialogResult.OK) return;
         _linePermissions.UseDocumentType(_settings.LinePermissionDocumentId);
         _actions.Controls.Clear();
@@ -172,11 +172,23 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Passed to SettingsForm as the callback for opening participation entity settings.
+    /// Passed to AdvSettingsDialog as the callback for opening participation entity settings.
     /// </summary>
     private void OpenParticipationSettings()
     {
         OpenPharmacyEntitySettings();
+    }
+
+    /// <summary>
+    /// Passed to SettingsForm: the entities with their provider, and this station's allowed
+    /// entities and encrypted credentials. Entities take current-account documents without
+    /// settlement, as in the entity editor.
+    /// </summary>
+    private void OpenStationParticipationSettings()
+    {
+        using var dialog = new ParticipationSettingsDialog(_participationStore, _customers, _erpSettings, _user, _permissions,
+            _sale.SalesDocumentTypes.Where(d => d.IsCurrentAccount && !d.RequiresSettlement).ToList());
+        dialog.ShowDialog();
     }
 
     /// <summary>

@@ -374,7 +374,10 @@ internal sealed partial class MainForm : Form
     {
         // BeginInvoke delays the focus change until the current message has been handled, so a
         // message box or key event that is still running cannot take focus back. The IsDisposed
-        // check covers the form closing in the meantime.
+        // checks cover the form closing before the call (an action that closed it, whose handle is
+        // gone) and in the meantime.
+        if (IsDisposed || !IsHandleCreated)
+            return;
         BeginInvoke(new Action(() =>
         {
             if (IsDisposed)

@@ -161,6 +161,13 @@ internal sealed partial class MainForm : Form
                 // text from PharmacyStatus.
                 status.Text = authorized ? encounter.ProviderIdentity.StartsWith("Test|", StringComparison.Ordinal) ? "Autorizado via API de teste" : $"Reserva {encounter.ReservationNumber} · {encounter.ReservationCode}" : encounter.ProviderIdentity.StartsWith("NoProvider|", StringComparison.Ordinal) ? $"Autorização manual por {encounter.Authorizer} · registo {encounter.ReservationCode}" : encounter.State == PharmacyAuthorizationState.Draft ? "Sem comparticipação; pagamento integral do cliente." : PharmacyStatus(encounter);
             }
+            // The ADV flow (MainForm.8's controller) runs on this form's controls: it authorises
+            // an AdvGateway entity, removes a co-payment and locks the amount of an API entity.
+            // Wired first, so the status text set by UpdateMode below prevails.
+            ParticipationDialog adv = new() { account = account, encounter = encounter, entity = entity, amount = amount, status = status, owner = this, form = form, member = member };
+            entity.SelectedIndexChanged += adv.OnEntityChanged;
+            form.FormClosing += adv.OnFormClosing;
+            adv.UpdateMode();
             entity.SelectedIndexChanged += (_, _) =>
             {
                 ParticipationEntityProfile? selected = entity.SelectedItem as ParticipationEntityProfile;
@@ -179,6 +186,7 @@ internal sealed partial class MainForm : Form
             // handler runs while busy is still true.
             bool busy = false; form.FormClosing += (_, e) => { if (!busy && e.CloseReason == CloseReason.None) e.Cancel = true; };
             var apply = form.ActionButton("Autorizar", () => { }, true);
+            adv.apply = apply;
             apply.Click += (_, _) =>
             {
                 if (busy) return;
@@ -227,6 +235,7 @@ internal sealed partial class MainForm : Form
                             // return skips the shared save, line pricing and dialog close below,
                             // so the dialog stays open after the refresh.
                             PharmacyAuthorizationResult localResult = (config.ProviderMode == AdvProviderMode.Test && (encounter.CoverageMode != PharmacyCoverageMode.Specialty || !string.IsNullOrWhiteSpace(encounter.AccessCode))) ? local.RegisterCoverage(localRequest, localToMatch) : local.AuthorizeCoverage(localRequest, localToMatch); if (!localResult.IsApproved) throw new InvalidOperationException(localResult.Message); encounter.RecordLocalProvider(localResult, config.ProviderMode == AdvProviderMode.Test ? "Test" : "NoProvider", AccessErpPosSettingsManager.ReadUserAlias(_configuration.ErpConnectionString, _user.UserId), AccessErpPosSettingsManager.ReadUserName(_configuration.ErpConnectionString, _user.UserId), localToMatch); Account localAccount = account with { Participation = new ParticipationAllocation(Guid.NewGuid(), localResult.Entity, localResult.EntityName, localResult.AccessCode, localResult.ReservationCode, encounter.Allocation?.Amount ?? account.Total, false, true) }; _sale.SetParticipation(localAccount.Participation); _ = _pharmacyData.SaveEncounterStrict(encounter); RefreshAll(); return; }
+                        if (selected.ProviderType == ParticipationProviderType.AdvGateway) { adv.OnApplyClick(apply, EventArgs.Empty); return; }
                         // The username falls back to the numeric user id and the authoriser name
                         // to empty when the alias or name cannot be read.
                         string username = AccessErpPosSettingsManager.ReadUserAlias(_configuration.ErpConnectionString, _user.UserId) ?? _user.UserId.ToString();
@@ -277,9 +286,9 @@ internal sealed partial class MainForm : Form
                     form.DialogResult = DialogResult.OK; form.Close();
                 }
                 catch (Exception ex) { encounter.ReplaceWith(before); MessageBox.Show(ex.Message, "Comparticipação", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-                finally { apply.Enabled = true; busy = false; }
+                finally { apply.Enabled = !adv.busy; busy = false; }
             };
-            form.ActionButton("Retirar manual", () => { }, false);
+            form.ActionButton("Retirar manual", adv.RemoveParticipation, false);
             form.ShowDialog(this);
             // The screen is refreshed whether the dialog ended with an authorisation or was
             // dismissed.

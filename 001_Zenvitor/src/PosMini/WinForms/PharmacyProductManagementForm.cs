@@ -1,6 +1,7 @@
 /*
  * Lists, finds, creates and edits the ERP's products (code, names, reference, barcode, unit, VAT,
- * the sub-unit's price, stock flags); stock is shown, never edited. Editing needs the article
+ * the sub-unit's price, stock flags); stock is shown, never edited. Given the pharmacy store, it
+ * also edits each product's pharmacy profile, saved beside the product. Editing needs the article
  * "edit" permission or catalogue management; Changed tells the caller to reload its catalogue.
  */
 using System.Drawing;
@@ -19,11 +20,15 @@ internal sealed class PharmacyProductManagementForm : Form
     private readonly ComboBox _vat = new() { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = nameof(ErpVatRate.Description) };
     private readonly NumericUpDown _price = new() { DecimalPlaces = 2, Maximum = 999999999, ThousandsSeparator = true };
     private readonly CheckBox _movesStock = new() { Text = "Movimenta stock" }, _discontinued = new() { Text = "Descontinuado" };
+    private readonly PharmacyDataStore? _pharmacy;
+    private readonly TextBox _ingredient = new(), _dosage = new(), _presentation = new(), _generic = new(), _medicalAct = new();
+    private readonly CheckBox _prescription = new() { Text = "Sujeito a receita médica" };
     private int _id;
 
-    internal PharmacyProductManagementForm(ZenvitorErpConfiguration configuration, AccessErpProductManager productManager, ErpUserSession user, ErpPosPermissionMap permissions, int productId = 0)
+    internal PharmacyProductManagementForm(ZenvitorErpConfiguration configuration, AccessErpProductManager productManager, ErpUserSession user, ErpPosPermissionMap permissions, int productId = 0, PharmacyDataStore? pharmacy = null)
     {
         _products = productManager;
+        _pharmacy = pharmacy;
         Text = "Gestão de artigos · " + configuration.DisplayName;
         StartPosition = FormStartPosition.CenterParent;
         ClientSize = new Size(1120, 640);
@@ -33,7 +38,10 @@ internal sealed class PharmacyProductManagementForm : Form
         _grid.Columns[1].FillWeight = 280;
         _editor.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
         _editor.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        foreach (var (label, input) in new (string, Control)[] { ("Código", _code), ("Designação", _name), ("Nome secundário", _secondary), ("Referência", _reference), ("Código de barras", _barcode), ("Unidade", _unit), ("IVA", _vat), ("Preço (Kz)", _price), ("Stock", _stock), ("", _movesStock), ("", _discontinued) })
+        var fields = new (string, Control)[] { ("Código", _code), ("Designação", _name), ("Nome secundário", _secondary), ("Referência", _reference), ("Código de barras", _barcode), ("Unidade", _unit), ("IVA", _vat), ("Preço (Kz)", _price), ("Stock", _stock), ("", _movesStock), ("", _discontinued) };
+        if (pharmacy is not null)
+            fields = [.. fields, ("Substância activa", _ingredient), ("Dosagem", _dosage), ("Apresentação", _presentation), ("Genérico alternativo", _generic), ("Acto médico ADV", _medicalAct), ("", _prescription)];
+        foreach (var (label, input) in fields)
         {
             input.AccessibleName = input is CheckBox box ? box.Text : label;
             input.Dock = DockStyle.Fill;
@@ -99,12 +107,18 @@ internal sealed class PharmacyProductManagementForm : Form
         _price.Value = Math.Clamp(product.Price, 0m, _price.Maximum);
         _stock.Text = $"{product.Stock:0.###}";
         (_movesStock.Checked, _discontinued.Checked) = (product.MovesStock, product.Discontinued);
+        if (_pharmacy is null) return;
+        var profile = _pharmacy.Product(product.Id) ?? new PharmacyProductProfile();
+        (_ingredient.Text, _dosage.Text, _presentation.Text, _generic.Text, _medicalAct.Text, _prescription.Checked) =
+            (profile.ActiveIngredient, profile.Dosage, profile.Presentation, profile.GenericAlternative, profile.MedicalActCode, profile.RequiresPrescription);
     }
 
     private void Save()
     {
         var id = _products.Save(new(_id, _code.Text, _name.Text, _secondary.Text, _reference.Text, _barcode.Text, _unit.Text,
             (_vat.SelectedItem as ErpVatRate)?.Id ?? 0, _price.Value, 0m, _movesStock.Checked, _discontinued.Checked));
+        _pharmacy?.SaveProduct(new PharmacyProductProfile { ProductId = id, ActiveIngredient = _ingredient.Text.Trim(), Dosage = _dosage.Text.Trim(), Presentation = _presentation.Text.Trim(),
+            GenericAlternative = _generic.Text.Trim(), MedicalActCode = _medicalAct.Text.Trim(), RequiresPrescription = _prescription.Checked });
         Changed = true;
         Find(id);
     }

@@ -11,7 +11,7 @@ namespace Zenvitor.PosMini.WinForms;
 internal static class Ui
 {
     internal static Color Navy => Theme.BackgroundAlt;
-    internal static Color NavySoft => Theme.Surface;
+    internal static Color NavySoft => Theme.NavySoft;
     internal static Color Orange => Theme.Brand;
     internal static Color Green => Theme.Green;
     internal static Color Red => Theme.Red;
