@@ -154,6 +154,19 @@ public class MainFormTests : IDisposable
         Press(search, Keys.Enter);
     }
 
+    /// <summary>The customer (F2), looked up by name.</summary>
+    private void PickCustomer(MainForm main)
+    {
+        _answers.Enqueue(form =>
+        {
+            SharedUiTests.All(form).OfType<TextBox>().Single().Text = "Maria";
+            Click(form, "PESQUISAR");
+            SharedUiTests.All(form).OfType<ListBox>().Single().SelectedIndex = 0;
+            Click(form, "SELECCIONAR");
+        });
+        Press(main, Keys.F2);
+    }
+
     /// <summary>The first sale of the day opens the shift, with a float.</summary>
     private void OpenShift() =>
         _answers.Enqueue(form => { SharedUiTests.All(form).OfType<NumericUpDown>().Single().Value = 5000m; Click(form, "ABRIR"); });
@@ -176,15 +189,7 @@ public class MainFormTests : IDisposable
         _answers.Enqueue(form => { SharedUiTests.All(form).OfType<NumericUpDown>().Single().Value = 10m; Click(form, "CONFIRMAR"); });
         _answers.Enqueue(form => Supervisor(form, "Marta Lopes", "gerente1"));
         Press(main, Keys.Control | Keys.F10);
-        // The customer (F2), looked up by name.
-        _answers.Enqueue(form =>
-        {
-            SharedUiTests.All(form).OfType<TextBox>().Single().Text = "Maria";
-            Click(form, "PESQUISAR");
-            SharedUiTests.All(form).OfType<ListBox>().Single().SelectedIndex = 0;
-            Click(form, "SELECCIONAR");
-        });
-        Press(main, Keys.F2);
+        PickCustomer(main);
 
         var account = sale.CurrentAccount!;
         Assert.Equal(["Paracetamol 500 mg comprimidos 1 0", "Ibuprofeno 400 mg comprimidos 3 10"],
@@ -278,14 +283,7 @@ public class MainFormTests : IDisposable
     {
         OpenShift();
         Search(main, "5601234000011");
-        _answers.Enqueue(form =>
-        {
-            SharedUiTests.All(form).OfType<TextBox>().Single().Text = "Maria";
-            Click(form, "PESQUISAR");
-            SharedUiTests.All(form).OfType<ListBox>().Single().SelectedIndex = 0;
-            Click(form, "SELECCIONAR");
-        });
-        Press(main, Keys.F2);
+        PickCustomer(main);
         _answers.Enqueue(form =>
         {
             var boxes = SharedUiTests.All(form).OfType<TextBox>().ToList();
