@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -83,6 +82,14 @@ public class MainFormTests : IDisposable
     private CashWithdrawalService _withdrawals = null!;
     private EncryptedParticipationConfigurationStore _participationStore = null!;
 
+    /// <summary>
+    /// Mono's WinForms context marshals awaited work through one control made once per process, on
+    /// whichever test thread first used it. While a window is open here, it goes through that
+    /// window, whose thread pumps, as in the program's single UI thread.
+    /// </summary>
+    private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)!;
+    private object? _invokeControl;
+
     public void Dispose()
     {
         _timer?.Dispose();
@@ -134,14 +141,6 @@ public class MainFormTests : IDisposable
         Application.DoEvents();
         return main;
     }
-
-    /// <summary>
-    /// Mono's WinForms context marshals awaited work through one control made once per process, on
-    /// whichever test thread first used it. While a window is open here, it goes through that
-    /// window, whose thread pumps, as in the program's single UI thread.
-    /// </summary>
-    private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)!;
-    private object? _invokeControl;
 
     private static void Menu(MainForm main, string text) =>
         ((ContextMenuStrip)typeof(MainForm).GetField("_mainMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!)
@@ -333,8 +332,7 @@ public class MainFormTests : IDisposable
         Menu(main, "Ficha farmacêutica");
         Assert.Equal(("Paracetamol", "FARM-001", true), (main.PharmacyProductLookup(1)?.ActiveIngredient, new PharmacyDataStore(1).Product(1)?.MedicalActCode, main.PharmacyProductLookup(1)?.RequiresPrescription));
 
-        Close(main, 850m);
-        _answers.Clear();
+        Press(main, Keys.F12);
         _answers.Enqueue(form =>
         {
             var boxes = SharedUiTests.All(form).OfType<TextBox>().ToList();
