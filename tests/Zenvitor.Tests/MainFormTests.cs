@@ -255,8 +255,12 @@ public class MainFormTests : IDisposable
     {
         using var main = Open("marta", "gerente1");
         (int Rows, int Filtered, string Count) shown = default;
+        List<ExtraReportCard> searched = [];
         _answers.Enqueue(form =>
         {
+            // Searching rebuilds the cards; those it takes away are let go.
+            searched = SharedUiTests.All(form).OfType<ExtraReportCard>().ToList();
+            SharedUiTests.All(form).OfType<TextBox>().Single().Text = "Stock";
             Press(SharedUiTests.All(form).OfType<ExtraReportCard>().Single(card => SharedUiTests.All(card).OfType<Label>().Any(label => label.Text == "Stock da loja")), Keys.Enter);
             form.Close();
         });
@@ -266,10 +270,16 @@ public class MainFormTests : IDisposable
             int rows = grid.Rows.Count;
             SharedUiTests.All(form).OfType<TextBox>().Single().Text = "MED-001";
             shown = (rows, grid.Rows.Count, SharedUiTests.All(form).OfType<Label>().Single(label => label.Text.EndsWith("registo(s)")).Text);
+            Click(form, "EXPORTAR CSV");
             form.Close();
         });
+        // A file that can't be written: the export says so.
+        _answers.Enqueue(form => { SharedUiTests.All(form).OfType<ComboBox>().ElementAt(1).Text = "/proc/stock.csv"; Click(form, "Save"); });
         Menu(main, "Relatórios extras");
         Assert.Equal((8, 1, "1 registo(s)"), shown);
+        Assert.True(searched.Count > 1 && searched.All(card => card.IsDisposed));
+        Assert.StartsWith("Could not find", Assert.Single(_messages));
+        _messages.Clear();
 
         // Leaving closes the window; nothing runs on it afterwards.
         Menu(main, "Terminar sessão");
@@ -342,6 +352,19 @@ public class MainFormTests : IDisposable
         Press(main, Keys.F4);
         Close(main, 850m);
         Assert.Equal(["Existem medicamentos sujeitos a receita. Registe a receita e o prescritor em F4.", Unlicensed], _messages);
+
+        // Amoxicilina's stock is kept by lot: F4 keeps no blank lot for it, only the one typed.
+        Search(main, "5601234000035");
+        _answers.Enqueue(form =>
+        {
+            Click(form, "Guardar receita");
+            SharedUiTests.All(form).OfType<TextBox>().Last().Text = "AMX-2407";
+            Click(form, "Guardar receita");
+        });
+        Press(main, Keys.F4);
+        var amoxicillin = _sale.CurrentAccount!.Lines.Single(line => line.ProductId == 3).Id;
+        Assert.Equal("AMX-2407", new PharmacyDataStore(1).Encounter(_sale.CurrentAccount.Id).DispensingLines.Single(line => line.LineId == amoxicillin).Lot);
+        Assert.Equal("Indique o lote dispensado de Amoxicilina 500 mg cápsulas.", _messages[2]);
     }
 
     [Fact]
@@ -384,14 +407,14 @@ public class MainFormTests : IDisposable
         using var main = Open("marta", "gerente1");
         new AdvConfigurationStore(1, PharmacyPaths.Root).Save(new() { Enabled = true });
         _participationStore.SaveEntity(new() { EntityId = 2, EntityName = "Clínica Boa Saúde, Lda", UsesApi = true, ExternalCode = "ENSA01", ProviderType = ParticipationProviderType.GenericRest,
-            AttributionMode = ParticipationAttributionMode.AdvCoverageContract, AssociatedDocumentTypeId = -101, IsAllowedAtCounter = true });
+            AttributionMode = ParticipationAttributionMode.AdvCoverageContract, AssociatedDocumentTypeId = -101, IsAllowedAtCounter = true, Type = ParticipationType.Hospital });
         var station = _participationStore.ReadStation();
         station.CredentialsByEntity[2] = new() { Endpoint = rest.Url, ApiKey = "chave-ensa" };
         _participationStore.SaveStation(station);
         StartSale(main, "B-7");
         Authorise(main, 2, "1234");
         // 80 % of the document, within the entity's limit (entities.txt).
-        Assert.Equal((680m, ParticipationProviderType.GenericRest), (_sale.CurrentAccount!.Participation!.Amount, _sale.CurrentAccount.Participation.ProviderType));
+        Assert.Equal((680m, ParticipationProviderType.GenericRest, ParticipationType.Hospital), (_sale.CurrentAccount!.Participation!.Amount, _sale.CurrentAccount.Participation.ProviderType, _sale.CurrentAccount.Participation.Type));
 
         // Configuração POS → CONFIGURAÇÃO DO POSTO → Comparticipações: this station's credentials of the entity.
         _answers.Enqueue(form => { Click(form, "CONFIGURAÇÃO DO POSTO"); form.Close(); });
@@ -414,6 +437,20 @@ public class MainFormTests : IDisposable
         Authorise(main, 2, "1234");
         Assert.Equal("Configuração encriptada do posto guardada.", _messages[0]);
         Assert.StartsWith("A API de comparticipação respondeu 401", Assert.Single(_messages.Skip(1)));
+
+        // The entity's card, opened and saved again, keeps its provider.
+        _answers.Enqueue(form => { Click(form, "CONFIGURAÇÃO DO POSTO"); form.Close(); });
+        _answers.Enqueue(form =>
+        {
+            var tabs = SharedUiTests.All(form).OfType<TabControl>().Single();
+            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(page => page.Text == "Comparticipações");
+            Click(form, "ENTIDADES E CREDENCIAIS DO POSTO");
+            form.Close();
+        });
+        _answers.Enqueue(form => { Click(form, "ADICIONAR / EDITAR"); form.Close(); });
+        _answers.Enqueue(form => Click(form, "GUARDAR"));
+        Menu(main, "Configuração POS");
+        Assert.Equal((ParticipationProviderType.GenericRest, -101), _participationStore.ReadEntities().Select(entity => (entity.ProviderType, entity.AssociatedDocumentTypeId)).Single());
     }
 
     [Fact]
@@ -422,16 +459,69 @@ public class MainFormTests : IDisposable
         using var main = Open("marta", "gerente1");
         _participationStore.SaveEntity(new() { EntityId = 3, EntityName = "José Eduardo Mbala", AssociatedDocumentTypeId = -101, IsAllowedAtCounter = true });
         StartSale(main, "M-1");
+        bool typable = false;
         _answers.Enqueue(form =>
         {
+            var member = SharedUiTests.All(form).OfType<TextBox>().First();
+            (typable, member.Text) = (member.Enabled && !member.ReadOnly, "M-2");
             SharedUiTests.All(form).OfType<NumericUpDown>().Single().Value = 300m;
             Click(form, "Autorizar");
         });
         Press(main, Keys.F5);
-        Assert.Equal(300m, _sale.CurrentAccount!.Participation!.Amount);
+        // The beneficiary number of a manual entity is typed in F5.
+        Assert.True(typable);
+        Assert.Equal((300m, "M-2"), (_sale.CurrentAccount!.Participation!.Amount, _sale.CurrentAccount.Participation.BeneficiaryReference));
         _answers.Enqueue(form => Click(form, "Retirar manual"));
         Press(main, Keys.F5);
         Assert.Null(_sale.CurrentAccount!.Participation);
         Assert.Empty(_messages);
+    }
+
+    [Fact]
+    public void ComparticipacaoZenvitorKeepsAnEntitySavedThenPickedAgain()
+    {
+        using var main = Open("marta", "gerente1");
+        _participationStore.SaveEntity(new() { EntityId = 4, EntityName = "Seguradora Kwanza, SA", ExternalCode = "500000001", AssociatedDocumentTypeId = -101 });
+        _participationStore.SaveEntity(new() { EntityId = 2, EntityName = "Clínica Boa Saúde, Lda", ExternalCode = "500000002", AssociatedDocumentTypeId = -101 });
+        _answers.Enqueue(form =>
+        {
+            var list = SharedUiTests.All(form).OfType<ComboBox>().First();
+            int insurer = list.Items.Cast<ParticipationEntityProfile>().ToList().FindIndex(profile => profile.EntityId == 4);
+            list.SelectedIndex = insurer;
+            SharedUiTests.All(form).OfType<CheckBox>().Single(box => box.Text == "Entidade activa").Checked = false;
+            Click(form, "Guardar entidade");
+            // Another entity looked at, then this one saved again as it now shows.
+            list.SelectedIndex = 1 - insurer;
+            list.SelectedIndex = insurer;
+            Click(form, "Guardar entidade");
+            form.Close();
+        });
+        Menu(main, "Comparticipação Zenvitor");
+        Assert.Equal([(2, true), (4, false)], _participationStore.ReadEntities().Select(entity => (entity.EntityId, entity.Enabled)).OrderBy(entity => entity.EntityId));
+        Assert.Empty(_messages);
+    }
+
+    [Fact]
+    public void TipoDeDocumentoMarksItsPrimaryActionAndSetsTheSalesDocument()
+    {
+        using var main = Open("marta", "gerente1");
+        (Color Strip, Color Surface) accept = default;
+        _answers.Enqueue(form =>
+        {
+            form.Refresh();
+            Application.DoEvents();
+            var button = SharedUiTests.All(form).OfType<PosActionButton>().Single(control => control.Caption == "Aplicar documento");
+            using var shot = new Bitmap(button.Width, button.Height);
+            using (var graphics = Graphics.FromImage(shot)) graphics.CopyFromScreen(button.PointToScreen(Point.Empty), Point.Empty, button.Size);
+            if (Environment.GetEnvironmentVariable("ZENVITOR_SCREENSHOTS") is { Length: > 0 } shots) shot.Save(Path.Combine(Directory.CreateDirectory(shots).FullName, "documento.png"));
+            accept = (shot.GetPixel(1, button.Height / 2), shot.GetPixel(10, button.Height / 2));
+            var documents = SharedUiTests.All(form).OfType<ComboBox>().Single();
+            documents.SelectedIndex = documents.Items.Cast<SalesDocumentType>().ToList().FindIndex(type => type.Id == -101);
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(button, [EventArgs.Empty]);
+        });
+        Menu(main, "Tipo de documento");
+        // The primary action's light strip on its left edge.
+        Assert.NotEqual(accept.Surface, accept.Strip);
+        Assert.Equal(-101, _sale.CurrentAccount!.SalesDocumentTypeId);
     }
 }

@@ -3,6 +3,8 @@ using System.Drawing.Printing;
 using Xunit;
 using Zenvitor.PosMini.Core;
 using Zenvitor.PosMini.Infrastructure;
+using Zenvitor.PosMini.WinForms;
+using System.Windows.Forms;
 
 namespace Zenvitor.Tests;
 
@@ -25,6 +27,15 @@ public sealed class PrinterStandIn : IDisposable
     public byte[] Print(Action job)
     {
         long before = new FileInfo(Path.Combine(Folder, "output")).Length;
+        Run(job);
+        for (int attempt = 0; attempt < 100 && new FileInfo(Path.Combine(Folder, "output")).Length == before; attempt++) Thread.Sleep(100);
+        Thread.Sleep(200);
+        return File.ReadAllBytes(Path.Combine(Folder, "output")).Skip((int)before).ToArray();
+    }
+
+    /// <summary>Runs the job on a thread of its own that finds this server, as Print does.</summary>
+    public void Run(Action job)
+    {
         Exception? failure = null;
         void OnOwnThread(string? server, Action work)
         {
@@ -41,9 +52,6 @@ public sealed class PrinterStandIn : IDisposable
         OnOwnThread(Path.Combine(Folder, "cups.sock"), job);
         OnOwnThread(previous, () => { });
         if (failure is not null) throw failure;
-        for (int attempt = 0; attempt < 100 && new FileInfo(Path.Combine(Folder, "output")).Length == before; attempt++) Thread.Sleep(100);
-        Thread.Sleep(200);
-        return File.ReadAllBytes(Path.Combine(Folder, "output")).Skip((int)before).ToArray();
     }
 
     public void Dispose() => _server.Kill();
@@ -68,5 +76,28 @@ public class PrinterTests(PrinterStandIn printer) : IClassFixture<PrinterStandIn
     {
         byte[] printed = printer.Print(() => CashDrawerController.Open(new() { Enabled = true, CommandHex = "1B 70 00 19 FA" }));
         Assert.Equal(new byte[] { 0x1B, 0x70, 0x00, 0x19, 0xFA }, printed);
+    }
+
+    [Fact]
+    public void TheTillsSettingsKeepTheDrawersPrinter()
+    {
+        // Configurações (the till's own settings window) saved with GUARDAR: the drawer's printer stays the stored one.
+        string? data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(printer.Folder, "dados")).FullName);
+        try
+        {
+            var store = new PharmacySettingsStore();
+            var settings = store.Load();
+            settings.CashDrawer = new() { PrinterName = "zenvitor" };
+            printer.Run(() =>
+            {
+                using var form = new SettingsForm(settings, store);
+                form.Show();
+                Application.DoEvents();
+                FormDriver.Click(form, "GUARDAR");
+            });
+            Assert.Equal("zenvitor", store.Load().CashDrawer.PrinterName);
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
     }
 }

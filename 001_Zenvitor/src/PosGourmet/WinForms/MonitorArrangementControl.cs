@@ -84,7 +84,8 @@ internal sealed class MonitorArrangementControl : Control
 
             // The number is the screen's 1-based position in the AllScreens order.
             var label = $"{index + 1}\n{screen.Bounds.Width} × {screen.Bounds.Height}{(screen.Primary ? "\nPRINCIPAL" : string.Empty)}";
-            TextRenderer.DrawText(e.Graphics, label, new Font("Segoe UI Semibold", selected ? 12 : 10), Rectangle.Round(rect), selected ? Color.White : Theme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+            using var font = new Font("Segoe UI Semibold", selected ? 12 : 10);
+            TextRenderer.DrawText(e.Graphics, label, font, Rectangle.Round(rect), selected ? Color.White : Theme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
         }
     }
 

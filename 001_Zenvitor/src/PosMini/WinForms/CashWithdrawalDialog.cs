@@ -205,8 +205,9 @@ namespace Zenvitor.PosMini.WinForms
             while (quick.Count < 5)
             {
                 // Pads with the default at the current count's position, so [1000, 3000] gains
-                // 2000, 5000 and 10000 to reach five buttons.
-                quick.Add((new[] { 500M, 1000, 2000, 5000, 10000 })[quick.Count]);
+                // 2000, 5000 and 10000 to reach five buttons; a default already shown is passed
+                // over for the next one, so [2000] gains 1000, 5000, 10000 and 500.
+                quick.Add(new[] { 500M, 1000, 2000, 5000, 10000, 500, 1000, 2000, 5000 }.Skip(quick.Count).First(value => !quick.Contains(value)));
             }
 
             for (int i = 0; i < 5; i++)

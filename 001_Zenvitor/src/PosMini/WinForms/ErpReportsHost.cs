@@ -100,6 +100,9 @@ internal sealed class ExtraReportCard : UserControl
         // Reached only through the exposed padding ring. Unlike the wired children, this path does
         // not move focus first.
         Click += (_, _) => OpenRequested?.Invoke(this, EventArgs.Empty);
+        // The border shows focus, so gaining or losing it repaints the card.
+        GotFocus += (_, _) => Invalidate();
+        LostFocus += (_, _) => Invalidate();
     }
 
     internal event EventHandler? OpenRequested;
@@ -288,7 +291,7 @@ internal sealed class ExtraReportResultForm : Form
         else
         {
             // Builds one clause per column, and the clauses are joined with OR. A column named A]B
-            // with search 50 gives Convert([A]]B], 'System.String') LIKE '%50%', so a match in any
+            // with search 50 gives Convert([A\]B], 'System.String') LIKE '%50%', so a match in any
             // column keeps the row.
             var clauses = _table.Columns.Cast<System.Data.DataColumn>().Select(column =>
                 $"Convert([{EscapeColumn(column.ColumnName)}], 'System.String') LIKE '%{query}%'");
@@ -327,13 +330,23 @@ internal sealed class ExtraReportResultForm : Form
     {
         using var dialog = new SaveFileDialog { Title = "Exportar relatório", Filter = "CSV (*.csv)|*.csv", FileName = SafeFileName(Text) + ".csv" };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        // A true argument makes the UTF-8 encoding write a byte-order mark. The false argument
-        // overwrites any existing file.
-        using var writer = new System.IO.StreamWriter(dialog.FileName, false, new System.Text.UTF8Encoding(true));
-        writer.WriteLine(string.Join(";", _table.Columns.Cast<System.Data.DataColumn>().Select(column => Csv(column.ColumnName))));
-        // Iterates the view, so only rows passing the current filter are written, in view order.
-        foreach (System.Data.DataRowView row in _view)
-            writer.WriteLine(string.Join(";", _table.Columns.Cast<System.Data.DataColumn>().Select(column => Csv(Convert.ToString(row[column.ColumnName], System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty))));
+        try
+        {
+            // A true argument makes the UTF-8 encoding write a byte-order mark. The false argument
+            // overwrites any existing file.
+            using var writer = new System.IO.StreamWriter(dialog.FileName, false, new System.Text.UTF8Encoding(true));
+            writer.WriteLine(string.Join(";", _table.Columns.Cast<System.Data.DataColumn>().Select(column => Csv(column.ColumnName))));
+            // Iterates the view, so only rows passing the current filter are written, in view order.
+            foreach (System.Data.DataRowView row in _view)
+                writer.WriteLine(string.Join(";", _table.Columns.Cast<System.Data.DataColumn>().Select(column => Csv(Convert.ToString(row[column.ColumnName], System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty))));
+        }
+        // A file that can't be written (open elsewhere, a folder without rights) is reported and
+        // the window stays open.
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Zenvitor.PosGourmet.WinForms.PosMessageBox.Show(this, ex.Message, "Exportar CSV", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
         Zenvitor.PosGourmet.WinForms.PosMessageBox.Show(this, "O relatório foi exportado com sucesso.", "Exportar CSV", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
@@ -343,7 +356,10 @@ internal sealed class ExtraReportResultForm : Form
     /// </summary>
     private static string Csv(string value) => "\"" + value.Replace("\"", "\"\"") + "\"";
 
-    private static string EscapeColumn(string value) => value.Replace("]", "]]");
+    /// <summary>
+    /// Inside brackets a filter expression escapes ']' and '\' with a backslash.
+    /// </summary>
+    private static string EscapeColumn(string value) => value.Replace("\\", "\\\\").Replace("]", "\\]");
 
     private static string SafeFileName(string value)
     {

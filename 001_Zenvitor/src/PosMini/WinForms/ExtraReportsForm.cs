@@ -327,8 +327,10 @@ internal sealed class ExtraReportsForm : Form
             .ThenBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
 
         // Layout is suspended while every card is removed and added again, so the panel lays out
-        // once rather than once per card.
+        // once rather than once per card. Removed cards are disposed, so their handles don't pile
+        // up with each search.
         _cards.SuspendLayout();
+        foreach (Control removed in _cards.Controls.Cast<Control>().ToList()) removed.Dispose();
         _cards.Controls.Clear();
         foreach (ErpExtraReport report in filtered)
         {

@@ -59,14 +59,18 @@ internal sealed partial class MainForm : Form
             // reconciliation blocks saving but the data can still be viewed.
             if (encounter.RequiresReconciliation)
                 throw new InvalidOperationException("Reconcilie primeiro o pedido ADV pendente em F10.");
+            // A product with tracked lots needs its dispensed lot typed, so a blank one is refused
+            // before anything is changed.
+            if (account.Lines.FirstOrDefault(l => trackedProducts.Contains(l.ProductId) && lineEditors.Any(e => e.LineId == l.Id && string.IsNullOrWhiteSpace(e.Lot.Text))) is { } untyped)
+                throw new InvalidOperationException($"Indique o lote dispensado de {untyped.Description}.");
             encounter.PrescriptionReference = recipe.Text.Trim();
             encounter.Prescriber = doctor.Text.Trim();
             encounter.DiagnosisCode = diagnosis.Text.Trim();
             encounter.MemberCode = member.Text.Trim();
             encounter.DiagnosisDate = diagnosisDate.Checked ? diagnosisDate.Value.Date : null;
             encounter.SymptomsDate = symptomsDate.Checked ? symptomsDate.Value.Date : null;
-            // A lot left blank is stored as the default lot text for every line, including lines
-            // whose products have tracked lots. An unchecked expiry is stored as null.
+            // A lot left blank is stored as the default lot text; only lines without tracked lots
+            // get here blank. An unchecked expiry is stored as null.
             encounter.DispensingLines = lineEditors.Select(l => new PharmacyDispensingLine { LineId = l.LineId, Lot = string.IsNullOrWhiteSpace(l.Lot.Text) ? "LOTE-PADRAO" : l.Lot.Text.Trim(), Expiry = l.Expiry.Checked ? l.Expiry.Value.Date : null }).ToList();
             _pharmacyData.SaveEncounter(encounter); form.DialogResult = DialogResult.OK;
         }, true);

@@ -176,8 +176,9 @@ internal sealed partial class MainForm : Form
         var previous = control.Font;
         control.Font = new Font(family, size, style);
         // The old font is disposed only after the new one is assigned, so the control never points
-        // at a disposed font.
-        previous.Dispose();
+        // at a disposed font, and only when it was the control's own: an inherited font is its
+        // parent's (or the default), which other controls still use.
+        if (!ReferenceEquals(previous, control.Parent?.Font ?? Control.DefaultFont)) previous.Dispose();
     }
 
     private void OpenOnlineOrders()

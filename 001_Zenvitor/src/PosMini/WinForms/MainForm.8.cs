@@ -328,9 +328,10 @@ internal sealed partial class MainForm : Form
             }
             catch (Exception exception)
             {
-                // Only a request already persisted as Submitting is changed to Unknown; once a
-                // result has been saved, the stored state is kept.
-                if (submitted && encounter.State == PharmacyAuthorizationState.Submitting)
+                // Only a request still stored as Submitting is changed to Unknown, even when the
+                // response had already changed it in memory; once a result has been saved, the
+                // stored state is kept.
+                if (submitted && owner._pharmacyData.Encounter(account.Id).State == PharmacyAuthorizationState.Submitting)
                 {
                     encounter.State = PharmacyAuthorizationState.Unknown;
                     encounter.Message = "Resultado não confirmado. Consulte a ADV usando a referência do atendimento antes de repetir.";

@@ -149,11 +149,12 @@ internal sealed partial class MainForm : Form
             var status = form.Field("Método", new Label { TextAlign = ContentAlignment.MiddleLeft }, 60);
             form.Field("Receita / diagnóstico", new Label { Text = encounter.PrescriptionReference + "  ·  " + encounter.DiagnosisCode + "\nPreencher ou alterar em Consultar receita (F4).", AutoEllipsis = true }, 64);
             // Refreshes the beneficiary box and method label from the encounter; called after
-            // every entity change and once before the dialog opens.
+            // every entity change and once before the dialog opens. The box stays enabled, so the
+            // entity's read-only rule alone decides whether the number can be typed.
             void UpdateMode()
             {
                 member.Text = encounter.MemberCode;
-                member.Enabled = false;
+                member.Enabled = true;
                 bool authorized = encounter.State == PharmacyAuthorizationState.Authorized && encounter.IsCurrent(account, PharmacyProductLookup);
                 // Status text priority: first a matching authorisation, shown as test or as its
                 // reservation number and code; then a manual one from the "NoProvider|" identity,
@@ -241,10 +242,6 @@ internal sealed partial class MainForm : Form
                         string username = AccessErpPosSettingsManager.ReadUserAlias(_configuration.ErpConnectionString, _user.UserId) ?? _user.UserId.ToString();
                         string authorizer = AccessErpPosSettingsManager.ReadUserName(_configuration.ErpConnectionString, _user.UserId) ?? string.Empty;
                         string password = PharmacyEmployeePasswordPrompt.RequestUniqueKeySequence(username);
-                        // Used only for the entity id and type passed to Register below; when the
-                        // account has no participation yet, a default is built from the selected
-                        // entity and the full total.
-                        ParticipationAllocation current = account.Participation ?? new ParticipationAllocation(Guid.NewGuid(), selected.EntityId, selected.EntityName, encounter.MemberCode, $"FAR-ADV-{account.FiscalSeries}/{account.Number:000000}", encounter.Allocation?.Amount ?? account.Total, false, true);
                         // The claim lists only lines that are not removed, each with its quantity,
                         // total and the generated item code for its product name.
                         ParticipationClaimRequest claim = new(account, encounter.EntityId, encounter.EntityName, encounter.MemberCode, username, password, account.Lines.Where(l => !l.IsRemoved).Select(l => new ParticipationClaimLine(l.Id, l.ProductId, l.Description, l.Quantity, l.Total, GeneratedPharmacyItemCode(l.Description)!)).ToList(), AdvAccessPhone: encounter.EffectiveAccessPhone ?? string.Empty); 
@@ -270,8 +267,9 @@ internal sealed partial class MainForm : Form
                         encounter.RecordAuthorization(result.Status == PharmacyAuthorizationStatus.Approved ? PharmacyAuthorizationState.Authorized : PharmacyAuthorizationState.InReview, result.AuthorizationCode ?? string.Empty, result.Reservation, result.Episode, result.Message, username, authorizer, encounter.MemberStatus, encounter.PatientIdentification);
                         RecordReservationLots(account, encounter, result.Reservation);
                         // Registration uses the amount returned by the claim, not the value typed
-                        // in the dialog.
-                        ParticipationAllocation reserved = _participationService.Register(account, encounter.EntityId, encounter.EntityName, current.EntityId, current.Type, encounter.MemberCode, result.Amount, result.AuthorizationCode ?? string.Empty, encounter.LineAmounts);
+                        // in the dialog, and the selected entity's type, as the other
+                        // registrations do.
+                        ParticipationAllocation reserved = _participationService.Register(account, encounter.EntityId, encounter.EntityName, selected.EntityId, selected.Type, encounter.MemberCode, result.Amount, result.AuthorizationCode ?? string.Empty, encounter.LineAmounts);
                         // Authorisation is recorded a second time after Register, reusing the
                         // encounter's own state, code, message and users together with the same
                         // reservation and episode.

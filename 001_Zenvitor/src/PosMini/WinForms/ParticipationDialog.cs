@@ -61,8 +61,9 @@ internal sealed class ParticipationDialog : Form
         remove.Click += (_, _) => { Allocation = null; DialogResult = DialogResult.OK; };
         var apply = Theme.Button("AUTORIZAR", Theme.Green, 44); apply.Dock = DockStyle.Right; apply.Width = 190;
         // The handler is async void, so any exception would be unobserved; ApplyAsync catches
-        // everything itself.
-        apply.Click += async (_, _) => await ApplyAsync();
+        // everything itself. The button is disabled while the request runs, so a second click or
+        // Enter can't authorise the co-payment twice.
+        apply.Click += async (_, _) => { apply.Enabled = false; await ApplyAsync(); apply.Enabled = true; };
         actions.Controls.Add(back); actions.Controls.Add(apply); actions.Controls.Add(remove);
         panel.Controls.Add(actions, 0, 5);
         Controls.Add(panel);

@@ -179,7 +179,9 @@ internal sealed class ParticipationSettingsDialog : Form
             // When editing, a stored document ID missing from the list is put first as "ID n", so
             // the profile keeps it unless another is chosen.
             if(current is not null && choices.All(value=>value.Id!=current.AssociatedDocumentTypeId))choices.Insert(0,new(current.AssociatedDocumentTypeId,$"ID {current.AssociatedDocumentTypeId}"));
-            _document.DataSource=choices;_document.DisplayMember=nameof(DocumentChoice.Label);_provider.DataSource=Enum.GetValues<ParticipationProviderType>();
+            // The combos take the editor's binding context before they are bound, so the
+            // selections below find their items before the combos are added to the form.
+            _document.BindingContext=_provider.BindingContext=BindingContext;_document.DataSource=choices;_document.DisplayMember=nameof(DocumentChoice.Label);_provider.DataSource=Enum.GetValues<ParticipationProviderType>();
             // A new entity defaults to enabled, no API, provider None and the first document
             // choice.
             _enabled.Checked=current?.Enabled??true;_api.Checked=current?.UsesApi??false;_provider.SelectedItem=current?.ProviderType??ParticipationProviderType.Manual;_external.Text=current?.ExternalCode??string.Empty;_document.SelectedItem=choices.FirstOrDefault(value=>value.Id==current?.AssociatedDocumentTypeId)??choices.FirstOrDefault();

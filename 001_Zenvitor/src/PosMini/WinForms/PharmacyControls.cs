@@ -50,7 +50,10 @@ internal sealed class PharmacyBrand : Control, IPosThemeAware
         if (_logo == null || isDark != _dark)
         {
             _dark = isDark;
+            // Cleared with the dispose, so a variant with no resource leaves no disposed bitmap
+            // for OnPaint to draw.
             _logo?.Dispose();
+            _logo = null;
             var assembly = Assembly.GetExecutingAssembly();
             var suffix = isDark ? "zenvitor-logo-dark.png" : "zenvitor-logo-light.png";
             // Resource names carry a namespace prefix, so the match is on the file-name suffix,
@@ -311,9 +314,9 @@ internal sealed class PharmacySearchControl : UserControl, IPosThemeAware
     }
     internal void ApplyDensity(PosDensity density)
     {
-        // The size is scaled by DeviceDpi/96 by hand; for example, 13 pt at 144 dpi becomes 19.5
-        // pt.
-        Input.Font = new Font("Segoe UI", (density.Compact ? 11 : 13) * DeviceDpi / 96f);
+        // The size is in points, which the display already scales for its DPI, so it takes no
+        // DeviceDpi factor; 13 pt shows as 26 px at 144 dpi.
+        Input.Font = new Font("Segoe UI", density.Compact ? 11 : 13);
     }
     public void ApplyTheme(PosThemeColors colors, PosThemeRole role)
     {
@@ -424,10 +427,10 @@ internal sealed class PharmacyProductGrid : DataGridView, IPosThemeAware
         ColumnHeadersHeight = Pixels(density.Compact ? 39 : 48);
         // Existing rows are resized explicitly because RowTemplate affects only rows added later.
         foreach (DataGridViewRow row in Rows) row.Height = RowTemplate.Height;
-        DefaultCellStyle.Font = new Font("Segoe UI", (density.Compact ? 10 : 12) * DeviceDpi / 96f);
+        DefaultCellStyle.Font = new Font("Segoe UI", density.Compact ? 10 : 12);
         DefaultCellStyle.Padding = new Padding(Pixels(7), 0, Pixels(7), 0);
         DefaultCellStyle.WrapMode = DataGridViewTriState.True;
-        ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", (density.Compact ? 8.5f : 10) * DeviceDpi / 96f);
+        ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", density.Compact ? 8.5f : 10);
         ColumnHeadersDefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
         // Headers are centred except Description, which matches its left-aligned cells; this
         // throws if ConfigureSalesGrid has not created that column.
@@ -462,8 +465,8 @@ internal sealed class PharmacyProductGrid : DataGridView, IPosThemeAware
             e.Paint(e.CellBounds, DataGridViewPaintParts.Background | DataGridViewPaintParts.Border | DataGridViewPaintParts.SelectionBackground);
             var detail = Rows[e.RowIndex].Cells[e.ColumnIndex].Tag as PharmacyLineCaption;
             bool compact = _compactRows;
-            using var productFont = new Font("Segoe UI", (compact ? 10f : 12f) * DeviceDpi / 96f, FontStyle.Bold);
-            using var detailFont = new Font("Segoe UI", (compact ? 8f : 9f) * DeviceDpi / 96f);
+            using var productFont = new Font("Segoe UI", compact ? 10f : 12f, FontStyle.Bold);
+            using var detailFont = new Font("Segoe UI", compact ? 8f : 9f);
             int firstLineY = e.CellBounds.Top + Pixels(10);
             int textWidth = e.CellBounds.Width - Pixels(12);
             // Reserves 27 px on the right for the Rx badge only when the Tag says a prescription
@@ -497,7 +500,7 @@ internal sealed class PharmacyProductGrid : DataGridView, IPosThemeAware
         {
             e.Paint(e.CellBounds, DataGridViewPaintParts.Background | DataGridViewPaintParts.Border | DataGridViewPaintParts.SelectionBackground);
             string value = Convert.ToString(e.FormattedValue) ?? "";
-            using var font = new Font("Segoe UI", (_compactRows ? 10f : 12f) * DeviceDpi / 96f, FontStyle.Bold);
+            using var font = new Font("Segoe UI", _compactRows ? 10f : 12f, FontStyle.Bold);
             var color = Columns[e.ColumnIndex].Name == "Participation" && value != "—" ? _colors.Positive : _colors.TextPrimary;
             var alignment = Columns[e.ColumnIndex].Name == "Quantity" ? TextFormatFlags.HorizontalCenter : TextFormatFlags.Right;
             TextRenderer.DrawText(e.Graphics, value, font, Rectangle.Inflate(e.CellBounds, -Pixels(7), -Pixels(3)), color, alignment | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
@@ -524,8 +527,8 @@ internal sealed class PharmacyProductGrid : DataGridView, IPosThemeAware
         // The prompt sits 34 px above the centre of the area below the headers, but never closer
         // than 20 px to them. Height 600 with 48 px headers at 96 dpi gives max(68, 324-34) = 290.
         int top = Math.Max(ColumnHeadersHeight + Pixels(20), (Height + ColumnHeadersHeight) / 2 - Pixels(34));
-        using var title = new Font("Segoe UI", 15 * DeviceDpi / 96f, FontStyle.Bold);
-        using var note = new Font("Segoe UI", 10 * DeviceDpi / 96f);
+        using var title = new Font("Segoe UI", 15, FontStyle.Bold);
+        using var note = new Font("Segoe UI", 10);
         TextRenderer.DrawText(e.Graphics, "Atendimento pronto", title, new Rectangle(Pixels(16), top, Math.Max(1, Width - Pixels(32)), Pixels(32)), _colors.TextPrimary, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         // The note starts 37 px below the title and wraps within a 30 px box.
         TextRenderer.DrawText(e.Graphics, "Pesquise um medicamento ou leia um código de barras para começar.", note, new Rectangle(Pixels(16), top + Pixels(37), Math.Max(1, Width - Pixels(32)), Pixels(30)), _colors.TextSecondary, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);

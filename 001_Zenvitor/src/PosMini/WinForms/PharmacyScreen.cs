@@ -227,10 +227,11 @@ internal sealed class PharmacyScreen : UserControl
         // The array sets only the seven fixed detail rows (indexes 0 to 6) and leaves the
         // stretching row 7 alone. The lot label is hidden in compact mode to free vertical space.
         int[] detail=compact?[36,36,50,23,23,23,23]:[46,43,58,30,30,30,30];for(var i=0;i<detail.Length;i++)_detailBody.RowStyles[i].Height=Pixels(detail[i]);_bottomDetails.RowStyles[0].Height=Pixels(compact?34:42);_bottomDetails.RowStyles[2].Height=Pixels(compact?28:32);_lot.Visible=!compact;
-        // The total's font size is multiplied by the same DPI scale as the pixel sizes. The
-        // recursive walk also reaches action buttons inside caller-supplied containers, such as
-        // the action strip, and switches all of them to compact.
-        var density=PosDensity.For(logical);_grid.ApplyDensity(density,compact);_search.ApplyDensity(density);_total.Font=new Font("Segoe UI",(compact?26:35) * scale,FontStyle.Bold);foreach(var button in Descendants(this).OfType<PharmacyActionButton>())button.Compact=compact;
+        // The total's font is in points, which the display already scales for its DPI, so unlike
+        // the pixel sizes it takes no scale factor. The recursive walk also reaches action buttons
+        // inside caller-supplied containers, such as the action strip, and switches all of them to
+        // compact.
+        var density=PosDensity.For(logical);_grid.ApplyDensity(density,compact);_search.ApplyDensity(density);_total.Font=new Font("Segoe UI",compact?26:35,FontStyle.Bold);foreach(var button in Descendants(this).OfType<PharmacyActionButton>())button.Compact=compact;
         ResumeLayout(true);
     }
     /// <summary>

@@ -140,7 +140,8 @@ internal sealed class PosDataGridView : DataGridView, IPosThemeAware
             Convert.ToString(e.FormattedValue) ?? string.Empty,
             e.CellStyle.Font ?? Font,
             textBounds,
-            e.CellStyle.ForeColor,
+            // A selected row takes the selection's text colour, as the other cells do.
+            (e.State & DataGridViewElementStates.Selected) != 0 ? e.CellStyle.SelectionForeColor : e.CellStyle.ForeColor,
             TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         e.Handled = true;
     }

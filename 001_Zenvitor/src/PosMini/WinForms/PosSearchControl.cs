@@ -73,8 +73,13 @@ internal sealed class PosSearchControl : UserControl, IPosThemeAware
         _layout.Controls.Add(_inputHost, 0, 1);
         _layout.Controls.Add(FeedbackLabel, 0, 2);
         Controls.Add(_layout);
-        Input.Enter += (_, _) => { _focused = true; Invalidate(); };
-        Input.Leave += (_, _) => { _focused = false; Invalidate(); };
+        // The fill-docked layout and the input host cover this control's surface, so OnPaint draws
+        // on them: the outer border on the layout, the input border, moved to the host's own
+        // coordinates, on the host. Focus changes repaint them too.
+        _layout.Paint += (_, e) => OnPaint(e);
+        _inputHost.Paint += (_, e) => { e.Graphics.TranslateTransform(-_inputHost.Left, -_inputHost.Top); OnPaint(e); };
+        Input.Enter += (_, _) => { _focused = true; Invalidate(true); };
+        Input.Leave += (_, _) => { _focused = false; Invalidate(true); };
         // The timer is one-shot: it stops at once and fires only if the press is still pending and
         // a handler is still attached.
         _longPressTimer.Tick += (_, _) =>

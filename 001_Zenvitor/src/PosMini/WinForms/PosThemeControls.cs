@@ -53,6 +53,11 @@ internal sealed class PosActionButton : UserControl, IPosThemeAware
         Height = 68;
         Cursor = Cursors.Hand;
         TabStop = true;
+        // The fill-docked layout covers the button's own surface, so OnPaint draws on both, in the
+        // button's coordinates: the 4-pixel padding leaves a top and bottom band of the button for
+        // the border's and focus ring's lines across, and the layout shows their side lines and
+        // the accent strip in its side padding.
+        Padding = new Padding(0, 4, 0, 4);
         SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable |
                  ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
 
@@ -86,6 +91,7 @@ internal sealed class PosActionButton : UserControl, IPosThemeAware
         _layout.Controls.Add(_caption, 1, 0);
         _layout.Controls.Add(_shortcut, 2, 0);
         Controls.Add(_layout);
+        _layout.Paint += (_, e) => { e.Graphics.TranslateTransform(-_layout.Left, -_layout.Top); OnPaint(e); };
 
         Caption = caption;
         Shortcut = shortcut;
@@ -161,7 +167,7 @@ internal sealed class PosActionButton : UserControl, IPosThemeAware
     protected override void OnEnter(EventArgs e)
     {
         base.OnEnter(e);
-        Invalidate();
+        Invalidate(true);
     }
 
     protected override void OnLeave(EventArgs e)
@@ -170,7 +176,7 @@ internal sealed class PosActionButton : UserControl, IPosThemeAware
         // Clearing the press on focus loss stops a later key-up from raising Click for a key-down
         // that was interrupted.
         _pressed = false;
-        Invalidate();
+        Invalidate(true);
     }
 
     protected override void Dispose(bool disposing)
@@ -474,7 +480,7 @@ internal class PosStatusCard : UserControl, IPosThemeAware
         var textLeft = 14 + logoSize + 12;
         // The "ZENVITOR" width is measured so that "POS" follows 4 pixels later in the brand colour,
         // with no padding on either part.
-        var zenvitorWidth = TextRenderer.MeasureText("ZENVITOR", font).Width;
+        var zenvitorWidth = TextRenderer.MeasureText(graphics, "ZENVITOR", font, Size.Empty, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width;
         TextRenderer.DrawText(graphics, "ZENVITOR", font, new Point(textLeft, compact ? 15 : 12), _colors.TextPrimary,
             TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
         TextRenderer.DrawText(graphics, "POS", font, new Point(textLeft + zenvitorWidth + 4, compact ? 15 : 12), _colors.Brand,

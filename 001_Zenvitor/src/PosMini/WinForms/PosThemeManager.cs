@@ -19,8 +19,8 @@ internal sealed class PosThemeManager
     private readonly MiniSettings _settings;
     private readonly IMiniSettingsStore _store;
     /// <summary>
-    /// Later calls replace a control's role instead of throwing. Controls stay referenced here as
-    /// long as the manager lives.
+    /// Later calls replace a control's role instead of throwing. A control leaves the map when it
+    /// is disposed, so closed screens are not kept alive.
     /// </summary>
     private readonly Dictionary<Control, PosThemeRole> _roles = new();
 
@@ -41,6 +41,7 @@ internal sealed class PosThemeManager
 
     internal void Register(Control control, PosThemeRole role)
     {
+        if (!_roles.ContainsKey(control)) control.Disposed += (_, _) => _roles.Remove(control);
         _roles[control] = role;
         ApplyControl(control);
     }

@@ -74,9 +74,10 @@ internal sealed class SettingsForm : Form
     /// With no documents passed, the list starts empty. If the configured withdrawal document is
     /// absent, it is inserted at the top so LoadValues can always select it; for an ID of 7 the
     /// extra entry reads "7 — Documento configurado  [ID 7]". The DataSource is bound before Build
-    /// and LoadValues so the selection made there has items to match.
+    /// and LoadValues, with the form's binding context (the combo has no parent yet), so the
+    /// selection made there has items to match.
     /// </summary>
-    internal SettingsForm(MiniSettings settings, IMiniSettingsStore store, IEnumerable<ErpDocumentPrintSetting>? documents = null, Action? openParticipationSettings = null) { _settings = settings; _store = store; _openParticipationSettings = openParticipationSettings; Text = "Configurações — POS Farmácia"; Width = 850; Height = 690; StartPosition = FormStartPosition.CenterParent; BackColor = Theme.Background; var choices = (documents ?? []).Select(value => new DocumentChoice(value.Id, value.Type, value.Description)).ToList(); if (choices.All(value => value.Id != settings.CashWithdrawalDocumentId)) choices.Insert(0, new DocumentChoice(settings.CashWithdrawalDocumentId, settings.CashWithdrawalDocumentId.ToString(), "Documento configurado")); _withdrawalDocument.DataSource = choices; _withdrawalDocument.DisplayMember = nameof(DocumentChoice.Label); Build(); LoadValues(); }
+    internal SettingsForm(MiniSettings settings, IMiniSettingsStore store, IEnumerable<ErpDocumentPrintSetting>? documents = null, Action? openParticipationSettings = null) { _settings = settings; _store = store; _openParticipationSettings = openParticipationSettings; Text = "Configurações — POS Farmácia"; Width = 850; Height = 690; StartPosition = FormStartPosition.CenterParent; BackColor = Theme.Background; var choices = (documents ?? []).Select(value => new DocumentChoice(value.Id, value.Type, value.Description)).ToList(); if (choices.All(value => value.Id != settings.CashWithdrawalDocumentId)) choices.Insert(0, new DocumentChoice(settings.CashWithdrawalDocumentId, settings.CashWithdrawalDocumentId.ToString(), "Documento configurado")); _withdrawalDocument.BindingContext = BindingContext; _withdrawalDocument.DataSource = choices; _withdrawalDocument.DisplayMember = nameof(DocumentChoice.Label); Build(); LoadValues(); }
     /// <summary>
     /// The order of the tabs added here is the order the user sees; GUARDAR is the only path that
     /// calls Save.
@@ -157,6 +158,10 @@ internal sealed class SettingsForm : Form
         // name matches no installed printer, with names compared without regard to case.
         var printers = new List<CashDrawerPrinterChoice> { new(string.Empty, "Predefinida do Windows") };
         printers.AddRange(PrinterSettings.InstalledPrinters.Cast<string>().Select(value => new CashDrawerPrinterChoice(value, value)));
+        // This runs while the tab is built, before it joins the form, so the combo takes the
+        // form's binding context first; otherwise it is bound with no items and the stored
+        // printer is not selected.
+        _cashDrawerPrinter.BindingContext = BindingContext;
         _cashDrawerPrinter.DataSource = printers;
         _cashDrawerPrinter.SelectedItem = printers.FirstOrDefault(value => value.Name.Equals(settings.PrinterName, StringComparison.OrdinalIgnoreCase)) ?? printers[0];
         var ports = SerialPort.GetPortNames().ToList();
