@@ -323,6 +323,21 @@ public class MainFormTests : IDisposable
         Press(main, Keys.F12);
     }
 
+    /// <summary>Configuração POS → CONFIGURAÇÃO DO POSTO → Comparticipações: the station screen, then the given answers.</summary>
+    private void StationScreen(MainForm main, params Action<Form>[] answers)
+    {
+        _answers.Enqueue(form => { Click(form, "CONFIGURAÇÃO DO POSTO"); form.Close(); });
+        _answers.Enqueue(form =>
+        {
+            var tabs = SharedUiTests.All(form).OfType<TabControl>().Single();
+            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(page => page.Text == "Comparticipações");
+            Click(form, "ENTIDADES E CREDENCIAIS DO POSTO");
+            form.Close();
+        });
+        foreach (var answer in answers) _answers.Enqueue(answer);
+        Menu(main, "Configuração POS");
+    }
+
     private const string Unlicensed = "A licença do Zenvitor ERP não permite fechar documentos neste posto. Contacte o suporte Zenvitor.";
 
     [Fact]
@@ -416,16 +431,8 @@ public class MainFormTests : IDisposable
         // 80 % of the document, within the entity's limit (entities.txt).
         Assert.Equal((680m, ParticipationProviderType.GenericRest, ParticipationType.Hospital), (_sale.CurrentAccount!.Participation!.Amount, _sale.CurrentAccount.Participation.ProviderType, _sale.CurrentAccount.Participation.Type));
 
-        // Configuração POS → CONFIGURAÇÃO DO POSTO → Comparticipações: this station's credentials of the entity.
-        _answers.Enqueue(form => { Click(form, "CONFIGURAÇÃO DO POSTO"); form.Close(); });
-        _answers.Enqueue(form =>
-        {
-            var tabs = SharedUiTests.All(form).OfType<TabControl>().Single();
-            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(page => page.Text == "Comparticipações");
-            Click(form, "ENTIDADES E CREDENCIAIS DO POSTO");
-            form.Close();
-        });
-        _answers.Enqueue(form =>
+        // This station's credentials of the entity.
+        StationScreen(main, form =>
         {
             SharedUiTests.All(form).OfType<CheckedListBox>().Single().SelectedIndex = 0;
             var secrets = SharedUiTests.All(form).OfType<TextBox>().Where(box => box.UseSystemPasswordChar).ToList();
@@ -433,23 +440,12 @@ public class MainFormTests : IDisposable
             Click(form, "GUARDAR POSTO");
             form.Close();
         });
-        Menu(main, "Configuração POS");
         Authorise(main, 2, "1234");
         Assert.Equal("Configuração encriptada do posto guardada.", _messages[0]);
         Assert.StartsWith("A API de comparticipação respondeu 401", Assert.Single(_messages.Skip(1)));
 
         // The entity's card, opened and saved again, keeps its provider.
-        _answers.Enqueue(form => { Click(form, "CONFIGURAÇÃO DO POSTO"); form.Close(); });
-        _answers.Enqueue(form =>
-        {
-            var tabs = SharedUiTests.All(form).OfType<TabControl>().Single();
-            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(page => page.Text == "Comparticipações");
-            Click(form, "ENTIDADES E CREDENCIAIS DO POSTO");
-            form.Close();
-        });
-        _answers.Enqueue(form => { Click(form, "ADICIONAR / EDITAR"); form.Close(); });
-        _answers.Enqueue(form => Click(form, "GUARDAR"));
-        Menu(main, "Configuração POS");
+        StationScreen(main, form => { Click(form, "ADICIONAR / EDITAR"); form.Close(); }, form => Click(form, "GUARDAR"));
         Assert.Equal((ParticipationProviderType.GenericRest, -101), _participationStore.ReadEntities().Select(entity => (entity.ProviderType, entity.AssociatedDocumentTypeId)).Single());
     }
 
