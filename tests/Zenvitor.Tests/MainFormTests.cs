@@ -62,6 +62,15 @@ public class MainFormTests : IDisposable
     private static void Press(Control control, Keys keys) =>
         typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [new KeyEventArgs(keys)]);
 
+    /// <summary>The control as the screen shows it, also saved in ZENVITOR_SCREENSHOTS when that is set.</summary>
+    private static Bitmap Screenshot(Control control, string name)
+    {
+        var shot = new Bitmap(control.Width, control.Height);
+        using (var graphics = Graphics.FromImage(shot)) graphics.CopyFromScreen(control.PointToScreen(Point.Empty), Point.Empty, control.Size);
+        if (Environment.GetEnvironmentVariable("ZENVITOR_SCREENSHOTS") is { Length: > 0 } shots) shot.Save(Path.Combine(Directory.CreateDirectory(shots).FullName, name));
+        return shot;
+    }
+
     private static void Click(Form form, string text) =>
         SharedUiTests.All(form).OfType<Button>().First(button => button.Text.StartsWith(text)).PerformClick();
 
@@ -202,12 +211,7 @@ public class MainFormTests : IDisposable
         Press(main, Keys.F9);
         Assert.Equal((account.Id, 4225m), (sale.CurrentAccount!.Id, sale.CurrentAccount.Total));
         Application.DoEvents();
-        if (Environment.GetEnvironmentVariable("ZENVITOR_SCREENSHOTS") is { Length: > 0 } shots)
-        {
-            using var shot = new Bitmap(main.Width, main.Height);
-            using (var graphics = Graphics.FromImage(shot)) graphics.CopyFromScreen(main.Location, Point.Empty, main.Size);
-            shot.Save(Path.Combine(Directory.CreateDirectory(shots).FullName, "main.png"));
-        }
+        Screenshot(main, "main.png").Dispose();
 
         // A cash withdrawal (Ctrl+W), confirmed and approved by a supervisor.
         _answers.Enqueue(form =>
@@ -507,9 +511,7 @@ public class MainFormTests : IDisposable
             form.Refresh();
             Application.DoEvents();
             var button = SharedUiTests.All(form).OfType<PosActionButton>().Single(control => control.Caption == "Aplicar documento");
-            using var shot = new Bitmap(button.Width, button.Height);
-            using (var graphics = Graphics.FromImage(shot)) graphics.CopyFromScreen(button.PointToScreen(Point.Empty), Point.Empty, button.Size);
-            if (Environment.GetEnvironmentVariable("ZENVITOR_SCREENSHOTS") is { Length: > 0 } shots) shot.Save(Path.Combine(Directory.CreateDirectory(shots).FullName, "documento.png"));
+            using var shot = Screenshot(button, "documento.png");
             accept = (shot.GetPixel(1, button.Height / 2), shot.GetPixel(10, button.Height / 2));
             var documents = SharedUiTests.All(form).OfType<ComboBox>().Single();
             documents.SelectedIndex = documents.Items.Cast<SalesDocumentType>().ToList().FindIndex(type => type.Id == -101);

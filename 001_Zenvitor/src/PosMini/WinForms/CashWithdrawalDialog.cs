@@ -202,12 +202,14 @@ namespace Zenvitor.PosMini.WinForms
             // Keeps the first five distinct positive amounts in their given order; for example
             // [1000, 1000, 0, 3000] becomes [1000, 3000].
             var quick = _context.QuickAmounts.Where(value => value > 0).Distinct().Take(5).ToList();
+            var defaults = new[] { 500M, 1000, 2000, 5000, 10000 };
             while (quick.Count < 5)
             {
                 // Pads with the default at the current count's position, so [1000, 3000] gains
                 // 2000, 5000 and 10000 to reach five buttons; a default already shown is passed
-                // over for the next one, so [2000] gains 1000, 5000, 10000 and 500.
-                quick.Add(new[] { 500M, 1000, 2000, 5000, 10000, 500, 1000, 2000, 5000 }.Skip(quick.Count).First(value => !quick.Contains(value)));
+                // over for the next one, wrapping to the first, so [2000] gains 1000, 5000, 10000
+                // and 500.
+                quick.Add(defaults.Skip(quick.Count).Concat(defaults).First(value => !quick.Contains(value)));
             }
 
             for (int i = 0; i < 5; i++)

@@ -315,8 +315,9 @@ internal sealed class PharmacySearchControl : UserControl, IPosThemeAware
     internal void ApplyDensity(PosDensity density)
     {
         // The size is in points, which the display already scales for its DPI, so it takes no
-        // DeviceDpi factor; 13 pt shows as 26 px at 144 dpi.
-        Input.Font = new Font("Segoe UI", density.Compact ? 11 : 13);
+        // DeviceDpi factor; 13 pt shows as 26 px at 144 dpi. The font replaced is the box's own and
+        // is disposed once the new one is set.
+        using (Input.Font) Input.Font = new Font("Segoe UI", density.Compact ? 11 : 13);
     }
     public void ApplyTheme(PosThemeColors colors, PosThemeRole role)
     {
@@ -354,11 +355,11 @@ internal sealed class PharmacySearchTextBox : TextBox
     protected override void WndProc(ref Message message)
     {
         base.WndProc(ref message);
-        // Draws only for the two listed message numbers, and only when WParam carries a
-        // device-context handle, the box is empty and a placeholder is set; otherwise the default
-        // handling is all that runs.
-        if (message.Msg is not (0x317 or 0x318) || message.WParam == IntPtr.Zero || TextLength != 0 || string.IsNullOrWhiteSpace(this.PlaceholderText)) return;
-        using var graphics = Graphics.FromHdc(message.WParam);
+        // Draws after a normal paint (WM_PAINT, on the box itself) and after the two print
+        // messages, only when their WParam carries a device-context handle, and only when the box
+        // is empty and a placeholder is set; otherwise the default handling is all that runs.
+        if (message.Msg is not (0xF or 0x317 or 0x318) || message.WParam == IntPtr.Zero && message.Msg != 0xF || TextLength != 0 || string.IsNullOrWhiteSpace(this.PlaceholderText)) return;
+        using var graphics = message.Msg == 0xF ? CreateGraphics() : Graphics.FromHdc(message.WParam);
         TextRenderer.DrawText(graphics, this.PlaceholderText, Font, ClientRectangle, PlaceholderColor, TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
     }
 }
@@ -427,10 +428,14 @@ internal sealed class PharmacyProductGrid : DataGridView, IPosThemeAware
         ColumnHeadersHeight = Pixels(density.Compact ? 39 : 48);
         // Existing rows are resized explicitly because RowTemplate affects only rows added later.
         foreach (DataGridViewRow row in Rows) row.Height = RowTemplate.Height;
+        // The fonts replaced are disposed once their successors are set, except the grid's own
+        // inherited font, which the styles start with and others still use.
+        var cellFont = DefaultCellStyle.Font; var headerFont = ColumnHeadersDefaultCellStyle.Font;
         DefaultCellStyle.Font = new Font("Segoe UI", density.Compact ? 10 : 12);
         DefaultCellStyle.Padding = new Padding(Pixels(7), 0, Pixels(7), 0);
         DefaultCellStyle.WrapMode = DataGridViewTriState.True;
         ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", density.Compact ? 8.5f : 10);
+        foreach (var replaced in new[] { cellFont, headerFont }) if (replaced is not null && !ReferenceEquals(replaced, Font)) replaced.Dispose();
         ColumnHeadersDefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
         // Headers are centred except Description, which matches its left-aligned cells; this
         // throws if ConfigureSalesGrid has not created that column.

@@ -230,8 +230,8 @@ internal sealed class PharmacyScreen : UserControl
         // The total's font is in points, which the display already scales for its DPI, so unlike
         // the pixel sizes it takes no scale factor. The recursive walk also reaches action buttons
         // inside caller-supplied containers, such as the action strip, and switches all of them to
-        // compact.
-        var density=PosDensity.For(logical);_grid.ApplyDensity(density,compact);_search.ApplyDensity(density);_total.Font=new Font("Segoe UI",compact?26:35,FontStyle.Bold);foreach(var button in Descendants(this).OfType<PharmacyActionButton>())button.Compact=compact;
+        // compact. The font the total had is its own and is disposed once the new one is set.
+        var density=PosDensity.For(logical);_grid.ApplyDensity(density,compact);_search.ApplyDensity(density);using(_total.Font)_total.Font=new Font("Segoe UI",compact?26:35,FontStyle.Bold);foreach(var button in Descendants(this).OfType<PharmacyActionButton>())button.Compact=compact;
         ResumeLayout(true);
     }
     /// <summary>

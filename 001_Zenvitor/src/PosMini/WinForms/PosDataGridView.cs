@@ -78,11 +78,13 @@ internal sealed class PosDataGridView : DataGridView, IPosThemeAware
             row.Height = density.GridRowHeight;
         }
 
-        DefaultCellStyle.Font = new Font("Segoe UI", density.Compact ? 10.5F : 12F);
+        // The fonts replaced here were made by this grid, so each is disposed once its successor is
+        // set.
+        using (DefaultCellStyle.Font) DefaultCellStyle.Font = new Font("Segoe UI", density.Compact ? 10.5F : 12F);
         DefaultCellStyle.Padding = new Padding(density.Compact ? 12 : 16, 0, density.Compact ? 12 : 16, 0);
-        ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI Semibold", density.Compact ? 10F : 11.5F);
-        Columns["Quantity"].DefaultCellStyle.Font = new Font("Segoe UI Semibold", density.Compact ? 10.5F : 12F);
-        Columns["LineTotal"].DefaultCellStyle.Font = new Font("Segoe UI Semibold", density.Compact ? 10.5F : 12F);
+        using (ColumnHeadersDefaultCellStyle.Font) ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI Semibold", density.Compact ? 10F : 11.5F);
+        using (Columns["Quantity"].DefaultCellStyle.Font) Columns["Quantity"].DefaultCellStyle.Font = new Font("Segoe UI Semibold", density.Compact ? 10.5F : 12F);
+        using (Columns["LineTotal"].DefaultCellStyle.Font) Columns["LineTotal"].DefaultCellStyle.Font = new Font("Segoe UI Semibold", density.Compact ? 10.5F : 12F);
     }
 
     public void ApplyTheme(PosThemeColors colors, PosThemeRole role)

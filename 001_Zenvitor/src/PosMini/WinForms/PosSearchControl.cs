@@ -116,9 +116,11 @@ internal sealed class PosSearchControl : UserControl, IPosThemeAware
         _layout.Padding = new Padding(density.Compact ? 12 : 16, density.Compact ? 6 : 9, density.Compact ? 12 : 16, density.Compact ? 4 : 7);
         _layout.RowStyles[0].Height = density.Compact ? 22 : 26;
         _layout.RowStyles[2].Height = density.Compact ? 18 : 22;
-        _title.Font = new Font("Segoe UI Semibold", density.Compact ? 9f : 10.5f);
-        Input.Font = new Font("Segoe UI", density.Compact ? 12.5f : 15f);
-        FeedbackLabel.Font = new Font("Segoe UI", density.Compact ? 8.5f : 9f);
+        // The fonts replaced here were made by this control, so each is disposed once its successor
+        // is set.
+        using (_title.Font) _title.Font = new Font("Segoe UI Semibold", density.Compact ? 9f : 10.5f);
+        using (Input.Font) Input.Font = new Font("Segoe UI", density.Compact ? 12.5f : 15f);
+        using (FeedbackLabel.Font) FeedbackLabel.Font = new Font("Segoe UI", density.Compact ? 8.5f : 9f);
         _icon.Width = density.Compact ? 60 : 76;
     }
 

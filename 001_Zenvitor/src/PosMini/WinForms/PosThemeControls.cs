@@ -143,8 +143,10 @@ internal sealed class PosActionButton : UserControl, IPosThemeAware
         Height = density.ActionHeight;
         _layout.Padding = new Padding(density.Compact ? 14 : 18, 0, density.Compact ? 10 : 14, 0);
         _layout.ColumnStyles[0].Width = density.Compact ? 34 : 40;
-        _caption.Font = new Font("Segoe UI Semibold", density.Compact ? 10F : 12F);
-        _shortcut.Font = new Font("Segoe UI Semibold", density.Compact ? 8F : 9F);
+        // The fonts replaced here were made by this button, so each is disposed once its successor
+        // is set.
+        using (_caption.Font) _caption.Font = new Font("Segoe UI Semibold", density.Compact ? 10F : 12F);
+        using (_shortcut.Font) _shortcut.Font = new Font("Segoe UI Semibold", density.Compact ? 8F : 9F);
         _shortcut.Margin = new Padding(4, density.Compact ? 11 : 14, 0, density.Compact ? 11 : 14);
         // Assigning the value back runs the setter again, so the column width follows the new
         // compact flag instead of keeping the old width.

@@ -228,8 +228,9 @@ internal sealed class PosThemeManager
         button.FlatAppearance.MouseOverBackColor = back == PosTheme.Light.Brand || back == PosTheme.Dark.Brand
             ? ControlPaint.Light(back, 0.08f)
             : PosTheme.For(back.R < 80 ? PosThemeMode.Dark : PosThemeMode.Light).SurfaceHover;
-        // The pressed state is a slightly darker shade of the resting colour.
-        button.FlatAppearance.MouseDownBackColor = ControlPaint.Dark(back, 0.06f);
+        // The pressed state is a slightly darker shade of the resting colour: 6 % off each channel
+        // (ControlPaint.Dark starts at the much darker ControlDark shade).
+        button.FlatAppearance.MouseDownBackColor = Color.FromArgb(back.A, (int)(back.R * 0.94f), (int)(back.G * 0.94f), (int)(back.B * 0.94f));
     }
 
     private static void ApplyGrid(DataGridView grid, PosThemeColors colors)
