@@ -125,11 +125,11 @@ public static class PortugueseAmountInWords
         return result;
     }
 
-    private static string Joiner(int nextGroup, int scale)
+    private static string Joiner(int nextGroup, int previousScale)
     {
         // A following group that has hundreds and a nonzero remainder gets a comma; round hundreds
         // and values below 100 get "e".
-        if (scale > 0 && (nextGroup >= 100) && nextGroup % 100 != 0)
+        if (previousScale > 0 && (nextGroup >= 100) && nextGroup % 100 != 0)
         {
             return ", ";
         }
