@@ -150,7 +150,7 @@ public static class AdvResponseParser
 
             JsonElement claim = claims[0];
             // The claim code is compared only when the envelope carries one.
-            if (eventPayload.TryGetProperty("claimCode", out JsonElement externalCode)
+            if (eventPayload.TryGetProperty("claimCode", out _)
                 && Identifier(eventPayload, "claimCode") != Identifier(claim, "code"))
             {
                 Fail("O código da transacção ADV não coincide com o envelope.");
