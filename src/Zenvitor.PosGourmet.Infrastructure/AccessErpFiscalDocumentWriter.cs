@@ -16,7 +16,7 @@ namespace Zenvitor.PosGourmet.Infrastructure;
 /// </summary>
 public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfiguration configuration)
 {
-    private sealed record ReceiptSource(int Id, string Number, int TypeId, int CustomerId, string Customer,
+    private sealed record CreditNoteSource(int Id, string Number, int TypeId, int CustomerId, string Customer,
         string CustomerTaxId, string CustomerPhone, decimal Total, decimal Paid, decimal Outstanding,
         bool Cancelled, bool Locked, int FinancialType, bool IsSettlementDocument, bool IsCurrentAccount);
     /// <summary>
@@ -159,7 +159,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
         string ledgerCode, DiningTable table, ErpUserSession user)
     {
         using OdbcConnection connection = AccessOdbcConnectionFactory.Open(configuration, false);
-        ReceiptSource source = ReadSource(connection, documentId);
+        CreditNoteSource source = ReadSource(connection, documentId);
         if (source.Cancelled || source.Locked || source.IsSettlementDocument || source.FinancialType <= 0)
             throw new InvalidOperationException($"O documento {source.Number} não admite nota de crédito.");
         if (allocation.Amount <= 0m || allocation.Amount > source.Total)
@@ -188,7 +188,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
     public ErpFiscalIssueResult IssueCreditNote(int documentId, IReadOnlyList<OrderLine> lines, ErpShiftSummary? shift, ErpUserSession user)
     {
         using OdbcConnection connection = AccessOdbcConnectionFactory.Open(configuration, false);
-        ReceiptSource source = ReadSource(connection, documentId);
+        CreditNoteSource source = ReadSource(connection, documentId);
         if (source.Cancelled || source.Locked || source.IsSettlementDocument || source.FinancialType <= 0 || lines.Count == 0)
             throw new InvalidOperationException($"O documento {source.Number} não admite nota de crédito.");
         DocumentTypeInfo type = ReadTypes(connection, "T.TIPO_SAFT=?", CreditNoteType).FirstOrDefault()
@@ -222,7 +222,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
     /// leaves unpaid stays pending; a credit note first settles what its source had pending.
     /// </summary>
     private ErpFiscalIssueResult Write(OdbcConnection connection, DocumentTypeInfo type, Account account, CloseAccountRequest request,
-        IReadOnlyList<OrderLine> lines, ReceiptSource? source, DiningTable table, ErpUserSession user, string issuedWhere, params object[] issuedKey)
+        IReadOnlyList<OrderLine> lines, CreditNoteSource? source, DiningTable table, ErpUserSession user, string issuedWhere, params object[] issuedKey)
     {
         if (user.Level < type.AuthorizationLevel)
             throw new UnauthorizedAccessException($"O utilizador {user.DisplayName} não tem nível para emitir {type.Description}.");
@@ -382,7 +382,7 @@ public sealed partial class AccessErpFiscalDocumentWriter(ZenvitorErpConfigurati
             : null;
     }
 
-    private static ReceiptSource ReadSource(OdbcConnection connection, int documentId)
+    private static CreditNoteSource ReadSource(OdbcConnection connection, int documentId)
     {
         using OdbcCommand command = ErpSql.Command(connection, null, """
             SELECT F.ID,F.DOCUMENTO,F.FACTURA_TIPO_ID,F.CLIENTE_ID,F.CLIENTE_NOME,F.CLIENTE_NIF,F.CLIENTE_TELEFONE,F.TOTAL,

@@ -16,7 +16,7 @@ public sealed class AccessErpOnlineOrderStockReader(ZenvitorErpConfiguration con
         if (ids.Length == 0) return new Dictionary<int, decimal>();
         using OdbcConnection connection = AccessOdbcConnectionFactory.Open(configuration, true);
         return connection.Query(null, $"SELECT PRODUTO_ID,STOCK FROM PRODUTOS_SUBUNIDADE WHERE SUB_UNIDADE_ID=? AND PRODUTO_ID IN ({string.Join(",", ids.Select(_ => "?"))})",
-            reader => (Id: reader.Integer("PRODUTO_ID"), Stock: reader.Amount("STOCK")), [WarehouseId, .. ids.Select(id => (object?)id)])
+            reader => (Id: reader.Integer("PRODUTO_ID"), Stock: reader.Amount("STOCK")), [WarehouseId, .. ids])
             .ToDictionary(row => row.Id, row => row.Stock);
     }
 }
