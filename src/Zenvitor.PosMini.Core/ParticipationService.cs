@@ -89,7 +89,7 @@ public sealed class ParticipationService
             throw new System.InvalidOperationException(
                 "O valor comparticipado deve ser maior que zero e não pode exceder o total da venda.");
 
-        // Entities that do not use an API are routed to the provider registered under None.
+        // Entities that do not use an API are routed to the provider registered under Manual.
         var providerType = entity.UsesApi ? entity.ProviderType : ParticipationProviderType.Manual;
         if (!_providers.TryGetValue(providerType, out var provider))
             throw new System.InvalidOperationException(
