@@ -21,7 +21,7 @@ public static class MiniErpComposition
         string path = Path.Combine(MiniStorage.Root, $"empresa-{configuration.CompanyId}-vendas.json");
         JsonPosRepository local = new(path, false);
         Room room = new() { Id = VirtualRoomId, Name = "POS Mini", Description = "Balcão de venda rápida" };
-        DiningTable table = new() { Id = VirtualTableId, RoomId = VirtualTableId, RoomName = room.Name, Name = "Balcão" };
+        DiningTable table = new() { Id = VirtualTableId, RoomId = VirtualRoomId, RoomName = room.Name, Name = "Balcão" };
         AccessErpCatalogReader catalog = new(configuration, session);
         // Products and taxes come from the ERP and tickets from the local file, with only the
         // single virtual room and table exposed.

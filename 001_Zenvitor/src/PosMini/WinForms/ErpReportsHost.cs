@@ -68,11 +68,11 @@ internal sealed class ExtraReportCard : UserControl
             ForeColor = colors.TextPrimary,
             TextAlign = ContentAlignment.MiddleLeft
         };
-        // Maps Daily and Monthly to their own captions; every other category value falls through
+        // Maps Day and Month to their own captions; every other category value falls through
         // to the generic caption.
-        var category = report.Category == Zenvitor.PosMini.Infrastructure.ExtraReportCategory.Daily
+        var category = report.Category == Zenvitor.PosMini.Infrastructure.ExtraReportCategory.Day
             ? "RELATÓRIO DO DIA"
-            : report.Category == Zenvitor.PosMini.Infrastructure.ExtraReportCategory.Monthly
+            : report.Category == Zenvitor.PosMini.Infrastructure.ExtraReportCategory.Month
                 ? "RELATÓRIO DO MÊS"
                 : "OUTRO RELATÓRIO";
         var source = new Label
