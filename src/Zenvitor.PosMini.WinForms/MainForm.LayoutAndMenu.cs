@@ -31,7 +31,7 @@ internal sealed partial class MainForm : Form
         var account = _sale.CurrentAccount ?? throw new InvalidOperationException("Inicie um atendimento antes de registar a receita.");
         var encounter = _pharmacyData.Encounter(account.Id);
         using var form = new PharmacyEditorForm("Receita e dispensa", "Registe a referência e os dados da receita apresentada.\nOs dados clínicos devem ser transcritos da prescrição, sem inferir diagnósticos.");
-        var recipe = form.TextField("Referência da receita", encounter.PrescriptionReference);
+        var prescriptionReference = form.TextField("Referência da receita", encounter.PrescriptionReference);
         var doctor = form.TextField("Cédula / código do prescritor", encounter.Prescriber);
         var diagnosis = form.TextField("Diagnóstico ICD-10 indicado na receita", encounter.DiagnosisCode);
         // The checkbox on each date picker records whether a date is present. A missing stored
@@ -48,7 +48,7 @@ internal sealed partial class MainForm : Form
             var existing = encounter.DispensingLines.FirstOrDefault(d => d.LineId == line.Id);
             // Products with tracked lots start with an empty lot so staff must type one. Other
             // products are prefilled with the default lot text.
-            var fallbackLot = trackedProducts.Contains(line.ProductId) ? string.Empty : "LOTE-PADRAO";
+            var fallbackLot = trackedProducts.Contains(line.ProductId) ? string.Empty : PharmacyDispensingLine.DefaultLot;
             var lot = form.TextField(line.Description + " · lote dispensado", existing?.Lot ?? fallbackLot);
             var expiry = form.Field("Validade do lote (opcional)", new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "dd/MM/yyyy", ShowCheckBox = true, Checked = existing?.Expiry.HasValue == true, Value = existing?.Expiry ?? DateTime.Today });
             lineEditors.Add((line.Id, lot, expiry));
@@ -63,7 +63,7 @@ internal sealed partial class MainForm : Form
             // before anything is changed.
             if (account.Lines.FirstOrDefault(l => trackedProducts.Contains(l.ProductId) && lineEditors.Any(e => e.LineId == l.Id && string.IsNullOrWhiteSpace(e.Lot.Text))) is { } untyped)
                 throw new InvalidOperationException($"Indique o lote dispensado de {untyped.Description}.");
-            encounter.PrescriptionReference = recipe.Text.Trim();
+            encounter.PrescriptionReference = prescriptionReference.Text.Trim();
             encounter.Prescriber = doctor.Text.Trim();
             encounter.DiagnosisCode = diagnosis.Text.Trim();
             encounter.MemberCode = member.Text.Trim();
@@ -71,7 +71,7 @@ internal sealed partial class MainForm : Form
             encounter.SymptomsDate = symptomsDate.Checked ? symptomsDate.Value.Date : null;
             // A lot left blank is stored as the default lot text; only lines without tracked lots
             // get here blank. An unchecked expiry is stored as null.
-            encounter.DispensingLines = lineEditors.Select(l => new PharmacyDispensingLine { LineId = l.LineId, Lot = string.IsNullOrWhiteSpace(l.Lot.Text) ? "LOTE-PADRAO" : l.Lot.Text.Trim(), Expiry = l.Expiry.Checked ? l.Expiry.Value.Date : null }).ToList();
+            encounter.DispensingLines = lineEditors.Select(l => new PharmacyDispensingLine { LineId = l.LineId, Lot = string.IsNullOrWhiteSpace(l.Lot.Text) ? PharmacyDispensingLine.DefaultLot : l.Lot.Text.Trim(), Expiry = l.Expiry.Checked ? l.Expiry.Value.Date : null }).ToList();
             _pharmacyData.SaveEncounter(encounter); form.DialogResult = DialogResult.OK;
         }, true);
         form.ShowDialog(this);

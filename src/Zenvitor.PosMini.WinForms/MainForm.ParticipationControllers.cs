@@ -51,7 +51,7 @@ internal sealed partial class MainForm : Form
     /// the line quantity at that modifier's own rate, so modifiers with a different VAT rate are
     /// handled separately.
     /// </summary>
-    private static decimal TotalWithVat(OrderLine line) =>
+    private static decimal LineVat(OrderLine line) =>
         VatIncluded(line.BaseTotal, line.VatRate) +
         line.Modifiers.Sum(modifier => VatIncluded(modifier.TotalFor(line.Quantity), modifier.VatRate));
 
@@ -174,7 +174,7 @@ internal sealed partial class MainForm : Form
     /// Controller for the participation dialog; busy marks an authorization in progress and blocks
     /// closing, repeat applying and removal.
     /// </summary>
-    private sealed class ParticipationDialog
+    private sealed class ParticipationDialogController
     {
         public Account account = null!;
         public PharmacyEncounter encounter = null!;

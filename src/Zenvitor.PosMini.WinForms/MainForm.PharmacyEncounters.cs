@@ -46,20 +46,20 @@ internal sealed partial class MainForm : Form
         var documents = _sale.SalesDocumentTypes.Where(d => d.IsCurrentAccount && !d.RequiresSettlement).ToList();
         var document = form.Field("Documento da entidade", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, DataSource = documents, DisplayMember = nameof(SalesDocumentType.DisplayName) });
         ParticipationEntityProfile? current = null;
-        // The handler is attached before the first Show call, so the form opens with the first
+        // The handler is attached before the first ShowProfile call, so the form opens with the first
         // profile's values already filled in.
-        list.SelectedIndexChanged += (_, _) => Show(list.SelectedItem as ParticipationEntityProfile);
-        Show(list.SelectedItem as ParticipationEntityProfile);
+        list.SelectedIndexChanged += (_, _) => ShowProfile(list.SelectedItem as ParticipationEntityProfile);
+        ShowProfile(list.SelectedItem as ParticipationEntityProfile);
         // A null profile resets the form: blank payer code, active ticked, counter and API
         // unticked, no document. The Zenvitor identity is shown only when a third-party id exists
         // and the user's company is the configured company.
-        void Show(ParticipationEntityProfile? entity) { current = entity; payer.Text = entity?.ExternalCode ?? ""; active.Checked = entity?.Enabled ?? true; identity.Text = entity?.EntityId is > 0 && _user.CompanyId == _configuration.CompanyId ? $"{entity.ZenvitorPartnerCode} · {entity.ZenvitorThirdPartyName}" : ""; allowed.Checked = entity?.IsAllowedAtCounter ?? false; api.Checked = entity?.UsesApi ?? false; document.SelectedItem = documents.FirstOrDefault(d => d.Id == entity?.AssociatedDocumentTypeId); }
+        void ShowProfile(ParticipationEntityProfile? entity) { current = entity; payer.Text = entity?.ExternalCode ?? ""; active.Checked = entity?.Enabled ?? true; identity.Text = entity?.EntityId is > 0 && _user.CompanyId == _configuration.CompanyId ? $"{entity.ZenvitorPartnerCode} · {entity.ZenvitorThirdPartyName}" : ""; allowed.Checked = entity?.IsAllowedAtCounter ?? false; api.Checked = entity?.UsesApi ?? false; document.SelectedItem = documents.FirstOrDefault(d => d.Id == entity?.AssociatedDocumentTypeId); }
         // A picked partner is matched to an existing profile by third-party id or by payer code.
         // If none matches, a new profile is appended and the DataSource is reset to null and back,
         // because a plain List raises no change events and the combo would not show the new item.
-        // If one matches, that profile is selected, and Show then fills the payer box from the
+        // If one matches, that profile is selected, and ShowProfile then fills the payer box from the
         // stored code.
-        form.ActionButton("Escolher no Zenvitor", () => { using var browser = new ZenvitorPartnerLookupForm(_configuration, _user, useOnlyPartnerEntities: true); if (browser.ShowDialog(form) == DialogResult.OK && browser.SelectedPartner is PartnerLookupRow partner) { payer.Text = partner.PosCode ?? ""; string label = $"{partner.PosCode} · {partner.Description}"; int item = profiles.FindIndex(p => p.EntityId == partner.ThirdPartyId || string.Equals(p.ExternalCode, partner.PosCode, StringComparison.OrdinalIgnoreCase)); if (item < 0) { profiles.Add(new ParticipationEntityProfile { PolicyCode = "CRIAR-" + partner.ThirdPartyId, EntityName = label, ProviderId = "ENT0", AttributionMode = ParticipationAttributionMode.ProductPercentage, ExternalCode = partner.PosCode, EntityId = partner.ThirdPartyId, ZenvitorPartnerCode = partner.PosCode, ZenvitorThirdPartyName = partner.Description }); list.DataSource = null; list.DataSource = profiles; list.SelectedItem = profiles[^1]; } else { list.SelectedIndex = item; list.Refresh(); } } }, accent: false);
+        form.ActionButton("Escolher no Zenvitor", () => { using var browser = new ZenvitorPartnerLookupForm(_configuration, _user, useOnlyPartnerEntities: true); if (browser.ShowDialog(form) == DialogResult.OK && browser.SelectedPartner is PartnerLookupRow partner) { payer.Text = partner.PosCode ?? ""; string label = $"{partner.PosCode} · {partner.Description}"; int matchIndex = profiles.FindIndex(p => p.EntityId == partner.ThirdPartyId || string.Equals(p.ExternalCode, partner.PosCode, StringComparison.OrdinalIgnoreCase)); if (matchIndex < 0) { profiles.Add(new ParticipationEntityProfile { PolicyCode = "CRIAR-" + partner.ThirdPartyId, EntityName = label, ProviderId = "ENT0", AttributionMode = ParticipationAttributionMode.ProductPercentage, ExternalCode = partner.PosCode, EntityId = partner.ThirdPartyId, ZenvitorPartnerCode = partner.PosCode, ZenvitorThirdPartyName = partner.Description }); list.DataSource = null; list.DataSource = profiles; list.SelectedItem = profiles[^1]; } else { list.SelectedIndex = matchIndex; list.Refresh(); } } }, accent: false);
         // Checks run in order: a 9-digit payer code, then that code in the published ADV payer
         // table, then a document, then a Zenvitor identity from the current profile. Every profile
         // that is the current one, or shares its third-party id or payer code, is rewritten
@@ -73,7 +73,7 @@ internal sealed partial class MainForm : Form
         // payer code come back unchanged. Ticking the API box selects the AdvCoverageContract
         // mode; otherwise ProductPercentage is used. Zenvitor code and name are always taken from
         // the current profile.
-        ParticipationEntityProfile Set(ParticipationEntityProfile p, int i, int document) => p.EntityId == i || string.Equals(p.ExternalCode, payer.Text.Trim(), StringComparison.OrdinalIgnoreCase) ? p with { ExternalCode = payer.Text.Trim(), EntityId = i, ZenvitorPartnerCode = current?.ZenvitorPartnerCode, ZenvitorThirdPartyName = current?.ZenvitorThirdPartyName, Enabled = active.Checked, AttributionMode = api.Checked ? ParticipationAttributionMode.AdvCoverageContract : ParticipationAttributionMode.ProductPercentage, UsesApi = api.Checked, IsAllowedAtCounter = allowed.Checked, AssociatedDocumentTypeId = document } : p;
+        ParticipationEntityProfile Set(ParticipationEntityProfile p, int entityId, int documentTypeId) => p.EntityId == entityId || string.Equals(p.ExternalCode, payer.Text.Trim(), StringComparison.OrdinalIgnoreCase) ? p with { ExternalCode = payer.Text.Trim(), EntityId = entityId, ZenvitorPartnerCode = current?.ZenvitorPartnerCode, ZenvitorThirdPartyName = current?.ZenvitorThirdPartyName, Enabled = active.Checked, AttributionMode = api.Checked ? ParticipationAttributionMode.AdvCoverageContract : ParticipationAttributionMode.ProductPercentage, UsesApi = api.Checked, IsAllowedAtCounter = allowed.Checked, AssociatedDocumentTypeId = documentTypeId } : p;
     }
 
     /// <summary>

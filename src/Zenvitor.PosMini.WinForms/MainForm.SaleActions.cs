@@ -414,7 +414,7 @@ internal sealed partial class MainForm : Form
         if (!account.Lines.Any(line => !line.IsRemoved))
             throw new InvalidOperationException("Adicione artigos antes de definir a comparticipação.");
 
-        using var dialog = new Zenvitor.PosMini.WinForms.ParticipationDialog(account, _participationService);
+        using var dialog = new ParticipationDialog(account, _participationService);
         if (ModalMask.ShowDialog(dialog, this) != DialogResult.OK) return;
         // A null Allocation is passed through and reported as removing the co-payment.
         _sale.SetParticipation(dialog.Allocation);
