@@ -13,6 +13,7 @@ using Zenvitor.PosGourmet.Core.Domain;
 using Zenvitor.PosGourmet.Infrastructure;
 using Zenvitor.PosGourmet.WinForms;
 using Zenvitor.PosMini.Core;
+using Zenvitor.PosMini.Infrastructure;
 using Theme = Zenvitor.PosGourmet.WinForms.Theme;
 
 namespace Zenvitor.PosMini.WinForms;
@@ -194,7 +195,7 @@ internal sealed partial class MainForm : Form
             _onlineOrderStockReader,
             _whatsApp,
             true,
-            -20001,
+            MiniErpComposition.VirtualTableId,
             OnlineOrderChannel.Employee);
         ModalMask.ShowDialog(orders, this);
         // An accepted order's account is resumed only when no account is open, so a sale already

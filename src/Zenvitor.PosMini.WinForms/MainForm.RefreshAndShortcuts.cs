@@ -12,6 +12,7 @@ using Zenvitor.PosGourmet.Core.Domain;
 using Zenvitor.PosGourmet.Infrastructure;
 using Zenvitor.PosGourmet.WinForms;
 using Zenvitor.PosMini.Core;
+using Zenvitor.PosMini.Infrastructure;
 
 namespace Zenvitor.PosMini.WinForms;
 
@@ -210,7 +211,7 @@ internal sealed partial class MainForm : Form
             return;
         // Render needs a table, so the counter sale uses a fixed table object named for the
         // pharmacy counter.
-        var table = new DiningTable { Id = -20001, RoomId = -20001, RoomName = "POS Farmácia", Name = "Balcão" };
+        var table = new DiningTable { Id = MiniErpComposition.VirtualTableId, RoomId = MiniErpComposition.VirtualRoomId, RoomName = "POS Farmácia", Name = "Balcão" };
         _customerDisplay.Render(account, table);
     }
 

@@ -39,7 +39,7 @@ internal sealed partial class MainForm : Form
         ErpPosSettings erp = _erpSettings.Read();
         // A fixed counter table stands in for a dining table; the same instance goes to payment,
         // every issue call and printing, so all documents of this sale share it.
-        DiningTable pharmacyTable = new() { Id = -20001, RoomId = -20001, RoomName = "POS Farmácia", Name = "Balcão" };
+        DiningTable pharmacyTable = new() { Id = Zenvitor.PosMini.Infrastructure.MiniErpComposition.VirtualTableId, RoomId = Zenvitor.PosMini.Infrastructure.MiniErpComposition.VirtualRoomId, RoomName = "POS Farmácia", Name = "Balcão" };
         PosThemeColors colors = _themeManager.Colors;
         Zenvitor.PosGourmet.WinForms.PaymentVisualPalette paymentVisualPalette = new(colors.Background, colors.BackgroundAlt, colors.Surface, colors.SurfaceHover,
             colors.Border, colors.GridHeader, colors.GridAlternate, colors.TextPrimary, colors.TextSecondary, colors.TextMuted, colors.Brand, colors.BrandText, colors.SelectedRow,

@@ -70,10 +70,10 @@ internal static class PharmacyComposition
         var local = new JsonPosRepository(PharmacyPaths.CompanyFile(configuration.CompanyId, "vendas.json"), allowSampleCatalog: false);
         // The room and the counter table are built in memory with the same Id, -20001. The counter
         // points back to the room through RoomId and copies its name.
-        Room room = new() { Id = -20001, Name = "POS Farmácia", Description = "Balcão de farmácia" };
+        Room room = new() { Id = MiniErpComposition.VirtualRoomId, Name = "POS Farmácia", Description = "Balcão de farmácia" };
         DiningTable counter = new()
         {
-            Id = -20001, RoomId = room.Id, RoomName = room.Name, Name = "Balcão"
+            Id = MiniErpComposition.VirtualTableId, RoomId = room.Id, RoomName = room.Name, Name = "Balcão"
         };
         var reader = new AccessErpCatalogReader(configuration, session, false);
         return new ErpCatalogOverlayRepository(local, reader, [room], [counter]);

@@ -127,7 +127,7 @@ internal static class Program
                         return (
                             localStore,
                             localSettings,
-                            new MiniSaleService(new PosService(repository), localSettings, -20001),
+                            new MiniSaleService(new PosService(repository), localSettings, MiniErpComposition.VirtualTableId),
                             localCatalog,
                             localPermissions,
                             localPermissions.Read(session));
