@@ -17,7 +17,7 @@ public sealed class CustomerDisplayForm : Form
     private readonly System.Windows.Forms.Timer _rotation = new() { Interval = 5000 };
     private CustomerDisplaySettings _settings;
     private List<Product> _advertisements = [];
-    private int _advertisement;
+    private int _advertisementIndex;
 
     public CustomerDisplayForm(CustomerDisplaySettings settings, CustomerDisplaySettingsManager manager)
     {
@@ -38,7 +38,7 @@ public sealed class CustomerDisplayForm : Form
         Controls.Add(_idle);
         Controls.Add(_total);
         Controls.Add(_header);
-        _rotation.Tick += (_, _) => { _advertisement++; ShowIdle(); };
+        _rotation.Tick += (_, _) => { _advertisementIndex++; ShowIdle(); };
         _rotation.Start();
         ApplySettings(settings, manager);
         Render(null, new DiningTable());
@@ -74,7 +74,7 @@ public sealed class CustomerDisplayForm : Form
 
     private void ShowIdle()
     {
-        var product = _settings.ShowAdvertisements && _advertisements.Count > 0 ? _advertisements[_advertisement % _advertisements.Count] : null;
+        var product = _settings.ShowAdvertisements && _advertisements.Count > 0 ? _advertisements[_advertisementIndex % _advertisements.Count] : null;
         _idle.Text = product is null ? _settings.WelcomeText : $"{_settings.WelcomeText}\n\n{product.Name}\n{product.GrossPrice:N2} Kz";
     }
 

@@ -11,12 +11,12 @@ public sealed record CustomerDisplaySettings(bool Enabled, string DeviceName, st
 
 public sealed class CustomerDisplaySettingsManager(int companyId)
 {
-    private string File => Path.Combine(Path.GetDirectoryName(AppDiagnostics.LogFile)!, $"empresa-{companyId}", "visor-cliente.txt");
+    private string SettingsFile => Path.Combine(Path.GetDirectoryName(AppDiagnostics.LogFile)!, $"empresa-{companyId}", "visor-cliente.txt");
 
     public CustomerDisplaySettings Read()
     {
-        var values = System.IO.File.Exists(File)
-            ? System.IO.File.ReadAllLines(File).Select(line => line.Split(['='], 2)).Where(pair => pair.Length == 2).ToDictionary(pair => pair[0], pair => pair[1])
+        var values = System.IO.File.Exists(SettingsFile)
+            ? System.IO.File.ReadAllLines(SettingsFile).Select(line => line.Split(['='], 2)).Where(pair => pair.Length == 2).ToDictionary(pair => pair[0], pair => pair[1])
             : [];
         string Text(string key, string fallback) => values.TryGetValue(key, out var value) ? value : fallback;
         return new(Text("activo", "0") == "1", Text("ecra", ""), Text("boas_vindas", "Bem-vindo"), Text("publicidade", "1") == "1");
@@ -24,8 +24,8 @@ public sealed class CustomerDisplaySettingsManager(int companyId)
 
     internal void Save(CustomerDisplaySettings settings)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(File)!);
-        System.IO.File.WriteAllLines(File,
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
+        System.IO.File.WriteAllLines(SettingsFile,
         [
             "activo=" + (settings.Enabled ? "1" : "0"), "ecra=" + settings.DeviceName,
             "boas_vindas=" + settings.WelcomeText.Replace('\n', ' '), "publicidade=" + (settings.ShowAdvertisements ? "1" : "0")

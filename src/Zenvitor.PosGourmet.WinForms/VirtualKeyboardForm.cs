@@ -39,7 +39,7 @@ public sealed class VirtualKeyboardForm : Form
         keys.SetColumnSpan(ok, 2);
         Controls.Add(keys);
         Controls.Add(_display);
-        CancelButton = (IButtonControl)cancel;
+        CancelButton = cancel;
         KeyPress += (_, e) =>
         {
             if (char.IsDigit(e.KeyChar)) Type(e.KeyChar.ToString());

@@ -85,8 +85,7 @@ internal sealed class ParticipationDialog : Form
             UseWaitCursor = true;
             // If authorisation fails, Allocation keeps its previous value and the dialog stays
             // open for another try.
-            var result = await _service.AuthorizeAsync(_account, entity, _amount.Value, _reference.Text);
-            Allocation = result;
+            Allocation = await _service.AuthorizeAsync(_account, entity, _amount.Value, _reference.Text);
             // Setting DialogResult on a modal form closes it.
             DialogResult = DialogResult.OK;
         }

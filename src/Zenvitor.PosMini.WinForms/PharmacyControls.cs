@@ -235,10 +235,10 @@ internal sealed class PharmacyActionButton : Control, IPosThemeAware
             // The shortcut column is the measured text width plus 10 px, or zero when there is no
             // shortcut.
             int shortcutWidth = string.IsNullOrEmpty(Shortcut) ? 0 : TextRenderer.MeasureText(Shortcut, muted).Width + 10;
-            int left2 = left + iconSize + (Compact ? 8 : 11);
+            int textLeft = left + iconSize + (Compact ? 8 : 11);
             // The caption box runs from after the icon to the shortcut column, less 6 px, and is
             // at least 1 px wide.
-            var r = new Rectangle(left2, 3, Math.Max(1, Width - left2 - shortcutWidth - 6), Height - 6);
+            var r = new Rectangle(textLeft, 3, Math.Max(1, Width - textLeft - shortcutWidth - 6), Height - 6);
             // The subtitle appears only from 57 px height. The caption then takes the upper half
             // plus 6 px and the subtitle the lower half: at Height 64 the caption box is 38 px
             // tall and the subtitle starts at y 34.
@@ -246,7 +246,7 @@ internal sealed class PharmacyActionButton : Control, IPosThemeAware
             {
                 r.Height = Height / 2 + 6;
                 using var subtitle = new Font("Segoe UI", Compact ? 8 : 9);
-                TextRenderer.DrawText(e.Graphics, Subtitle, subtitle, new Rectangle(left2, Height / 2 + 2, Width - left2 - 5, Height / 2 - 6), foreground, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
+                TextRenderer.DrawText(e.Graphics, Subtitle, subtitle, new Rectangle(textLeft, Height / 2 + 2, Width - textLeft - 5, Height / 2 - 6), foreground, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
             }
             TextRenderer.DrawText(e.Graphics, Caption, strongFont, r, foreground, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
             // The shortcut is centred in the right-hand column, 2 px from the edge, and is drawn

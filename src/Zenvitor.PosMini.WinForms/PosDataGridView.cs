@@ -46,8 +46,8 @@ internal sealed class PosDataGridView : DataGridView, IPosThemeAware
         SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         MultiSelect = false;
         AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
-        RowTemplate.Height = 60;
-        ColumnHeadersHeight = 54;
+        RowTemplate.Height = PosLayout.GridRowHeight;
+        ColumnHeadersHeight = PosLayout.GridHeaderHeight;
         ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
         ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI Semibold", 11.5F);
         DefaultCellStyle.Font = new Font("Segoe UI", 12F);

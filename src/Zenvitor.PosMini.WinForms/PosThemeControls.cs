@@ -50,7 +50,7 @@ internal sealed class PosActionButton : UserControl, IPosThemeAware
     internal PosActionButton(string caption, string iconName, string shortcut = "")
     {
         _iconName = iconName;
-        Height = 68;
+        Height = PosLayout.ActionHeight;
         Cursor = Cursors.Hand;
         TabStop = true;
         // The fill-docked layout covers the button's own surface, so OnPaint draws on both, in the

@@ -108,8 +108,8 @@ internal sealed class PosThemeManager
             // Grids return here, so neither the Form/Panel background nor any role is applied to
             // them. A theme-aware grid gets its ApplyTheme call here instead.
             ApplyGrid(grid, colors);
-            if (control is IPosThemeAware grid_themed)
-                grid_themed.ApplyTheme(colors, role);
+            if (control is IPosThemeAware themedGrid)
+                themedGrid.ApplyTheme(colors, role);
             return;
         }
         else if (control is TextBoxBase textBox)

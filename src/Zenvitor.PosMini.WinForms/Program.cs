@@ -77,7 +77,7 @@ internal static class Program
             }
             // The company preselected at login starts as the active one. After each login it
             // becomes the last chosen company, so a logout reopens login on it.
-            var compatibilityCompanyId = activeConfiguration.CompanyId;
+            var preselectedCompanyId = activeConfiguration.CompanyId;
             while (true)
             {
                 // Settings are reloaded on every pass, so a theme change made at an earlier login
@@ -87,7 +87,7 @@ internal static class Program
                 Theme.SetRuntimeMode(loginSettings.ThemeMode == Zenvitor.PosMini.Core.PosThemeMode.Dark);
                 using var login = new LoginForm(
                     configuredCompanies,
-                    compatibilityCompanyId,
+                    preselectedCompanyId,
                     "POS FARMÁCIA",
                     dark =>
                     {
@@ -104,7 +104,7 @@ internal static class Program
                     return 0;
                 var configuration = login.Configuration;
                 var session = login.Session;
-                compatibilityCompanyId = configuration.CompanyId;
+                preselectedCompanyId = configuration.CompanyId;
                 // The wait overlays are placed on the monitor that showed the login window.
                 var startupScreenBounds = Screen.FromRectangle(login.Bounds).Bounds;
                 // This runs before the catalogue loads. Startup continues whatever the user
