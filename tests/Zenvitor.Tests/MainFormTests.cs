@@ -36,7 +36,8 @@ public class MainFormTests : IDisposable
         {
             // A dialog still open long after its answer (a failed step) is closed, so the test ends and reports it.
             if (_answered.Contains(form) && (_lingering[form] = _lingering.GetValueOrDefault(form) + 1) > 200) form.Close();
-            if (_noticed.Add(form) || !_answered.Add(form)) continue;
+            // A dialog loading behind its wait overlay, which pumps messages, is answered once that closes.
+            if (form.OwnedForms.Any(owned => owned.Visible) || _noticed.Add(form) || !_answered.Add(form)) continue;
             form.BeginInvoke(new Action(() =>
             {
                 try
