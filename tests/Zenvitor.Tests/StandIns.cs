@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 
 namespace Zenvitor.Tests;
 
@@ -8,6 +10,13 @@ namespace Zenvitor.Tests;
 internal static class StandIns
 {
     public static string Root { get; } = FindRoot();
+
+    /// <summary>
+    /// Mono's ProtectedData makes the user's key on first use without a lock: tests that first protect at once
+    /// each make a key of their own and cannot read back what they wrote. The key is made before any test runs.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void MakeProtectionKey() => ProtectedData.Protect([0], null, DataProtectionScope.CurrentUser);
 
     private static string FindRoot()
     {
